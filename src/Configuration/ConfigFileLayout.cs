@@ -23,7 +23,7 @@ internal static class ConfigFileLayout
         {
             // The sub-ID keeps this patch from counting as foreign and lets Close unpatch only
             // this patch.
-            new Harmony(Plugin.GUID + ".config-layout").Patch(AccessTools.Method(typeof(ConfigFile), nameof(ConfigFile.Save)),
+            new Harmony(Plugin.Guid + ".config-layout").Patch(AccessTools.Method(typeof(ConfigFile), nameof(ConfigFile.Save)),
                 postfix: new HarmonyMethod(typeof(ConfigFileLayout), nameof(AfterSave)));
             installed = true;
         }
@@ -33,7 +33,7 @@ internal static class ConfigFileLayout
     internal static void Close()
     {
         if (!installed) return;
-        string id = Plugin.GUID + ".config-layout";
+        string id = Plugin.Guid + ".config-layout";
         new Harmony(id).Unpatch(AccessTools.Method(typeof(ConfigFile), nameof(ConfigFile.Save)), HarmonyPatchType.All, id);
         installed = false;
     }

@@ -63,7 +63,7 @@ internal static class OptimizationFeatures
     /// </summary>
     static bool ForeignPatches(Type type, string method) =>
         Harmony.GetPatchInfo(AccessTools.Method(type, method)) is { } patches &&
-        patches.Owners.Any(owner => owner != Plugin.GUID && !owner.StartsWith(Plugin.GUID + ".", StringComparison.Ordinal));
+        patches.Owners.Any(owner => owner != Plugin.Guid && !owner.StartsWith(Plugin.Guid + ".", StringComparison.Ordinal));
 
     internal static void Refresh()
     {

@@ -67,13 +67,13 @@ sealed class InventoryDrop
         }
     }
 
-    internal enum Kind { NoChange, Move, Split, Stack, Swap }
+    internal enum Kind { NoChange, Move, Split, Stack, Swap, Rejected }
 }
 
 sealed class InventoryInsertion
 {
     internal readonly List<(ItemDrop.ItemData,int)> Stacks=new();
-    internal readonly List<(Vector2i,int)> NewStacks=new();
+    internal readonly List<(Vector2i cell,int amount)> NewStacks=new();
 
     /// <summary>
     /// Tops up existing stacks in order first, then fills free cells. Returns null unless the whole

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Reflection;
 using UnityEngine;
 using BetterTweaks.Patching;
-using static BetterTweaks.Settings;
+using static BetterTweaks.Configuration.Settings;
 
 namespace BetterTweaks.Services;
 

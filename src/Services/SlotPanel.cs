@@ -606,8 +606,8 @@ static class SlotPanel
             {
                 var bounds = text.textBounds;
                 if (bounds.size.x <= 0 || bounds.size.y <= 0) continue;
-                var matrix = LayoutMatrix(text.transform);
-                Vector2 lower = matrix.MultiplyPoint3x4(bounds.min), upper = matrix.MultiplyPoint3x4(bounds.max);
+                var textMatrix = LayoutMatrix(text.transform);
+                Vector2 lower = textMatrix.MultiplyPoint3x4(bounds.min), upper = textMatrix.MultiplyPoint3x4(bounds.max);
                 occupied.Add(Rect.MinMaxRect(lower.x, lower.y, upper.x, upper.y));
             }
         foreach (var obstacle in occupied)

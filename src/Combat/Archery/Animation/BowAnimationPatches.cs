@@ -20,7 +20,7 @@ internal static class BowAnimationPatches
 	{
 		int count = HarmonyLib.Harmony.GetAllPatchedMethods().Sum(method =>
 		{
-			Patches info = HarmonyLib.Harmony.GetPatchInfo(method);
+			HarmonyLib.Patches info = HarmonyLib.Harmony.GetPatchInfo(method);
 			return info.Prefixes.Concat(info.Postfixes).Concat(info.Finalizers)
 			    .Count(patch => patch.owner == owner && patch.PatchMethod.DeclaringType == typeof(BowAnimationPatches));
 		});

@@ -1,0 +1,2 @@
+// Stand-in for Valheim's DestructibleType (assembly_valheim).
+public enum DestructibleType { Default, Character }

@@ -1,0 +1,2 @@
+// Stand-in for Valheim's GlobalKeys (assembly_valheim).
+public enum GlobalKeys { NoCraftCost, TeleportAll }

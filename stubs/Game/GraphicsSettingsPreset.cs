@@ -1,0 +1,2 @@
+// Stand-in for Valheim's GraphicsSettingsPreset (assembly_valheim).
+public enum GraphicsSettingsPreset { Custom }

@@ -1,0 +1,5 @@
+// Stand-in for Valheim's IDestructible (assembly_valheim).
+public interface IDestructible
+{
+    DestructibleType GetDestructibleType();
+}

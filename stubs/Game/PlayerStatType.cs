@@ -1,0 +1,2 @@
+// Stand-in for Valheim's PlayerStatType (assembly_valheim).
+public enum PlayerStatType { ItemStackAll }
