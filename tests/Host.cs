@@ -1,0 +1,47 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using BepInEx.Bootstrap;
+using UnityEngine;
+
+namespace BetterTweaks.Tests;
+
+/// <summary>
+/// Starts the plug-in the way example/ does: BepInEx's folders and loader, then the game's world
+/// and a local player. Dispose quits, which destroys every object and so runs OnDestroy.
+/// </summary>
+sealed class Host : IDisposable
+{
+    internal readonly string Root = Directory.CreateTempSubdirectory("bt-host").FullName;
+    internal readonly List<string> Log = new();
+    internal readonly Plugin Plugin;
+    readonly Action<BepInEx.Logging.ManualLogSource, BepInEx.Logging.LogLevel, object> listener;
+    internal string ConfigPath => Path.Combine(Root, "BepInEx", "config", Plugin.Guid + ".cfg");
+
+    internal Host(string config = null)
+    {
+        listener = (source, level, data) => Log.Add(level + ": " + data); BepInEx.Logging.Logger.LogEvent += listener;
+        if (config != null) { Directory.CreateDirectory(Path.Combine(Root, "BepInEx", "config")); File.WriteAllText(Path.Combine(Root, "BepInEx", "config", Plugin.Guid + ".cfg"), config); }
+        Plugin = (Plugin)Chainloader.Start(Path.Combine(Root, "BepInEx"), typeof(Plugin));
+        StandIn.Frame();
+    }
+
+    /// <summary>
+    /// The world the game sets up before a character enters it, and a local player in it.
+    /// </summary>
+    internal Player Spawn(string name = "Tester")
+    {
+        if (ZNet.instance == null) { new GameObject("ZNet").AddComponent<ZNet>(); new GameObject("_GameMain").AddComponent<Game>(); new GameObject("ObjectDB").AddComponent<ObjectDB>(); }
+        var body = new GameObject("Player"); body.AddComponent<ZNetView>();
+        var player = body.AddComponent<Player>(); Player.m_localPlayer = player; player.SetPlayerID(1, name);
+        return player;
+    }
+
+    internal static void Frames(int count) { for (int i = 0; i < count; i++) StandIn.Frame(); }
+
+    public void Dispose()
+    {
+        StandIn.Reset(); BepInEx.Logging.Logger.LogEvent -= listener;
+        try { Directory.Delete(Root, true); } catch (IOException) { }
+    }
+}
