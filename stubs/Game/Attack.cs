@@ -24,7 +24,7 @@ public class Attack
     CharacterAnimEvent m_animEvent;
     ItemDrop.ItemData m_weapon, m_ammoItem;
     float m_attackDrawPercentage, m_time;
-    bool m_staminaUsed, m_done;
+    bool m_staminaUsed, m_triggered, m_done;
 
     public Attack Clone() => (Attack)MemberwiseClone();
     public ItemDrop.ItemData GetWeapon() => m_weapon;
@@ -51,6 +51,8 @@ public class Attack
         if (m_done) return;
         m_time += dt;
         if (!m_staminaUsed) { m_staminaUsed = true; m_character.UseStamina(GetAttackStamina()); }
+        // Without animations, the attack's hit event comes halfway through its one second.
+        if (!m_triggered && m_time >= 0.5f) { m_triggered = true; m_character.OnAttackTrigger(); }
         m_done = m_time >= 1f;
     }
 

@@ -10,7 +10,8 @@ public class Game : MonoBehaviour
     private readonly Dictionary<PlayerStatType, float> m_playerStats = new Dictionary<PlayerStatType, float>();
     private byte[] m_playerData;
 
-    private void Awake() => instance = this;
+    private void Awake() { instance = this; if (ZInput.instance == null) ZInput.Initialize(); }
+    private void Update() => ZInput.instance.Update(Time.deltaTime);
     private void OnDestroy() { if (instance == this) instance = null; }
 
     public void IncrementPlayerStat(PlayerStatType stat, float amount = 1f) { m_playerStats.TryGetValue(stat, out float value); m_playerStats[stat] = value + amount; }

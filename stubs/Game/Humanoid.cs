@@ -19,6 +19,7 @@ public class Humanoid : Character
     protected override void Awake() { base.Awake(); m_visEquipment = GetComponent<VisEquipment>(); }
     protected virtual void OnDestroy() { }
     protected virtual void Start() { if (IsOwner()) GiveDefaultItems(); }
+    protected virtual void ResetLoadedWeapon() { }
 
     protected override void FixedUpdate()
     {
@@ -78,8 +79,10 @@ public class Humanoid : Character
     {
         if (item == null) return;
         Clear(ref m_hiddenRightItem, item); Clear(ref m_hiddenLeftItem, item);
-        if (!(Clear(ref m_rightItem, item) | Clear(ref m_leftItem, item) | Clear(ref m_chestItem, item) | Clear(ref m_legItem, item) | Clear(ref m_helmetItem, item)
+        bool hand = Clear(ref m_rightItem, item) | Clear(ref m_leftItem, item);
+        if (!(hand | Clear(ref m_chestItem, item) | Clear(ref m_legItem, item) | Clear(ref m_helmetItem, item)
             | Clear(ref m_shoulderItem, item) | Clear(ref m_utilityItem, item) | Clear(ref m_trinketItem, item) | Clear(ref m_ammoItem, item))) return;
+        if (hand) ResetLoadedWeapon();
         item.m_equipped = false;
         SetupEquipment();
     }
@@ -96,10 +99,12 @@ public class Humanoid : Character
         UpdateEquipmentStatusEffects();
     }
 
-    private static int Hash(ItemData item) => item == null || item.m_dropPrefab == null ? 0 : item.m_dropPrefab.name.GetStableHashCode();
+    private static string Name(ItemData item) => item == null || item.m_dropPrefab == null ? "" : item.m_dropPrefab.name;
+    private static int Hash(ItemData item) => Name(item).Length == 0 ? 0 : Name(item).GetStableHashCode();
 
     public void SetupVisEquipment(VisEquipment visEq, bool isRagdoll)
     {
+        visEq.SetRightItem(Name(m_rightItem)); visEq.SetLeftItem(Name(m_leftItem), m_leftItem?.m_variant ?? 0);
         visEq.SetHelmetItem(Hash(m_helmetItem)); visEq.SetChestItem(Hash(m_chestItem)); visEq.SetLegItem(Hash(m_legItem));
         visEq.SetShoulderItem(Hash(m_shoulderItem), m_shoulderItem?.m_variant ?? 0, m_shoulderItem?.m_quality ?? 0);
     }

@@ -220,7 +220,7 @@ public class Player : Humanoid
     }
 
     void SetWeaponLoaded(ItemData weapon) => m_weaponLoaded = weapon;
-    void ResetLoadedWeapon() => m_weaponLoaded = null;
+    protected override void ResetLoadedWeapon() => m_weaponLoaded = null;
 
     public void UnequipDeathDropItems()
     {
@@ -251,7 +251,7 @@ public class Player : Humanoid
         foreach (Collider collider in Physics.OverlapSphere(transform.position + Vector3.up, m_autoPickupRange, m_autoPickupMask))
         {
             ItemDrop drop = collider.GetComponentInParent<ItemDrop>();
-            if (!drop || drop.m_itemData.GetWeight() + m_inventory.GetTotalWeight() > GetMaxCarryWeight() || !m_inventory.CanAddItem(drop.m_itemData)) continue;
+            if (!drop || !drop.m_autoPickup || drop.m_itemData.GetWeight() + m_inventory.GetTotalWeight() > GetMaxCarryWeight() || !m_inventory.CanAddItem(drop.m_itemData)) continue;
             if (m_inventory.AddItem(drop.m_itemData)) Destroy(drop.gameObject);
         }
     }
@@ -360,7 +360,14 @@ public class Player : Humanoid
         if (m_attack) { m_queuedAttackTimer = 0.5f; m_queuedSecondAttackTimer = 0f; }
         if (m_secondaryAttack) { m_queuedSecondAttackTimer = 0.5f; m_queuedAttackTimer = 0f; }
         m_queuedAttackTimer -= dt; m_queuedSecondAttackTimer -= dt;
-        if ((m_queuedAttackTimer > 0f || m_attackHold) && StartAttack(null, false)) m_queuedAttackTimer = 0f;
+        // A bow draws while the attack is held and shoots on release, with the draw reached.
+        if (GetCurrentWeapon() is ItemData weapon && weapon.m_shared.m_attack.m_bowDraw)
+        {
+            m_queuedAttackTimer = 0f;
+            if (m_attackHold && !InAttack()) m_attackDrawTime += dt;
+            else if (!m_attackHold && m_attackDrawTime > 0f) { StartAttack(null, false); m_attackDrawTime = 0f; }
+        }
+        else if ((m_queuedAttackTimer > 0f || m_attackHold) && StartAttack(null, false)) m_queuedAttackTimer = 0f;
         if ((m_queuedSecondAttackTimer > 0f || m_secondaryAttackHold) && StartAttack(null, true)) m_queuedSecondAttackTimer = 0f;
     }
 
@@ -521,6 +528,8 @@ public class Player : Humanoid
         Piece placed = Instantiate(piece.gameObject, pos, rot).GetComponent<Piece>();
         placed.SetCreator(GetPlayerID());
         placed.m_placeEffect.Create(pos, rot, placed.transform);
+        if (placed.GetComponent<TerrainOp>() is TerrainOp op) op.OnPlaced();
+        if (placed.GetComponent<TerrainModifier>() is TerrainModifier modifier) modifier.OnPlaced();
     }
 
     void UpdateWearNTearHover() => m_hoveringPiece = RayTest(m_removeRayMask, out RaycastHit hit) ? hit.collider.GetComponentInParent<Piece>() : null;

@@ -1,5 +1,5 @@
 // Stand-in for Valheim's ZInput: named buttons bound to Input System paths, and key, mouse and stick queries read from UnityEngine.Input (assembly_valheim).
-// Host: ZInput.Initialize() once; ZInput.instance.Update(dt) once per frame.
+// Game initializes it on Awake and updates it every frame.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
