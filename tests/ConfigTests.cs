@@ -106,6 +106,7 @@ public sealed class ConfigTests : IDisposable
     }
 
     static void Guard() { }
+    static IEnumerable<CodeInstruction> Refuse(IEnumerable<CodeInstruction> code) => throw new InvalidOperationException("no site");
     static IEnumerable<string> Owners(Type type, string method) =>
         Harmony.GetPatchInfo(AccessTools.Method(type, method, new[] { typeof(ZPackage) }))?.Owners ?? Enumerable.Empty<string>();
     [Fact]
@@ -117,8 +118,10 @@ public sealed class ConfigTests : IDisposable
             var patches = new PatchRegistry(harmony, new ManualLogSource("test"));
             patches.Add(typeof(Player), "NoSuchMethod", Type.EmptyTypes, typeof(ConfigTests), nameof(Guard));
             patches.Add(typeof(Player), "Load", new[] { typeof(ZPackage) }, typeof(ConfigTests), "NoSuchPatch");
+            // A transpiler that throws fails alone and leaves nothing behind for the next patch.
+            patches.AddTranspiler(typeof(Player), "Save", typeof(ConfigTests), nameof(Refuse));
             patches.Add(typeof(Player), "Save", new[] { typeof(ZPackage) }, typeof(ConfigTests), nameof(Guard));
-            Assert.Equal(new[] { "Player.NoSuchMethod", "Player.Load" }, patches.Failures);
+            Assert.Equal(new[] { "Player.NoSuchMethod", "Player.Load", "Player.Save" }, patches.Failures);
             Assert.DoesNotContain(harmony.Id, Owners(typeof(Player), "Load"));
             Assert.Contains(harmony.Id, Owners(typeof(Player), "Save"));
             PatchRegistry.Unpatch(harmony);

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Reflection;
 using BepInEx.Logging;
 using HarmonyLib;
@@ -34,23 +33,17 @@ internal sealed class PatchRegistry
 
     private void Apply(Type type, string method, Func<MethodInfo> find, Type patchType, string prefix, string postfix, string finalizer, string transpiler)
     {
-        string target = (type?.Name ?? "?") + "." + method; MethodInfo original = null; var applied = new List<MethodInfo>();
-        HarmonyMethod Patch(string name)
-        {
-            if (name == null) return null;
-            var info = AccessTools.Method(patchType, name) ?? throw new MissingMethodException(patchType.Name, name);
-            applied.Add(info); return new HarmonyMethod(info);
-        }
+        string target = (type?.Name ?? "?") + "." + method;
+        HarmonyMethod Patch(string name) => name == null ? null :
+            new HarmonyMethod(AccessTools.Method(patchType, name) ?? throw new MissingMethodException(patchType.Name, name));
         try
         {
-            original = (type == null ? null : find()) ?? throw new MissingMethodException(target);
-            // The transpiler is built first, so a rollback removes it before the others.
-            var transpile = Patch(transpiler);
-            harmony.Patch(original, Patch(prefix), Patch(postfix), transpile, Patch(finalizer));
+            // Harmony applies the parts together, so a failure leaves none of them in place.
+            var original = (type == null ? null : find()) ?? throw new MissingMethodException(target);
+            harmony.Patch(original, Patch(prefix), Patch(postfix), Patch(transpiler), Patch(finalizer));
         }
         catch (Exception e)
         {
-            foreach (var info in applied) try { harmony.Unpatch(original, info); } catch (Exception) { }
             Failures.Add(target); log.LogError("Cannot patch " + target + ": " + (e.InnerException ?? e).Message);
         }
     }
