@@ -20,6 +20,7 @@ public class Humanoid : Character
     protected virtual void OnDestroy() { }
     protected virtual void Start() { if (IsOwner()) GiveDefaultItems(); }
     protected virtual void ResetLoadedWeapon() { }
+    protected virtual bool IsWeaponLoaded() => true;
 
     protected override void FixedUpdate()
     {
@@ -166,7 +167,9 @@ public class Humanoid : Character
         ItemData weapon = GetCurrentWeapon();
         if (weapon == null || InAttack() || IsDead()) return false;
         Attack attack = (secondaryAttack ? weapon.m_shared.m_secondaryAttack : weapon.m_shared.m_attack).Clone();
-        if (!attack.Start(this, weapon)) return false;
+        // A weapon that needs reloading fires only when loaded, and firing unloads it.
+        if (attack.m_requiresReload && !IsWeaponLoaded() || !attack.Start(this, weapon)) return false;
+        if (attack.m_requiresReload) ResetLoadedWeapon();
         m_currentAttack = attack; m_currentAttackIsSecondary = secondaryAttack;
         return true;
     }

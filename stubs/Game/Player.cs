@@ -221,6 +221,7 @@ public class Player : Humanoid
 
     void SetWeaponLoaded(ItemData weapon) => m_weaponLoaded = weapon;
     protected override void ResetLoadedWeapon() => m_weaponLoaded = null;
+    protected override bool IsWeaponLoaded() => m_weaponLoaded != null && m_weaponLoaded == GetCurrentWeapon();
 
     public void UnequipDeathDropItems()
     {
