@@ -23,15 +23,23 @@ public sealed class PluginTests
     }
 
     [Fact]
-    public void FailedSetupBlocksLoadingAndSaving()
+    public void FailedSetupBlocksLoadingAndSavingAndTicks()
     {
-        using var host = new Host();
+        using var host = new Host("[BuildingTools]\nHammer No Durability Drain = true\n");
         var player = host.Spawn(); var saved = new ZPackage(); player.Save(saved);
+        var hammer = new UnityEngine.GameObject("Hammer").AddComponent<ItemDrop>();
+        hammer.m_itemData.m_shared = new() { m_name = "$item_hammer", m_useDurability = true }; hammer.m_itemData.m_dropPrefab = hammer.gameObject;
+        ObjectDB.instance.m_items.Add(hammer.gameObject);
         Plugin.LoadError = "Unsupported game methods: Player.Load";
+        // Update does nothing while blocked: the building-tool scan leaves the hammer as it is.
+        Host.Frames(3);
+        Assert.True(hammer.m_itemData.m_shared.m_useDurability);
         var load = Assert.Throws<InvalidOperationException>(() => player.Load(new ZPackage(saved.GetArray())));
         Assert.Equal("BetterTweaks blocked character loading. Unsupported game methods: Player.Load", load.Message);
         var save = Assert.Throws<InvalidOperationException>(() => player.Save(new ZPackage()));
         Assert.StartsWith("BetterTweaks blocked character saving. ", save.Message);
+        Plugin.LoadError = null; Host.Frames(1);
+        Assert.False(hammer.m_itemData.m_shared.m_useDurability);
     }
 
     [Fact]
