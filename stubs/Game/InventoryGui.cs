@@ -5,8 +5,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using ItemData = ItemDrop.ItemData;
 
-[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("BetterTweaks")]
-
 public class InventoryGui : MonoBehaviour
 {
     public class SplitDialog : MonoBehaviour { public bool IsActive => gameObject.activeInHierarchy; }

@@ -1,9 +1,7 @@
 // Stand-in for Valheim's VisEquipment: attaches the models of a character's equipped items to its joints (assembly_valheim).
-// AttachItem and AttachArmor are internal: src names them (nameof) and also finds them as non-public, so this assembly grants BetterTweaks its internals.
+// AttachItem and AttachArmor are internal: src names them (nameof) and also finds them as non-public (Game.csproj grants BetterTweaks the internals).
 using System.Collections.Generic;
 using UnityEngine;
-
-[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("BetterTweaks")]
 
 public class VisEquipment : MonoBehaviour
 {
