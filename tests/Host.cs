@@ -37,6 +37,17 @@ sealed class Host : IDisposable
         return player;
     }
 
+    /// <summary>
+    /// An item prefab registered in the object database, as the game's data would hold it.
+    /// </summary>
+    internal static ItemDrop Prefab(string name, int max = 1, ItemDrop.ItemData.ItemType type = default)
+    {
+        var drop = new GameObject(name).AddComponent<ItemDrop>();
+        drop.m_itemData.m_shared = new() { m_name = "$" + name, m_maxStackSize = max, m_itemType = type }; drop.m_itemData.m_dropPrefab = drop.gameObject;
+        ObjectDB.instance.m_items.Add(drop.gameObject); ObjectDB.instance.UpdateRegisters();
+        return drop;
+    }
+
     internal static void Frames(int count) { for (int i = 0; i < count; i++) StandIn.Frame(); }
 
     public void Dispose()

@@ -16,13 +16,6 @@ public sealed class PersistenceTests : IDisposable
 {
     public void Dispose() => StandIn.Reset();
 
-    static ItemDrop Prefab(string name, int max = 1, ItemDrop.ItemData.ItemType type = default)
-    {
-        var drop = new GameObject(name).AddComponent<ItemDrop>();
-        drop.m_itemData.m_shared = new() { m_name = "$" + name, m_maxStackSize = max, m_itemType = type }; drop.m_itemData.m_dropPrefab = drop.gameObject;
-        ObjectDB.instance.m_items.Add(drop.gameObject); ObjectDB.instance.UpdateRegisters();
-        return drop;
-    }
     static ItemDrop.ItemData Put(Inventory inventory, ItemDrop prefab, int stack, int x, int y)
     {
         var item = prefab.m_itemData.Clone(); item.m_stack = stack; item.m_gridPos = new Vector2i(x, y);
@@ -33,10 +26,10 @@ public sealed class PersistenceTests : IDisposable
     public void SavedRecordsReadBackAndACutPayloadLeavesThePlayerInventory()
     {
         using var host = new Host(); var player = host.Spawn();
-        var wood = Prefab("Wood", 50); var saved = new Inventory("saved", null, 8, 4);
+        var wood = Host.Prefab("Wood", 50); var saved = new Inventory("saved", null, 8, 4);
         Put(saved, wood, 30, 2, 1);
         Put(saved, wood, 1, 0, 0).m_dropPrefab = new GameObject("Unknown");
-        var s = Put(saved, Prefab("Sword"), 1, 5, 3); s.m_durability = 42; s.m_equipped = s.m_pickedUp = true; s.m_quality = 3;
+        var s = Put(saved, Host.Prefab("Sword"), 1, 5, 3); s.m_durability = 42; s.m_equipped = s.m_pickedUp = true; s.m_quality = 3;
         s.m_variant = 1; s.m_crafterID = 7; s.m_crafterName = "Smith"; s.m_worldLevel = 2; s.m_customData["k"] = "v";
         var pkg = new ZPackage(); saved.Save(pkg); var bytes = pkg.GetArray();
         static string Row(ItemDrop.ItemData i) => string.Join(" ", i.m_dropPrefab.name, i.m_shared.m_name, i.m_stack, i.m_durability, i.m_gridPos, i.m_equipped,
@@ -65,7 +58,7 @@ public sealed class PersistenceTests : IDisposable
     public void BackupWithAForeignFingerprintOrClashingCellsIsNotRestored()
     {
         using var host = new Host("[Equipment.Toggles]\nEnable Equipment Slots = true\n"); var player = host.Spawn();
-        var helmet = Prefab("Helmet", 1, ItemDrop.ItemData.ItemType.Helmet); var inventory = player.GetInventory();
+        var helmet = Host.Prefab("Helmet", 1, ItemDrop.ItemData.ItemType.Helmet); var inventory = player.GetInventory();
         Put(inventory, helmet, 1, 0, 5); player.Save(new ZPackage()); inventory.GetAllItems().Clear();
         const string State = "bettertweaks_backup", Producer = "lorrira.bettertweaks.backup.producer.v1", Eligible = "lorrira.bettertweaks.backup.eligible.v1";
         var data = player.m_customData; var good = new Dictionary<string, string>(data);
@@ -88,7 +81,7 @@ public sealed class PersistenceTests : IDisposable
     public void RecyclingRefundsWholeCraftsAndAPlanThatDoesNotFitChangesNothing()
     {
         using var host = new Host(); var player = host.Spawn(); var inventory = player.GetInventory();
-        var wood = Prefab("Wood", 50); var arrow = Prefab("Arrow", 100); var stone = Prefab("Stone");
+        var wood = Host.Prefab("Wood", 50); var arrow = Host.Prefab("Arrow", 100); var stone = Host.Prefab("Stone");
         var recipe = ScriptableObject.CreateInstance<Recipe>(); recipe.m_item = arrow; recipe.m_amount = 2;
         recipe.m_resources = new[] { new Piece.Requirement { m_resItem = wood, m_amount = 10 } }; ObjectDB.instance.m_recipes.Add(recipe);
         var stack = Put(inventory, wood, 45, 0, 0); var arrows = Put(inventory, arrow, 7, 1, 0);

@@ -27,9 +27,7 @@ public sealed class PluginTests
     {
         using var host = new Host("[BuildingTools]\nHammer No Durability Drain = true\n");
         var player = host.Spawn(); var saved = new ZPackage(); player.Save(saved);
-        var hammer = new UnityEngine.GameObject("Hammer").AddComponent<ItemDrop>();
-        hammer.m_itemData.m_shared = new() { m_name = "$item_hammer", m_useDurability = true }; hammer.m_itemData.m_dropPrefab = hammer.gameObject;
-        ObjectDB.instance.m_items.Add(hammer.gameObject);
+        var hammer = Host.Prefab("Hammer"); hammer.m_itemData.m_shared.m_useDurability = true;
         Plugin.LoadError = "Unsupported game methods: Player.Load";
         // Update does nothing while blocked: the building-tool scan leaves the hammer as it is.
         Host.Frames(3);
