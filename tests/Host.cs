@@ -27,12 +27,12 @@ sealed class Host : IDisposable
     }
 
     /// <summary>
-    /// The world the game sets up before a character enters it, and a local player in it.
+    /// The world the game sets up before a character enters it, and a local player in it (on the given model, if any).
     /// </summary>
-    internal Player Spawn(string name = "Tester")
+    internal Player Spawn(string name = "Tester", GameObject body = null)
     {
         if (ZNet.instance == null) { new GameObject("ZNet").AddComponent<ZNet>(); new GameObject("_GameMain").AddComponent<Game>(); new GameObject("ObjectDB").AddComponent<ObjectDB>(); }
-        var body = new GameObject("Player"); body.AddComponent<ZNetView>();
+        body ??= new GameObject("Player"); body.AddComponent<ZNetView>();
         var player = body.AddComponent<Player>(); Player.m_localPlayer = player; player.SetPlayerID(1, name);
         return player;
     }
