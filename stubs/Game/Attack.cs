@@ -51,8 +51,11 @@ public class Attack
         if (m_done) return;
         m_time += dt;
         if (!m_staminaUsed) { m_staminaUsed = true; m_character.UseStamina(GetAttackStamina()); }
-        // Without animations, the attack's hit event comes halfway through its one second.
+        // Without animations, the attack's events come at fixed times of its one second: the hit at 0.5, the
+        // model's trail-off at 0.6 and its chain window at 0.7.
         if (!m_triggered && m_time >= 0.5f) { m_triggered = true; m_character.OnAttackTrigger(); }
+        if (m_animEvent && m_time >= 0.6f && m_time - dt < 0.6f) m_animEvent.TrailOff();
+        if (m_animEvent && m_time >= 0.7f && m_time - dt < 0.7f) m_animEvent.Chain();
         m_done = m_time >= 1f;
     }
 

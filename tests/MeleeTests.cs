@@ -1,0 +1,175 @@
+using System.Collections.Generic;
+using System.Linq;
+using BetterTweaks.Combat.Melee;
+using HarmonyLib;
+using UnityEngine;
+using Xunit;
+using ItemType = ItemDrop.ItemData.ItemType;
+
+namespace BetterTweaks.Tests;
+
+/// <summary>
+/// Melee and movement (notes B, M1–M15, V1–V2): a local player fights in the stand-in world, with
+/// keys and frames, and the result is read from the game's state.
+/// </summary>
+public sealed class MeleeTests
+{
+    static readonly AccessTools.FieldRef<Player, float> Stamina = AccessTools.FieldRefAccess<Player, float>("m_stamina");
+
+    static Host Start(string melee, string movement = "") => new Host("[Melee]\n" + melee + "\n[Movement]\n" + movement + "\n");
+
+    /// <summary>
+    /// The world and the game's player prefab: a model with its animator and animation events, synced
+    /// animation, equipment visuals, a body collider and the input controller.
+    /// </summary>
+    static Player Fighter()
+    {
+        new GameObject("ZNet").AddComponent<ZNet>(); new GameObject("_GameMain").AddComponent<Game>();
+        new GameObject("ObjectDB").AddComponent<ObjectDB>(); new GameObject("_NetScene").AddComponent<ZNetScene>();
+        var body = new GameObject("Player"); var model = new GameObject("Visual"); model.transform.SetParent(body.transform, false); model.AddComponent<Animator>();
+        var hand = new GameObject("RightHand"); hand.transform.SetParent(model.transform, false);
+        body.AddComponent<ZNetView>(); body.AddComponent<ZSyncAnimation>(); body.AddComponent<VisEquipment>().m_rightHand = hand.transform; Collide(body);
+        var player = body.AddComponent<Player>(); body.AddComponent<PlayerController>(); model.AddComponent<CharacterAnimEvent>();
+        Player.m_localPlayer = player; player.SetPlayerID(1, "Fighter");
+        return player;
+    }
+
+    static void Collide(GameObject body)
+    {
+        var shape = new GameObject("Collider"); shape.layer = LayerMask.NameToLayer("character");
+        shape.transform.SetParent(body.transform, false); shape.transform.localPosition = Vector3.up; shape.AddComponent<SphereCollider>();
+    }
+
+    static Humanoid Enemy(Vector3 at, float health = 100f)
+    {
+        var body = new GameObject("Greydwarf"); body.transform.position = at; body.AddComponent<ZNetView>(); Collide(body);
+        var enemy = body.AddComponent<Humanoid>(); enemy.m_health = health; return enemy;
+    }
+
+    static ItemDrop Weapon(string name, Skills.SkillType skill, ItemType type = ItemType.OneHandedWeapon, float slash = 30f)
+    {
+        var drop = Host.Prefab(name, 1, type); var shared = drop.m_itemData.m_shared;
+        shared.m_skillType = skill; shared.m_damages.m_slash = slash; shared.m_attackForce = 20f; shared.m_blockPower = 40f;
+        return drop;
+    }
+
+    static ItemDrop.ItemData Equip(Player player, ItemDrop prefab) { var item = player.PickupPrefab(prefab.gameObject); player.EquipItem(item); return item; }
+
+    static HitData Hit(Character from, float slash) => new() { m_damage = new() { m_slash = slash }, m_attacker = from.GetZDOID(), m_point = from.transform.position };
+
+    static void Press(KeyCode key) { StandIn.SetKey(key, true); StandIn.Frame(); StandIn.SetKey(key, false); }
+
+    [Fact]
+    public void ParryWindowCostAndStaggerFollowTheSettings()
+    {
+        using var host = Start("Parry Window = 0.6\nParry Stamina Cost Multiplier = 50\nParry Stagger Multiplier = 100\nParry Raw Damage Contribution = 0");
+        var player = Fighter(); Equip(player, Weapon("ShieldWood", Skills.SkillType.Blocking, ItemType.Shield));
+        var brute = Enemy(new Vector3(0f, 0f, 1f)); brute.transform.rotation = Quaternion.Euler(0f, 180f, 0f);
+        brute.m_defaultItems = new[] { Weapon("Club", Skills.SkillType.Clubs).gameObject };
+        StandIn.Frame();
+        // The block goes up as the brute swings; its hit lands 0.5 s later, inside the 0.6 s window.
+        StandIn.SetKey(KeyCode.Mouse1, true); Assert.True(brute.StartAttack(player, false)); Host.Frames(30);
+        // Block drain 10 × 30/40 of the block power used, × 50%; the brute takes 30 stagger and no outright stagger.
+        Assert.Equal(46.25f, Stamina(player), 3);
+        Assert.False(brute.IsStaggering()); Assert.InRange(CombatRefinements.Meter(brute), 28f, 30f);
+    }
+
+    [Fact]
+    public void StaggeredEnemiesTakeTheConfiguredDamageMultiplier()
+    {
+        using var host = Start("Stagger Damage Multiplier = 150");
+        var player = Fighter(); var enemy = Enemy(new Vector3(0f, 0f, 1f));
+        enemy.Damage(Hit(player, 50f)); Assert.True(enemy.IsStaggering());
+        // 10 damage × 150% of the game's 2.
+        enemy.Damage(Hit(player, 10f));
+        Assert.Equal(20f, enemy.GetHealth(), 3);
+    }
+
+    [Fact]
+    public void EnemyStaggerHoldsForTheDelayThenDrainsOverTheDuration()
+    {
+        using var host = Start("Enemy Stagger Decay Delay = 1\nEnemy Stagger Decay Duration = 2");
+        var player = Fighter(); var enemy = Enemy(new Vector3(0f, 0f, 1f));
+        enemy.Damage(Hit(player, 20f)); Host.Frames(25);
+        Assert.Equal(20f, CombatRefinements.Meter(enemy), 3);
+        // Half a second past the delay, half of the full meter (40) per second of the 2 s duration.
+        Host.Frames(50);
+        Assert.InRange(CombatRefinements.Meter(enemy), 9.5f, 10.5f);
+    }
+
+    [Fact]
+    public void EnemiesResistStaggerForTheDurationAfterRecovering()
+    {
+        using var host = Start("Stagger Recovery Resistance Duration = 3\nStagger Recovery Resistance Multiplier = 50");
+        var player = Fighter(); var enemy = Enemy(new Vector3(0f, 0f, 1f), 200f);
+        var hit = Hit(player, 40f); hit.m_staggerMultiplier = 2f;
+        enemy.Damage(hit); Assert.True(enemy.IsStaggering());
+        Host.Frames(55); Assert.False(enemy.IsStaggering());
+        // 80 stagger × 50% stays under the threshold of 80; three seconds later it is whole again.
+        hit = Hit(player, 40f); hit.m_staggerMultiplier = 2f; enemy.Damage(hit);
+        Assert.False(enemy.IsStaggering());
+        Host.Frames(150); hit = Hit(player, 40f); hit.m_staggerMultiplier = 2f; enemy.Damage(hit);
+        Assert.True(enemy.IsStaggering());
+    }
+
+    [Fact]
+    public void MeleeDamageIsSharedOnlyAmongCombatTargets()
+    {
+        using var host = Start("Combat Targets Only = true");
+        var player = Fighter(); Equip(player, Weapon("SwordIron", Skills.SkillType.Swords));
+        var enemy = Enemy(new Vector3(0f, 0f, 1f));
+        var rock = new GameObject("Rock"); rock.transform.position = new Vector3(0.7f, 1f, 0.7f); rock.AddComponent<SphereCollider>().radius = 0.3f;
+        Press(KeyCode.Mouse0); Host.Frames(30);
+        // The rock is struck too, yet the enemy takes the whole 30 rather than half.
+        Assert.Equal(70f, enemy.GetHealth(), 3);
+    }
+
+    [Fact]
+    public void OneHandedPrimaryKnockbackFollowsTheMultiplier()
+    {
+        using var host = Start("Melee Knockback Multiplier = 2");
+        var player = Fighter(); Equip(player, Weapon("SwordIron", Skills.SkillType.Swords));
+        var enemy = Enemy(new Vector3(0f, 0f, 1f));
+        Press(KeyCode.Mouse0); Host.Frames(26);
+        // A push of 20 × 2% = 0.4 does not knock the enemy back.
+        Assert.True(enemy.GetHealth() < 100f); Assert.False(enemy.IsKnockedBack());
+    }
+
+    [Fact]
+    public void MeleeStaminaRegenerationStartsEarlierByTheAdjustment()
+    {
+        using var host = Start("Melee Stamina Recovery Adjustment = 0.4");
+        var player = Fighter(); Equip(player, Weapon("SwordIron", Skills.SkillType.Swords));
+        Press(KeyCode.Mouse0); Host.Frames(41);
+        // The swing took 20 of 50; regeneration (6/s) began 0.6 s after it instead of 1 s.
+        Assert.InRange(Stamina(player), 31f, 31.4f);
+    }
+
+    [Fact]
+    public void BlockingIsPossibleOnceTheAttackRecovers()
+    {
+        using var host = Start("Attack to Block Recovery Multiplier = 0");
+        var player = Fighter(); Equip(player, Weapon("SwordIron", Skills.SkillType.Swords));
+        StandIn.SetKey(KeyCode.Mouse1, true); Press(KeyCode.Mouse0); Host.Frames(20);
+        Assert.True(player.InAttack()); Assert.False(player.IsBlocking());
+        // After the trail-off at 0.6 s the attack is in recovery and the block holds.
+        Host.Frames(15);
+        Assert.True(player.InAttack()); Assert.True(player.IsBlocking());
+    }
+
+    [Fact]
+    public void AttacksSetTheMovementSpeedAndStopSprinting()
+    {
+        using var host = Start("Attack Movement = true\nSword Attack Movement = 40\nSmooth Attack Movement = true\nAttack Movement Transition Duration = 0.2");
+        var player = Fighter(); Equip(player, Weapon("SwordIron", Skills.SkillType.Swords));
+        StandIn.SetKey(KeyCode.W, true); StandIn.SetKey(KeyCode.LeftShift, true); Host.Frames(2);
+        Assert.True(player.IsRunning());
+        Press(KeyCode.Mouse0); var speeds = new List<float>(); var runs = new List<bool>();
+        for (int i = 0; i < 60; i++) { StandIn.Frame(); speeds.Add(player.GetAttackSpeedFactorMovement()); runs.Add(player.IsRunning()); }
+        // 40% while the sword swings, without sprinting; then back to full speed at 1/0.2 s per second.
+        int end = speeds.FindIndex(s => s != 0.4f);
+        Assert.InRange(end, 45, 52); Assert.DoesNotContain(true, runs.Take(end));
+        Assert.Equal(new[] { 0.5f, 0.6f, 0.7f }, speeds.Skip(end).Take(3).Select(s => (float)System.Math.Round(s, 3)));
+        Assert.Equal(1f, speeds.Last());
+    }
+}
