@@ -172,4 +172,114 @@ public sealed class MeleeTests
         Assert.Equal(new[] { 0.5f, 0.6f, 0.7f }, speeds.Skip(end).Take(3).Select(s => (float)System.Math.Round(s, 3)));
         Assert.Equal(1f, speeds.Last());
     }
+    [Fact]
+    public void TurnRateFollowsTheAttackPhase()
+    {
+        using var host = Start("Attack Directional Control = true\nSword Attack Movement = 40");
+        var player = Fighter(); Equip(player, Weapon("SwordIron", Skills.SkillType.Swords));
+        // Windup turns at least 0.15 + 40%; from the hit at 0.5 s on, at most 0.06; after the attack, freely.
+        Press(KeyCode.Mouse0); Host.Frames(10); Assert.Equal(0.55f, player.GetAttackSpeedFactorRotation(), 3);
+        Host.Frames(17); Assert.Equal(0.06f, player.GetAttackSpeedFactorRotation(), 3);
+        Host.Frames(30); Assert.Equal(1f, player.GetAttackSpeedFactorRotation());
+    }
+
+    [Fact]
+    public void BufferedPressesLastTheConfiguredDuration()
+    {
+        using var host = Start("Combat Input Buffer = true\nInput Buffer Duration = 0.2");
+        var player = Fighter(); Weapon("SwordIron", Skills.SkillType.Swords).m_itemData.m_shared.m_attack.m_attackStamina = 10f;
+        Equip(player, ObjectDB.instance.GetItemPrefab("SwordIron").GetComponent<ItemDrop>());
+        // A press 0.12 s before the swing ends is kept (0.22 s) and starts the next one.
+        Press(KeyCode.Mouse0); Host.Frames(44); Press(KeyCode.Mouse0); Host.Frames(10);
+        Assert.True(player.InAttack());
+        // A press 0.42 s before the end has lapsed by then, where the game's 0.5 s would keep it.
+        Host.Frames(25); Press(KeyCode.Mouse0); Host.Frames(25);
+        Assert.False(player.InAttack());
+    }
+
+    [Fact]
+    public void ComboPressesSurviveUntilTheChainWindowOpens()
+    {
+        using var host = Start("Combat Input Buffer = true\nInput Buffer Duration = 0.21\nImproved Combo Consistency = true");
+        var player = Fighter(); var sword = Weapon("SwordIron", Skills.SkillType.Swords); sword.m_itemData.m_shared.m_attack.m_attackChainLevels = 3;
+        Equip(player, sword);
+        // Pressed 11 frames before the chain window opens (0.72 s into the swing): 0.01 s of buffer is left there,
+        // raised to one fixed step so that the chained swing starts.
+        Press(KeyCode.Mouse0); Host.Frames(24); Press(KeyCode.Mouse0); Host.Frames(12);
+        Assert.True(player.InAttack()); Assert.Equal(10f, Stamina(player), 3);
+    }
+
+    [Fact]
+    public void MeleeSwingsFollowTheVerticalAim()
+    {
+        using var host = Start("Vertical Melee Aiming = true");
+        var player = Fighter(); Equip(player, Weapon("SwordIron", Skills.SkillType.Swords));
+        var bat = Enemy(new Vector3(0f, 0.6f, 0.6f)); bat.GetComponentInChildren<SphereCollider>().radius = 0.3f;
+        // Looking 40° up, the swing pitches up to the sword's 35° and reaches the bat above the shoulder.
+        StandIn.SetAxis("Mouse Y", 40f); StandIn.Frame(); StandIn.SetAxis("Mouse Y", 0f);
+        Press(KeyCode.Mouse0); Host.Frames(20);
+        Assert.Equal(new Vector3(-35f, 1f, (int)WeaponGroup.Sword), player.GetComponent<ZNetView>().GetZDO().GetVec3("bettertweaks_melee_aim_v1", Vector3.zero));
+        Host.Frames(10);
+        Assert.True(bat.GetHealth() < 100f);
+    }
+
+    [Fact]
+    public void CloseHitsLandOnTheTargetAndWallsStopHits()
+    {
+        using var host = Start("Improved Close Range Hit Detection = true");
+        var player = Fighter(); player.transform.position = new Vector3(5f, 0f, 5f);
+        var sword = Weapon("SwordIron", Skills.SkillType.Swords); sword.m_itemData.m_shared.m_attack.m_attackRayWidth = 0.3f;
+        sword.m_itemData.m_shared.m_attack.m_hitEffect.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = new GameObject("vfx_hit") } };
+        Equip(player, sword);
+        var close = Enemy(new Vector3(5f, 0f, 5.6f));
+        Press(KeyCode.Mouse0); Host.Frames(26);
+        // The sweep starts inside the close enemy: its hit lands on its surface, not at the world's origin.
+        Assert.True(close.GetHealth() < 100f);
+        var spark = Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).First(t => t.name == "vfx_hit(Clone)");
+        Assert.InRange(Vector3.Distance(spark.position, new Vector3(5f, 1f, 5f)), 0.29f, 0.31f);
+        // A thin swing sweeps an enemy behind a stone too, but the stone stops the hit.
+        close.transform.position = new Vector3(20f, 0f, 20f); sword.m_itemData.m_shared.m_attack.m_attackRayWidth = 0f;
+        var behind = Enemy(new Vector3(5f, 0f, 6.4f));
+        var stone = new GameObject("Stone"); stone.transform.position = new Vector3(5f, 1f, 5.45f); stone.AddComponent<SphereCollider>().radius = 0.35f;
+        Host.Frames(30); Press(KeyCode.Mouse0); Host.Frames(26);
+        Assert.Equal(100f, behind.GetHealth());
+    }
+
+    [Fact]
+    public void SpearThrustsReachFurtherFasterWithTheThrustGrip()
+    {
+        using var host = Start("Spear Thrust Improvements = true\nSpear Thrust Speed Multiplier = 150\nSpear Thrust Reach = 3");
+        var player = Fighter(); var spear = Weapon("SpearFlint", Skills.SkillType.Spears); spear.m_itemData.m_shared.m_attack.m_attackAnimation = "spear_poke";
+        new GameObject("attach").transform.SetParent(spear.transform, false);
+        Equip(player, spear); var enemy = Enemy(new Vector3(0f, 0f, 2.5f));
+        StandIn.Frame(); var grip = player.GetComponent<VisEquipment>().m_rightHand.GetChild(0);
+        // The spear is held reversed and 0.5 back for the thrust.
+        Assert.True(Quaternion.Angle(Quaternion.Euler(180f, 25f, 0f), grip.localRotation) < 0.1f);
+        Assert.True(Vector3.Distance(grip.localRotation * Vector3.forward * -0.5f, grip.localPosition) < 0.001f);
+        var animator = player.GetComponentInChildren<Animator>();
+        Press(KeyCode.Mouse0); Host.Frames(10);
+        Assert.True(animator.GetBool(Animator.StringToHash("sword_secondary"))); Assert.Equal(1.5f, animator.speed, 3);
+        // The thrust reaches the enemy 2.5 m away; the animator's speed is back once it ends.
+        Host.Frames(50);
+        Assert.True(enemy.GetHealth() < 100f); Assert.Equal(1f, animator.speed);
+    }
+
+    [Fact]
+    public void SprintIsFreeUntilSomethingTargetsThePlayer()
+    {
+        using var host = Start("", "Free Sprint Out of Combat = true");
+        var player = Fighter(); StandIn.SetKey(KeyCode.W, true); StandIn.SetKey(KeyCode.LeftShift, true); Host.Frames(50);
+        Assert.True(player.IsRunning()); Assert.Equal(50f, Stamina(player));
+        // Targeted, sprinting costs the game's 10 a second again.
+        player.GetComponent<ZNetView>().GetZDO().Set("isTargeted", true); Host.Frames(50);
+        Assert.InRange(Stamina(player), 39.5f, 40.5f);
+    }
+
+    [Fact]
+    public void PlayersSlideAtTheConfiguredAngle()
+    {
+        using var host = Start("", "Player Slip Angle = 30");
+        var player = Fighter(); var enemy = Enemy(new Vector3(0f, 0f, 3f));
+        Assert.Equal(30f, player.GetSlideAngle()); Assert.Equal(50f, enemy.GetSlideAngle());
+    }
 }

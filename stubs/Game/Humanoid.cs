@@ -165,7 +165,8 @@ public class Humanoid : Character
     public bool StartAttack(Character target, bool secondaryAttack)
     {
         ItemData weapon = GetCurrentWeapon();
-        if (weapon == null || InAttack() || IsDead()) return false;
+        // An attack in its chain window chains into the next one.
+        if (weapon == null || InAttack() && !m_currentAttack.CanStartChainAttack() || IsDead()) return false;
         Attack attack = (secondaryAttack ? weapon.m_shared.m_secondaryAttack : weapon.m_shared.m_attack).Clone();
         // A weapon that needs reloading fires only when loaded, and firing unloads it.
         if (attack.m_requiresReload && !IsWeaponLoaded() || !attack.Start(this, weapon)) return false;

@@ -42,7 +42,7 @@ public class Player : Humanoid
     bool m_isLoading, m_noPlacementCost, m_autoRun;
     bool m_attack, m_secondaryAttack, m_attackHold, m_secondaryAttackHold;
     float m_stamina, m_eitr, m_eiterRegen = 5f, m_staminaRegenTimer;
-    float m_queuedAttackTimer, m_queuedSecondAttackTimer, m_queuedDodgeTimer, m_dodgeTimer, m_placeRotation;
+    float m_queuedAttackTimer, m_queuedSecondAttackTimer, m_queuedDodgeTimer, m_dodgeTimer, m_placeRotation, m_lookPitch;
     float[] m_equipmentModifierValues = new float[s_equipmentModifierSourceFields.Length];
     readonly List<MinorActionData> m_actionQueue = new List<MinorActionData>();
     readonly List<Food> m_foods = new List<Food>();
@@ -353,7 +353,11 @@ public class Player : Humanoid
         if (dodge) Dodge(movedir);
     }
 
-    public void SetMouseLook(Vector2 mouseLook) { transform.rotation *= Quaternion.Euler(0f, mouseLook.x, 0f); m_lookDir = transform.forward; }
+    public void SetMouseLook(Vector2 mouseLook)
+    {
+        transform.rotation *= Quaternion.Euler(0f, mouseLook.x, 0f); m_lookPitch = Mathf.Clamp(m_lookPitch - mouseLook.y, -89f, 89f);
+        m_lookDir = transform.rotation * Quaternion.Euler(m_lookPitch, 0f, 0f) * Vector3.forward;
+    }
 
     public void PlayerAttackInput(float dt)
     {

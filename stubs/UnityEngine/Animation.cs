@@ -150,6 +150,8 @@ namespace UnityEngine
           far = Math.Min(far, t2); hit = near <= far;
         }
         if (hit && near > 0f) yield return new RaycastHit { point = origin + d * near, normal = n, distance = near, collider = c };
+        // A sphere that starts overlapping a collider reports it at distance 0 with a zero point and the normal against the sweep.
+        else if (hit && radius > 0f) yield return new RaycastHit { normal = -d, collider = c };
       }
     }
     static int Fill(IEnumerable<RaycastHit> hits, RaycastHit[] results) { int i = 0; foreach (var h in hits.OrderBy(h => h.distance)) { if (i >= results.Length) break; results[i++] = h; } return i; }
