@@ -32,7 +32,7 @@ sealed class Host : IDisposable
     internal Player Spawn(string name = "Tester")
     {
         if (ZNet.instance == null) { new GameObject("ZNet").AddComponent<ZNet>(); new GameObject("_GameMain").AddComponent<Game>(); new GameObject("ObjectDB").AddComponent<ObjectDB>(); }
-        var body = new GameObject("Player"); body.AddComponent<ZNetView>();
+        var body = new GameObject("Player"); body.AddComponent<ZNetView>(); body.AddComponent<VisEquipment>().m_backTool = new GameObject("BackTool").transform;
         var player = body.AddComponent<Player>(); Player.m_localPlayer = player; player.SetPlayerID(1, name);
         return player;
     }

@@ -108,6 +108,7 @@ public class Humanoid : Character
         visEq.SetRightItem(Name(m_rightItem)); visEq.SetLeftItem(Name(m_leftItem), m_leftItem?.m_variant ?? 0);
         visEq.SetHelmetItem(Hash(m_helmetItem)); visEq.SetChestItem(Hash(m_chestItem)); visEq.SetLegItem(Hash(m_legItem));
         visEq.SetShoulderItem(Hash(m_shoulderItem), m_shoulderItem?.m_variant ?? 0, m_shoulderItem?.m_quality ?? 0);
+        visEq.SetUtilityItem(Name(m_utilityItem));
     }
 
     public void UpdateEquipmentStatusEffects()

@@ -9,10 +9,10 @@ public class VisEquipment : MonoBehaviour
     public SkinnedMeshRenderer m_bodyModel;
     ZNetView m_nview;
     LODGroup m_lodGroup;
-    int m_rightItem, m_leftItem, m_leftItemVariant, m_helmetItem, m_chestItem, m_legItem, m_shoulderItem, m_shoulderItemVariant, m_shoulderItemQuality;
-    int m_currentRightItemHash, m_currentLeftItemHash, m_currentHelmetItemHash, m_currentChestItemHash, m_currentLegItemHash, m_currentShoulderItemHash;
+    int m_rightItem, m_leftItem, m_leftItemVariant, m_helmetItem, m_chestItem, m_legItem, m_shoulderItem, m_shoulderItemVariant, m_shoulderItemQuality, m_utilityItem;
+    int m_currentRightItemHash, m_currentLeftItemHash, m_currentHelmetItemHash, m_currentChestItemHash, m_currentLegItemHash, m_currentShoulderItemHash, m_currentUtilityItemHash;
     GameObject m_rightItemInstance, m_leftItemInstance, m_helmetItemInstance;
-    List<GameObject> m_chestItemInstances, m_legItemInstances, m_shoulderItemInstances;
+    List<GameObject> m_chestItemInstances, m_legItemInstances, m_shoulderItemInstances, m_utilityItemInstances;
 
     void Awake() { m_nview = GetComponentInParent<ZNetView>(); m_lodGroup = GetComponentInChildren<LODGroup>(); }
     void Update() => CustomUpdate();
@@ -25,6 +25,8 @@ public class VisEquipment : MonoBehaviour
     public void SetLegItem(int hash) => m_legItem = hash;
     public void SetShoulderItem(int hash, int variant, int quality) { m_shoulderItem = hash; m_shoulderItemVariant = variant; m_shoulderItemQuality = quality; }
 
+    public void SetUtilityItem(string name) => m_utilityItem = string.IsNullOrEmpty(name) ? 0 : name.GetStableHashCode();
+
     public void CustomUpdate() => UpdateEquipmentVisuals();
 
     void UpdateEquipmentVisuals()
@@ -34,7 +36,8 @@ public class VisEquipment : MonoBehaviour
             | SetItem(ref m_currentHelmetItemHash, m_helmetItem, 0, m_helmet, ref m_helmetItemInstance)
             | SetArmor(ref m_currentChestItemHash, m_chestItem, 0, 1, ref m_chestItemInstances)
             | SetArmor(ref m_currentLegItemHash, m_legItem, 0, 1, ref m_legItemInstances)
-            | SetArmor(ref m_currentShoulderItemHash, m_shoulderItem, m_shoulderItemVariant, m_shoulderItemQuality, ref m_shoulderItemInstances);
+            | SetArmor(ref m_currentShoulderItemHash, m_shoulderItem, m_shoulderItemVariant, m_shoulderItemQuality, ref m_shoulderItemInstances)
+            | SetArmor(ref m_currentUtilityItemHash, m_utilityItem, 0, 1, ref m_utilityItemInstances);
         if (changed) UpdateLodgroup();
     }
 
