@@ -1,0 +1,56 @@
+using System;
+using System.Linq;
+using BetterTweaks.Services;
+using UnityEngine;
+using Xunit;
+using Type = ItemDrop.ItemData.ItemType;
+
+namespace BetterTweaks.Tests;
+
+/// <summary>
+/// Inventory slots (notes C, J1-J9, J17-J19): the plug-in started as example/ starts it, a local
+/// player, and the game's own calls.
+/// </summary>
+public sealed class InventorySlotsTests
+{
+    const string Slots = "[Equipment.Toggles]\nEnable Equipment Slots = true\nEnable Quick Slots = true\n";
+
+    static ItemDrop.ItemData Item(string name, Type type = Type.Material, int max = 1, int stack = 1)
+    {
+        var prefab = ObjectDB.instance.GetItemPrefab(name)?.GetComponent<ItemDrop>() ?? Host.Prefab(name, max, type);
+        var item = prefab.m_itemData.Clone(); item.m_stack = stack; return item;
+    }
+
+    static ItemDrop.ItemData Put(Player player, ItemDrop.ItemData item, int x, int y)
+    { item.m_gridPos = new Vector2i(x, y); player.GetInventory().GetAllItems().Add(item); return item; }
+
+    /// <summary>
+    /// The game's inventory window, its grids set before it wakes as the game's scene holds them.
+    /// </summary>
+    static InventoryGui Gui()
+    {
+        var body = new GameObject("InventoryGui"); body.SetActive(false); var gui = body.AddComponent<InventoryGui>();
+        gui.m_playerGrid = new GameObject("PlayerGrid").AddComponent<InventoryGrid>(); gui.m_containerGrid = new GameObject("ContainerGrid").AddComponent<InventoryGrid>();
+        gui.m_container = new GameObject("Container", typeof(RectTransform)).GetComponent<RectTransform>();
+        body.SetActive(true); gui.Show(null); return gui;
+    }
+
+    [Fact]
+    public void ExtraRowsMakeTheBagBiggerAndTheGameSeesOnlyVisibleRows()
+    {
+        using var host = new Host(Slots + "[Equipment.Inventory]\nExtra Inventory Rows = 2\n"); var player = host.Spawn(); var inv = player.GetInventory();
+        Assert.Equal(10, inv.GetHeight());
+        Assert.Equal(48, inv.GetEmptySlots());
+        for (int cell = 0; cell < 48; cell++) Put(player, Item("Stone"), cell % 8, cell / 8);
+        Assert.Equal(new Vector2i(-1, -1), inv.FindEmptySlot(true)); Assert.False(inv.HaveEmptySlot());
+        // The window draws the visible rows only.
+        var gui = Gui(); Host.Frames(1);
+        Assert.Equal(6, HarmonyLib.Traverse.Create(gui.m_playerGrid).Field<int>("m_height").Value);
+        var helmet = Put(player, Item("Helmet", Type.Helmet), 0, 7);
+        // The game asks for 6 rows: 8 with the 2 extra, the helmet keeps its slot 2 rows lower.
+        player.SetInventorySize(6);
+        Assert.Equal(12, inv.GetHeight()); Assert.Equal(16, inv.GetEmptySlots()); Assert.Equal(new Vector2i(0, 9), helmet.m_gridPos);
+        Assert.True(player.TryGetUniqueKeyValue("invrows", out var rows)); Assert.Equal("6", rows);
+        Assert.Equal(8, HarmonyLib.Traverse.Create(gui).Field<int>("m_inventoryRows").Value);
+    }
+}
