@@ -53,4 +53,29 @@ public sealed class InventorySlotsTests
         Assert.True(player.TryGetUniqueKeyValue("invrows", out var rows)); Assert.Equal("6", rows);
         Assert.Equal(8, HarmonyLib.Traverse.Create(gui).Field<int>("m_inventoryRows").Value);
     }
+
+    [Fact]
+    public void InsertionAndPickupUseTheCellsEachKindMayUse()
+    {
+        using var host = new Host(Slots + "[Equipment.Logging]\nLogging Enabled = true\n"); var player = host.Spawn(); var inv = player.GetInventory();
+        var helmet = Item("Helmet", Type.Helmet); Assert.True(inv.AddItem(helmet));
+        Assert.Equal(new Vector2i(0, 5), helmet.m_gridPos); Assert.Equal("Helmet", helmet.m_customData["bettertweaks_slot"]); Assert.False(helmet.m_equipped);
+        var sword = Item("Sword", Type.OneHandedWeapon); Assert.True(inv.AddItem(sword)); Assert.Equal(new Vector2i(0, 0), sword.m_gridPos);
+        Assert.Contains("Info: Inserted 1 $Sword for 1.", host.Log);
+        // Only what fits moves: 20 of 50 into an empty cell of a stack of 20.
+        var wood = Item("Wood", Type.Material, 20, 50); Assert.False(inv.AddItem(wood, 50, 1, 0));
+        Assert.Equal(30, wood.m_stack); Assert.Equal(20, inv.GetItemAt(1, 0).m_stack);
+        for (int cell = 2; cell < 32; cell++) Put(player, Item("Stone"), cell % 8, cell / 8);
+        var stone = Item("Stone"); int count = inv.NrOfItems();
+        Assert.True(inv.CanAddItem(stone));
+        // Picked up items never go into the free quick cells: the stone stays on the ground.
+        var drop = ItemDrop.DropItem(stone, 1, player.transform.position, Quaternion.identity);
+        drop.gameObject.AddComponent<SphereCollider>(); drop.gameObject.layer = LayerMask.NameToLayer("item");
+        Host.Frames(2);
+        Assert.True(drop); Assert.Equal(count, inv.NrOfItems());
+        inv.RemoveItem(inv.GetItemAt(7, 3)); Host.Frames(2);
+        Assert.False(drop); Assert.Equal(count, inv.NrOfItems()); Assert.NotNull(inv.GetItemAt(7, 3));
+        for (int x = 0; x < 6; x++) Assert.True(inv.AddItem(Item("Stone")));
+        Assert.False(inv.CanAddItem(stone)); Assert.False(inv.AddItem(stone)); Assert.Equal(count + 6, inv.NrOfItems());
+    }
 }
