@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System;
 using System.Linq;
 using BetterTweaks.Services;
@@ -77,5 +78,48 @@ public sealed class InventorySlotsTests
         Assert.False(drop); Assert.Equal(count, inv.NrOfItems()); Assert.NotNull(inv.GetItemAt(7, 3));
         for (int x = 0; x < 6; x++) Assert.True(inv.AddItem(Item("Stone")));
         Assert.False(inv.CanAddItem(stone)); Assert.False(inv.AddItem(stone)); Assert.Equal(count + 6, inv.NrOfItems());
+    }
+
+    static Terminal Console() => new GameObject("Console").AddComponent<Console>();
+
+    static string Typed(Terminal console, string line) { console.m_chatBuffer.Clear(); console.TryRunCommand(line); return string.Join("\n", console.m_chatBuffer); }
+
+    [Fact]
+    public void ValidationMovesAMisplacedItemToTheGridOrRecoveryAndSavesRecovery()
+    {
+        using var host = new Host(Slots); var player = host.Spawn(); var inv = player.GetInventory(); var console = Console();
+        var sword = Put(player, Item("Sword", Type.OneHandedWeapon), 0, 5);
+        Assert.Equal("Slot validation complete; overflow is available in recovery.", Typed(console, "bettertweaks_validate"));
+        Assert.Equal(new Vector2i(0, 0), sword.m_gridPos);
+        for (int cell = 1; cell < 32; cell++) Put(player, Item("Stone"), cell % 8, cell / 8);
+        var axe = Put(player, Item("Axe", Type.OneHandedWeapon), 0, 5);
+        Typed(console, "bettertweaks_validate");
+        var recovery = InventorySlots.RecoveryFor(player);
+        Assert.DoesNotContain(axe, inv.GetAllItems()); Assert.Equal(new[] { axe }, recovery.GetAllItems()); Assert.Equal(32, inv.NrOfItems());
+        player.Save(new ZPackage());
+        var saved = new ZPackage(); recovery.Save(saved);
+        Assert.Equal(saved.GetBase64(), player.m_customData["lorrira.bettertweaks.pending.v1"]);
+    }
+
+    [Fact]
+    public void ACharacterSavedWithSlotsLoadsThemBackAndABrokenRecordChangesNothing()
+    {
+        byte[] bytes;
+        using (var first = new Host(Slots))
+        {
+            var player = first.Spawn(); Assert.True(player.GetInventory().AddItem(Item("Helmet", Type.Helmet)));
+            Put(player, Item("Sword", Type.OneHandedWeapon), 3, 2);
+            var saved = new ZPackage(); player.Save(saved); bytes = saved.GetArray();
+            Assert.Equal("4", player.m_customData["bettertweaks_visible_rows"]);
+        }
+        // Loaded with 2 extra rows, the helmet keeps its slot two rows lower.
+        using var host = new Host(Slots + "[Equipment.Inventory]\nExtra Inventory Rows = 2\n"); var again = host.Spawn(); Item("Helmet", Type.Helmet); Item("Sword", Type.OneHandedWeapon);
+        again.Load(new ZPackage(bytes));
+        Assert.Equal(new[] { "$Helmet 0,7 Helmet", "$Sword 3,2 " }, again.GetInventory().GetAllItems().Select(i => i.m_shared.m_name + " " + i.m_gridPos + " " + i.m_customData.GetValueOrDefault("bettertweaks_slot")));
+        var before = again.GetInventory().GetAllItems().ToArray();
+        var load = Assert.Throws<InvalidOperationException>(() => again.Load(new ZPackage(bytes[..40])));
+        Assert.StartsWith("Player inventory cannot be loaded safely: ", load.Message);
+        Assert.Equal(before, again.GetInventory().GetAllItems());
+        Assert.Throws<InvalidOperationException>(() => again.Save(new ZPackage()));
     }
 }
