@@ -122,4 +122,90 @@ public sealed class InventorySlotsTests
         Assert.Equal(before, again.GetInventory().GetAllItems());
         Assert.Throws<InvalidOperationException>(() => again.Save(new ZPackage()));
     }
+
+    [Fact]
+    public void SlotSnapshotsAreSavedArchivedAndRestoredByHand()
+    {
+        using var host = new Host(Slots); var player = host.Spawn(); var inv = player.GetInventory(); var console = Console();
+        var helmet = Item("Helmet", Type.Helmet); inv.AddItem(helmet);
+        player.Save(new ZPackage());
+        Assert.NotEmpty(player.m_customData["bettertweaks_backup"]);
+        // A snapshot that this character did not produce is archived before the next save replaces it.
+        player.m_customData["lorrira.bettertweaks.backup.producer.v1"] = "imported";
+        player.Save(new ZPackage());
+        var hash = Typed(console, "bettertweaks_backups");
+        Assert.Matches("^[0-9A-F]{64}$", hash);
+        // The helmet is lost; the player restores the archived snapshot from the console.
+        player.DropItem(inv, helmet, 1); Assert.Equal(0, inv.NrOfItems());
+        Assert.Equal("Slot backup restored.", Typed(console, "bettertweaks_restorebackup " + hash.ToLowerInvariant()));
+        Assert.Equal("$Helmet 0,5 Helmet", string.Join(";", inv.GetAllItems().Select(i => i.m_shared.m_name + " " + i.m_gridPos + " " + i.m_customData["bettertweaks_slot"])));
+        Assert.StartsWith("No backup restored: ", Typed(console, "bettertweaks_restorebackup"));
+        Assert.Equal("Expected a 64-character archive hash from bettertweaks_backups.", Typed(console, "bettertweaks_restorebackup ../x"));
+    }
+
+    /// <summary>
+    /// The game's grave prefab: a container with a tombstone.
+    /// </summary>
+    static GameObject GravePrefab(int width = 8)
+    {
+        var grave = new GameObject("Grave"); grave.SetActive(false); grave.AddComponent<Container>().m_width = width; grave.AddComponent<TombStone>(); grave.SetActive(true);
+        return grave;
+    }
+
+    /// <summary>
+    /// The player is killed and leaves a grave; its inventory is returned.
+    /// </summary>
+    static Inventory Die(Player player)
+    {
+        var prefab = GravePrefab(); player.m_tombstone = prefab;
+        player.Damage(new HitData { m_damage = { m_blunt = 1000 } }); Assert.True(player.IsDead());
+        return UnityEngine.Object.FindObjectsByType<Container>(FindObjectsSortMode.None).Single(c => c.gameObject != prefab).GetInventory();
+    }
+
+    [Fact]
+    public void SlotItemsStayWithThePlayerOnDeathAndAreWornAgainOnRespawn()
+    {
+        using var host = new Host(Slots + "[Equipment.Gravestone]\nDont drop equipment on death = true\n"); var player = host.Spawn(); var inv = player.GetInventory();
+        var helmet = Item("Helmet", Type.Helmet); inv.AddItem(helmet); player.EquipItem(helmet);
+        var sword = Item("Sword", Type.OneHandedWeapon); inv.AddItem(sword); player.EquipItem(sword);
+        var grave = Die(player);
+        Assert.Equal(new[] { sword }, grave.GetAllItems()); Assert.Equal(new[] { helmet }, inv.GetAllItems());
+        Assert.Equal(new Vector2i(0, 5), helmet.m_gridPos); Assert.False(player.IsItemEquiped(helmet));
+        player.OnSpawned(false);
+        Assert.True(player.IsItemEquiped(helmet)); Assert.False(helmet.m_customData.ContainsKey("lorrira.bettertweaks.retained"));
+    }
+
+    [Fact]
+    public void GravesHoldTheLargestBagAndFitIsCheckedSlotAware()
+    {
+        using var host = new Host(Slots); var player = host.Spawn(); var inv = player.GetInventory();
+        var graveObject = UnityEngine.Object.Instantiate(GravePrefab()); var grave = graveObject.GetComponent<Container>();
+        Assert.Equal(13, grave.m_height); Assert.Equal(13, grave.GetInventory().GetHeight());
+        Assert.Equal(18, GravePrefab(6).GetComponent<Container>().m_height);
+        for (int cell = 0; cell < 38; cell++) Put(player, Item("Stone"), cell % 8, cell / 8);
+        var helmet = Item("Helmet", Type.Helmet); grave.GetInventory().AddItem(helmet);
+        // The grid and the quick slots are full, but the helmet has its slot.
+        Assert.True(graveObject.GetComponent<TombStone>().EasyFitInInventory(player));
+        grave.GetInventory().AddItem(Item("Axe", Type.OneHandedWeapon));
+        Assert.False(graveObject.GetComponent<TombStone>().EasyFitInInventory(player));
+        inv.GetAllItems().Clear(); Assert.True(graveObject.GetComponent<TombStone>().EasyFitInInventory(player));
+        helmet.m_shared.m_weight = 400; grave.GetInventory().RemoveItem(helmet); grave.GetInventory().AddItem(helmet);
+        Assert.False(graveObject.GetComponent<TombStone>().EasyFitInInventory(player));
+    }
+
+    [Fact]
+    public void ArmorAndWeaponsTakenFromTheGraveAreWornAgain()
+    {
+        using var host = new Host(Slots + "[Equipment.Gravestone]\nInstantly re-equip armor on pickup = true\nAuto-equip weapon and shield on pickup = true\n");
+        var player = host.Spawn(); var inv = player.GetInventory();
+        var helmet = Item("Helmet", Type.Helmet); inv.AddItem(helmet); player.EquipItem(helmet);
+        var sword = Item("Sword", Type.OneHandedWeapon); inv.AddItem(sword); player.EquipItem(sword);
+        var grave = Die(player);
+        Assert.Equal(2, grave.NrOfItems()); Assert.Equal(0, inv.NrOfItems());
+        var respawned = host.Spawn(); respawned.OnSpawned(false);
+        respawned.GetInventory().MoveAll(grave);
+        Assert.Equal(new Vector2i(0, 5), helmet.m_gridPos);
+        Assert.True(respawned.IsItemEquiped(helmet)); Assert.True(respawned.IsItemEquiped(sword));
+        Assert.False(sword.m_customData.ContainsKey("bettertweaks_weaponshield"));
+    }
 }
