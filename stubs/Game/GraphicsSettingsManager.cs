@@ -4,7 +4,8 @@ using UnityEngine;
 public class GraphicsSettingsManager : MonoBehaviour
 {
     public static GraphicsSettingsManager Instance { get; private set; }
-    private GraphicsSettingsState m_settings, m_sessionSettings;
+    // The player's saved settings (the High preset) and the state applied to the running session.
+    private GraphicsSettingsState m_settings = new GraphicsSettingsState { m_vegetation = ClutterSystem.Quality.High, m_ssao = 2, m_distantShadows = true, m_tesselation = true }, m_sessionSettings;
     private GraphicsSettingsPreset m_preset;
 
     private void Awake() { Instance = this; ApplyGraphicsSettingsToCurrentSession(); }

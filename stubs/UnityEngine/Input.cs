@@ -50,7 +50,8 @@ namespace UnityEngine
 
   public static class SystemInfo
   {
-    public static Rendering.GraphicsDeviceType graphicsDeviceType => Rendering.GraphicsDeviceType.Null;
+    // A headless run has no graphics device; the host sets one for a client with a screen.
+    public static Rendering.GraphicsDeviceType graphicsDeviceType { get; internal set; } = Rendering.GraphicsDeviceType.Null;
   }
 
   public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }

@@ -39,12 +39,13 @@ namespace UnityEngine
       foreach (var o in Object.live.Values.ToArray()) Object.Kill(o);
       routines.Clear(); readbacks.Clear();
       Time.frameCount = 0; Time.time = Time.deltaTime = Time.unscaledTime = Time.unscaledDeltaTime = Time.fixedTime = 0f;
-      Input.Reset(); InputSystem.InputSystem.Reset();
+      Input.Reset(); InputSystem.InputSystem.Reset(); SystemInfo.graphicsDeviceType = Rendering.GraphicsDeviceType.Null;
     }
 
     public static void SetKey(KeyCode key, bool down) => Input.Set(key, down);
     public static void SetAxis(string axisName, float value) => Input.axes[axisName] = value;
     public static void SetMousePosition(Vector3 position) => Input.mousePosition = position;
+    public static void SetGraphicsDevice(Rendering.GraphicsDeviceType device) => SystemInfo.graphicsDeviceType = device;
   }
 
   public static class Time
