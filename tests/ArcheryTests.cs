@@ -13,9 +13,9 @@ public sealed class ArcheryTests
 {
     // The local player with its controller and the game camera, holding a bow (2 s draw at skill 0, 60 m/s at full
     // draw) and arrows whose projectile falls with the given gravity.
-    static Player Archer(Host host, GameObject model = null, float gravity = 0f, float accuracy = 0f, float accuracyMin = 0f)
+    static Player Archer(Host host, bool model = false, float gravity = 0f, float accuracy = 0f, float accuracyMin = 0f)
     {
-        var player = host.Spawn("Tester", model); player.gameObject.AddComponent<PlayerController>();
+        var player = host.Spawn(); player.gameObject.AddComponent<PlayerController>(); if (model) Model(player);
         new GameObject("Camera", typeof(Camera), typeof(GameCamera));
         var projectile = new GameObject("bow_projectile", typeof(ZNetView), typeof(MeshFilter)).AddComponent<Projectile>(); projectile.m_gravity = gravity;
         projectile.GetComponent<MeshFilter>().sharedMesh = new Mesh { vertices = new[] { new Vector3(0f, 0f, -0.4f), new Vector3(0f, 0f, 0.4f) } };
@@ -34,22 +34,21 @@ public sealed class ArcheryTests
         return player;
     }
 
-    // The player's model as the game's prefab carries it: VisEquipment on the root and, under "Visual", the animator over a
-    // skeleton whose body mesh is skinned to it, every bone in a 20° animated bend. In the chest's frame the left hand (the
-    // bow's string) is 0.6 m out and the right hand's nock 0.08 m out, so a drawn string is pulled 0.52 m.
-    static GameObject Model()
+    // The player's model as the game's prefab carries it: under "Visual", the animator over a skeleton whose body mesh is
+    // skinned to it, every bone in a 20° animated bend, and the hands as the VisEquipment's joints. In the chest's frame the
+    // left hand (the bow's string) is 0.6 m out and the right hand's nock 0.08 m out, so a drawn string is pulled 0.52 m.
+    static void Model(Player player)
     {
-        var root = new GameObject("Player"); var visual = new GameObject("Visual", typeof(Animator)).transform; visual.SetParent(root.transform, false);
+        var visual = new GameObject("Visual", typeof(Animator)).transform; visual.SetParent(player.transform, false);
         Transform Bone(string name, Transform parent, float x, float y, float z = 0f)
         { var t = new GameObject(name).transform; t.SetParent(parent, false); t.localPosition = new Vector3(x, y, z); t.localRotation = Quaternion.Euler(0f, 0f, 20f); return t; }
         var chest = Bone("Spine2", Bone("Spine1", Bone("Spine", Bone("Hips", visual, 0f, 1f), 0f, 0.1f), 0f, 0.1f), 0f, 0.1f);
         Bone("Head", Bone("Neck", chest, 0f, 0.2f), 0f, 0.1f);
-        var vis = root.AddComponent<VisEquipment>();
+        var vis = player.GetComponent<VisEquipment>();
         vis.m_leftHand = Bone("LeftHand", Bone("LeftForeArm", Bone("LeftArm", Bone("LeftShoulder", chest, 0.1f, 0.15f), 0.2f, 0f), 0.2f, 0f), 0.1f, -0.15f);
         vis.m_rightHand = Bone("RightHand", Bone("RightForeArm", Bone("RightArm", Bone("RightShoulder", chest, 0.05f, 0.15f), 0.03f, 0f), 0.02f, 0f), 0f, -0.283f, -0.034f);
         vis.m_bodyModel = new GameObject("body").AddComponent<SkinnedMeshRenderer>(); vis.m_bodyModel.transform.SetParent(visual, false);
         vis.m_bodyModel.bones = visual.GetComponentsInChildren<Transform>().Where(t => t.parent != visual).ToArray();
-        return root;
     }
 
     static Transform Bone(Component character, string name) => character.GetComponentsInChildren<Transform>().First(t => t.name == name);
@@ -95,7 +94,7 @@ public sealed class ArcheryTests
     [Fact]
     public void ImprovedProjectileAlignmentArcsTheArrowOntoTheCrosshairPoint()
     {
-        using var host = new Host("[Archery]\nImproved Projectile Alignment = true\n"); Archer(host, null, gravity: 5f);
+        using var host = new Host("[Archery]\nImproved Projectile Alignment = true\n"); Archer(host, gravity: 5f);
         // The camera looks from 2 m up along the player's forward; the crosshair ray meets this target at z 39.5.
         new GameObject("Target", typeof(SphereCollider)).transform.position = new Vector3(0f, 2f, 40f);
         var arrow = Assert.Single(Shoot(110)); Vector3 last;
@@ -107,7 +106,7 @@ public sealed class ArcheryTests
     [Fact]
     public void DynamicBowAimingPosesTheBodyFromThePoseDataWhileDrawing()
     {
-        using var host = new Host("[Archery]\nDynamic Vertical Bow Aiming = true\n"); var player = Archer(host, Model());
+        using var host = new Host("[Archery]\nDynamic Vertical Bow Aiming = true\n"); var player = Archer(host, true);
         Host.Frames(2);
         Assert.Contains("Info: Bow animation bound to 13 rendered body bones; nock hand=RightHand; additive turn legs=0/6; bow=attach(Clone)", host.Log);
         var forearm = Bone(player, "LeftForeArm");
@@ -122,7 +121,7 @@ public sealed class ArcheryTests
     [Fact]
     public void TheBowstringFollowsTheNockAndTwangsOnRelease()
     {
-        using var host = new Host("[Archery]\nDynamic Vertical Bow Aiming = true\n"); var player = Archer(host, Model());
+        using var host = new Host("[Archery]\nDynamic Vertical Bow Aiming = true\n"); var player = Archer(host, true);
         Host.Frames(2);
         var bow = Bone(player, "attach(Clone)"); var lower = bow.Find("bowstring_lower"); var driver = player.GetComponent<BowDrawDriver>();
         Assert.Equal("bow_unstrung", bow.GetComponent<MeshFilter>().sharedMesh.name); Assert.NotNull(bow.Find("bowstring_upper"));
@@ -141,7 +140,7 @@ public sealed class ArcheryTests
     [Fact]
     public void DrawingPlaysTheRopeSoundAtStartFullTensionAndRelease()
     {
-        using var host = new Host("[Archery]\nDynamic Vertical Bow Aiming = true\n"); Archer(host, Model());
+        using var host = new Host("[Archery]\nDynamic Vertical Bow Aiming = true\n"); Archer(host, true);
         Host.Frames(2);
         var heard = new List<(string, float, float, float)>();
         void Listen(int frames)
@@ -157,9 +156,9 @@ public sealed class ArcheryTests
     [Fact]
     public void ARemoteArcherShowsTheDrawThatTheShootersZdoCarries()
     {
-        using var host = new Host("[Archery]\nDynamic Vertical Bow Aiming = true\n"); var player = Archer(host, Model());
+        using var host = new Host("[Archery]\nDynamic Vertical Bow Aiming = true\n"); var player = Archer(host, true);
         // Another peer's archer with the same bow: its ZDO is owned by that peer.
-        var remote = host.Spawn("Remote", Model()); Player.m_localPlayer = player; var copy = remote.GetComponent<ZNetView>().GetZDO();
+        var remote = host.Spawn("Remote"); Model(remote); Player.m_localPlayer = player; var copy = remote.GetComponent<ZNetView>().GetZDO();
         copy.SetOwner(ZDOMan.GetSessionID() + 1); remote.EquipItem(remote.PickupPrefab(ObjectDB.instance.GetItemPrefab("Bow")));
         ZDO zdo = player.GetComponent<ZNetView>().GetZDO(); Host.Frames(2);
         StandIn.SetKey(KeyCode.Mouse0, true); Host.Frames(20);

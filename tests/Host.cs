@@ -27,12 +27,12 @@ sealed class Host : IDisposable
     }
 
     /// <summary>
-    /// The world the game sets up before a character enters it, and a local player in it (on the given model, if any).
+    /// The world the game sets up before a character enters it, and a local player in it.
     /// </summary>
-    internal Player Spawn(string name = "Tester", GameObject body = null)
+    internal Player Spawn(string name = "Tester")
     {
         if (ZNet.instance == null) { new GameObject("ZNet").AddComponent<ZNet>(); new GameObject("_GameMain").AddComponent<Game>(); new GameObject("ObjectDB").AddComponent<ObjectDB>(); }
-        body ??= new GameObject("Player"); body.AddComponent<ZNetView>();
+        var body = new GameObject("Player"); body.AddComponent<ZNetView>(); body.AddComponent<VisEquipment>().m_backTool = new GameObject("BackTool").transform;
         var player = body.AddComponent<Player>(); Player.m_localPlayer = player; player.SetPlayerID(1, name);
         return player;
     }

@@ -108,6 +108,7 @@ public class Humanoid : Character
         visEq.SetRightItem(Name(m_rightItem)); visEq.SetLeftItem(Name(m_leftItem), m_leftItem?.m_variant ?? 0);
         visEq.SetHelmetItem(Hash(m_helmetItem)); visEq.SetChestItem(Hash(m_chestItem)); visEq.SetLegItem(Hash(m_legItem));
         visEq.SetShoulderItem(Hash(m_shoulderItem), m_shoulderItem?.m_variant ?? 0, m_shoulderItem?.m_quality ?? 0);
+        visEq.SetUtilityItem(Name(m_utilityItem));
     }
 
     public void UpdateEquipmentStatusEffects()
@@ -165,7 +166,8 @@ public class Humanoid : Character
     public bool StartAttack(Character target, bool secondaryAttack)
     {
         ItemData weapon = GetCurrentWeapon();
-        if (weapon == null || InAttack() || IsDead()) return false;
+        // An attack in its chain window chains into the next one.
+        if (weapon == null || InAttack() && !m_currentAttack.CanStartChainAttack() || IsDead()) return false;
         Attack attack = (secondaryAttack ? weapon.m_shared.m_secondaryAttack : weapon.m_shared.m_attack).Clone();
         // A weapon that needs reloading fires only when loaded, and firing unloads it.
         if (attack.m_requiresReload && !IsWeaponLoaded() || !attack.Start(this, weapon)) return false;
