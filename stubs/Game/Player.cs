@@ -145,6 +145,7 @@ public class Player : Humanoid
         UpdateAvailablePiecesList();
     }
 
+    public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool interrupt = false) { if (MessageHud.instance) MessageHud.instance.ShowMessage(type, msg, amount, icon); }
     public List<KeyValuePair<string, string>> GetKnownTexts() => m_knownTexts.ToList();
     public void AddUniqueKeyValue(string key, string value) => m_uniqueKeyValues[key] = value;
     public bool TryGetUniqueKeyValue(string key, out string value) => m_uniqueKeyValues.TryGetValue(key, out value);

@@ -1,0 +1,78 @@
+using System;
+using System.Linq;
+using HarmonyLib;
+using UnityEngine;
+using Xunit;
+
+namespace BetterTweaks.Tests;
+
+/// <summary>
+/// Chests, recycling, crafting stations, production, creature loot, forge recipes, free placement
+/// and auto repair (notes E, J1–J8, J14–J16, J25), each through the plug-in as Plugin.Awake installs it.
+/// </summary>
+public sealed class ChestsStationsTests : IDisposable
+{
+    public void Dispose() => StandIn.Reset();
+
+    /// <summary>
+    /// The world's scene objects that these jobs use, beside the session that Host.Spawn starts.
+    /// </summary>
+    static Player Enter(Host host)
+    {
+        var player = host.Spawn(); new GameObject("ZNetScene").AddComponent<ZNetScene>(); new GameObject("ZoneSystem").AddComponent<ZoneSystem>();
+        new GameObject("MessageHud").AddComponent<MessageHud>(); return player;
+    }
+
+    static string Centre => MessageHud.instance.m_centerMessage;
+
+    /// <summary>
+    /// A chest the player placed at a point, holding the given items.
+    /// </summary>
+    static Container Chest(Vector3 at, params (ItemDrop Prefab, int Stack)[] items)
+    {
+        var body = new GameObject("piece_chest_wood"); body.transform.position = at; body.AddComponent<ZNetView>();
+        body.AddComponent<Piece>().SetCreator(Player.m_localPlayer.GetPlayerID()); var chest = body.AddComponent<Container>();
+        foreach (var (prefab, stack) in items) { var item = prefab.m_itemData.Clone(); item.m_stack = stack; chest.GetInventory().AddItem(item); }
+        return chest;
+    }
+
+    static Piece.Requirement Needs(ItemDrop prefab, int amount) => new() { m_resItem = prefab, m_amount = amount };
+
+    static Recipe Recipe(ItemDrop result, params Piece.Requirement[] needs)
+    {
+        var recipe = ScriptableObject.CreateInstance<Recipe>(); recipe.m_item = result; recipe.m_resources = needs;
+        ObjectDB.instance.m_recipes.Add(recipe); return recipe;
+    }
+
+    /// <summary>
+    /// The game's inventory window, its grids and badges set before it wakes as the game's scene holds them.
+    /// </summary>
+    static InventoryGui Gui()
+    {
+        var body = new GameObject("InventoryGui"); body.SetActive(false); var gui = body.AddComponent<InventoryGui>();
+        gui.m_playerGrid = new GameObject("PlayerGrid").AddComponent<InventoryGrid>(); gui.m_containerGrid = new GameObject("ContainerGrid").AddComponent<InventoryGrid>();
+        gui.m_container = new GameObject("Container", typeof(RectTransform)).GetComponent<RectTransform>();
+        body.SetActive(true); gui.Show(null); return gui;
+    }
+
+    [Fact]
+    public void CraftingCountsNearbyChestsAndSpendsFromOwnedOnesAfterTheHandOver()
+    {
+        using var host = new Host("[CraftFromChest]\nenabled = true\n"); var player = Enter(host);
+        var wood = Host.Prefab("Wood", 50); var club = Host.Prefab("Club");
+        var chest = Chest(new Vector3(3, 0, 0), (wood, 10)); var zdo = chest.GetComponent<ZNetView>().GetZDO(); zdo.SetOwner(99);
+        var gui = Gui(); AccessTools.Field(typeof(InventoryGui), "m_craftRecipe").SetValue(gui, Recipe(club, Needs(wood, 6)));
+        Host.Frames(2);
+        Assert.Equal(0, player.GetInventory().CountItems("$Wood"));
+        var piece = new GameObject("piece").AddComponent<Piece>(); piece.m_resources = new[] { Needs(wood, 10) };
+        Assert.True(player.HaveRequirements(piece, Player.RequirementMode.CanBuild));
+        gui.DoCrafting(player);
+        Assert.Equal("Waiting for nearby storage. Try again in a moment.", Centre);
+        Assert.Equal(10, chest.GetInventory().CountItems("$Wood")); Assert.Equal(0, player.GetInventory().CountItems("$Club"));
+        zdo.SetOwner(ZDOMan.GetSessionID());
+        gui.DoCrafting(player);
+        Assert.Equal(1, player.GetInventory().CountItems("$Club")); Assert.Equal(4, chest.GetInventory().CountItems("$Wood"));
+        var saved = new Inventory("saved", null, 3, 2); saved.Load(new ZPackage(Convert.FromBase64String(zdo.GetString("items"))));
+        Assert.Equal(4, saved.CountItems("$Wood"));
+    }
+}
