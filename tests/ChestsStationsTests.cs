@@ -75,4 +75,31 @@ public sealed class ChestsStationsTests : IDisposable
         var saved = new Inventory("saved", null, 3, 2); saved.Load(new ZPackage(Convert.FromBase64String(zdo.GetString("items"))));
         Assert.Equal(4, saved.CountItems("$Wood"));
     }
+
+    [Fact]
+    public void CookingTakesTheIngredientFromAChestNearTheStation()
+    {
+        using var host = new Host("[CraftFromChest]\nenabled = true\n"); var player = Enter(host);
+        var raw = Host.Prefab("RawMeat", 20); var cooked = Host.Prefab("CookedMeat", 20);
+        var body = new GameObject("piece_cookingstation"); body.transform.position = new Vector3(2, 0, 0); body.AddComponent<ZNetView>();
+        var station = body.AddComponent<CookingStation>(); station.m_conversion.Add(new CookingStation.ItemConversion { m_from = raw, m_to = cooked });
+        var chest = Chest(new Vector3(4, 0, 0), (raw, 5));
+        Host.Frames(2);
+        Assert.True(station.Interact(player, false, false));
+        Assert.Equal(4, chest.GetInventory().CountItems("$RawMeat")); Assert.Empty(player.GetInventory().GetAllItems());
+    }
+
+    [Fact]
+    public void StackAllAlsoTopsUpStacksInOtherNearbyChests()
+    {
+        using var host = new Host("[AutoStack]\nenabled = true\nignoreFood = true\n"); var player = Enter(host);
+        var wood = Host.Prefab("Wood", 50); var stone = Host.Prefab("Stone", 50); var berries = Host.Prefab("Raspberry", 50);
+        berries.m_itemData.m_shared.m_food = 7;
+        var open = Chest(new Vector3(1, 0, 0), (wood, 5)); var other = Chest(new Vector3(2, 0, 0), (stone, 3), (berries, 1));
+        foreach (var (prefab, stack) in new[] { (wood, 20), (stone, 10), (berries, 4) }) { var item = prefab.m_itemData.Clone(); item.m_stack = stack; player.GetInventory().AddItem(item); }
+        Host.Frames(2);
+        open.GetInventory().StackAll(player.GetInventory(), true);
+        Assert.Equal(25, open.GetInventory().CountItems("$Wood")); Assert.Equal(13, other.GetInventory().CountItems("$Stone"));
+        Assert.Equal(new[] { "$Raspberry 4" }, player.GetInventory().GetAllItems().Select(i => i.m_shared.m_name + " " + i.m_stack));
+    }
 }

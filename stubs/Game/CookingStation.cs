@@ -19,6 +19,14 @@ public class CookingStation : MonoBehaviour
 
     void Update() => UpdateCooking();
 
+    // The player's use: the first item in the user's inventory that a conversion takes.
+    public bool Interact(Humanoid user, bool hold, bool alt)
+    {
+        if (hold) return false;
+        ItemDrop.ItemData item = FindCookableItem(user.GetInventory());
+        return item != null && OnUseItem(user, item);
+    }
+
     ItemConversion GetItemConversion(string name, Status status) =>
         m_conversion.Find(c => (status == Status.NotDone ? c.m_from : c.m_to).name == name);
 
