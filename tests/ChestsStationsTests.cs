@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
 using Xunit;
@@ -22,6 +23,8 @@ public sealed class ChestsStationsTests : IDisposable
         var player = host.Spawn(); new GameObject("ZNetScene").AddComponent<ZNetScene>(); new GameObject("ZoneSystem").AddComponent<ZoneSystem>();
         new GameObject("MessageHud").AddComponent<MessageHud>(); return player;
     }
+
+    static void Set<T>(Host host, string section, string key, T value) => host.Plugin.Config.Bind(new ConfigDefinition(section, key), value).Value = value;
 
     static string Centre => MessageHud.instance.m_centerMessage;
 
@@ -101,5 +104,45 @@ public sealed class ChestsStationsTests : IDisposable
         open.GetInventory().StackAll(player.GetInventory(), true);
         Assert.Equal(25, open.GetInventory().CountItems("$Wood")); Assert.Equal(13, other.GetInventory().CountItems("$Stone"));
         Assert.Equal(new[] { "$Raspberry 4" }, player.GetInventory().GetAllItems().Select(i => i.m_shared.m_name + " " + i.m_stack));
+    }
+
+    static (CraftingStation, SphereCollider, StationExtension) Workbench()
+    {
+        var body = new GameObject("piece_workbench"); var area = body.AddComponent<SphereCollider>(); area.radius = 5;
+        var station = body.AddComponent<CraftingStation>(); station.m_effectAreaCollider = area;
+        var extension = new GameObject("piece_workbench_ext1").AddComponent<StationExtension>(); Host.Frames(2);
+        return (station, area, extension);
+    }
+
+    [Fact]
+    public void StationsTakeTheConfiguredRangesAndNeedNoRoof()
+    {
+        using var host = new Host("[Workbench]\nworkbenchRange = 30\ndisableRoofCheck = true\nworkbenchAttachmentRange = 8\nworkbenchEnemySpawnRange = 40\n"); Enter(host);
+        var (station, area, extension) = Workbench();
+        Assert.Equal((30f, false, 8f, 40f), (station.m_rangeBuild, station.m_craftRequireRoof, extension.m_maxStationDistance, area.radius));
+    }
+
+    [Fact]
+    public void EnemySpawnRadiusReturnsToTheGamesWhenTurnedOffOrUnloaded()
+    {
+        using var host = new Host("[Workbench]\nworkbenchEnemySpawnRange = 30\n"); Enter(host);
+        var (_, area, _) = Workbench();
+        Assert.Equal(30f, area.radius);
+        Set(host, "Workbench", "workbenchEnemySpawnRange", 0f); Host.Frames(1);
+        Assert.Equal(5f, area.radius);
+        Set(host, "Workbench", "workbenchEnemySpawnRange", 30f); Assert.Equal(30f, area.radius);
+        UnityEngine.Object.Destroy(host.Plugin.gameObject); Assert.Equal(5f, area.radius);
+    }
+
+    [Fact]
+    public void CompactSpacingCutsLargeSpaceRequirementsUntilTurnedOff()
+    {
+        using var host = new Host("[Tweaks]\nStation Extensions Changes = true\n"); host.Spawn();
+        var body = new GameObject("_NetScene"); body.SetActive(false); var scene = body.AddComponent<ZNetScene>();
+        var pieces = new[] { 3f, 1.5f }.Select(space => { var piece = new GameObject("piece").AddComponent<Piece>(); piece.m_spaceRequirement = space; scene.m_prefabs.Add(piece.gameObject); return piece; }).ToArray();
+        body.SetActive(true);
+        Assert.Equal(new[] { 1f, 1.5f }, pieces.Select(p => p.m_spaceRequirement));
+        Set(host, "Tweaks", "Station Extensions Changes", false);
+        Assert.Equal(new[] { 3f, 1.5f }, pieces.Select(p => p.m_spaceRequirement));
     }
 }

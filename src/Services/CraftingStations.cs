@@ -154,10 +154,10 @@ internal static class CraftingStations
 
         if (__instance.m_effectAreaCollider
             is SphereCollider sphere)
-            sphere.radius = radius;
+            overrides.Set(__instance, "radius", () => sphere.radius, value => sphere.radius = value, radius);
         else if (__instance.m_effectAreaCollider
                  is CapsuleCollider capsule)
-            capsule.radius = radius;
+            overrides.Set(__instance, "radius", () => capsule.radius, value => capsule.radius = value, radius);
     }
 
     private static void CompactSpacing()
