@@ -145,4 +145,97 @@ public sealed class ChestsStationsTests : IDisposable
         Set(host, "Tweaks", "Station Extensions Changes", false);
         Assert.Equal(new[] { 3f, 1.5f }, pieces.Select(p => p.m_spaceRequirement));
     }
+
+    [Fact]
+    public void ProductionRunsAtTheConfiguredSpeeds()
+    {
+        using var host = new Host("[Crafting]\nWorkstation Speed (%) = 200\nCooking Station Speed (%) = 200\nFermenter Speed (%) = 200\n"); var player = Enter(host);
+        var smelter = new GameObject("smelter").AddComponent<Smelter>(); var fermenter = new GameObject("fermenter").AddComponent<Fermenter>();
+        double Run(object o, string method) => (double)AccessTools.Method(o.GetType(), method).Invoke(o, null);
+        var raw = Host.Prefab("RawMeat", 20); var item = raw.m_itemData.Clone(); item.m_stack = 1; player.GetInventory().AddItem(item);
+        var station = new GameObject("piece_cookingstation").AddComponent<CookingStation>(); station.m_overCookedItem = Host.Prefab("CookedMeat_Burnt");
+        station.m_conversion.Add(new CookingStation.ItemConversion { m_from = raw, m_to = Host.Prefab("CookedMeat"), m_cookTime = 10 });
+        Host.Frames(1); Run(smelter, "GetDeltaTime"); Assert.Equal(-1, Run(fermenter, "GetFermentationTime"));
+        AccessTools.Field(typeof(Fermenter), "m_startTime").SetValue(fermenter, Time.time); Assert.True(station.Interact(player, false, false));
+        var status = (CookingStation.Status[])AccessTools.Field(typeof(CookingStation), "m_slotStatus").GetValue(station);
+        StandIn.Frame(4.9f); Assert.Equal(CookingStation.Status.NotDone, status[0]);
+        Assert.Equal(9.8, Run(smelter, "GetDeltaTime"), 3); Assert.Equal(9.8, Run(fermenter, "GetFermentationTime"), 3);
+        StandIn.Frame(0.2f); Assert.Equal(CookingStation.Status.Done, status[0]);
+        // Past the cook time it burns at the game's rate: 10 s more, not 5.
+        StandIn.Frame(9.8f); Assert.Equal(CookingStation.Status.Done, status[0]);
+        StandIn.Frame(0.2f); Assert.Equal(CookingStation.Status.Burnt, status[0]);
+    }
+
+    [Fact]
+    public void CreatureLootDropsWhenTheBodyFallsAndOnlyOnce()
+    {
+        using var host = new Host("[Enemies]\nInstant Loot Drops = true\n"); Enter(host);
+        var meat = Host.Prefab("RawMeat", 20); var table = new GameObject("Boar").AddComponent<CharacterDrop>();
+        table.m_drops.Add(new CharacterDrop.Drop { m_prefab = meat.gameObject, m_amountMin = 2, m_amountMax = 2 });
+        var body = new GameObject("boar_ragdoll"); body.AddComponent<ZNetView>(); var ragdoll = body.AddComponent<Ragdoll>();
+        ragdoll.Setup(Vector3.zero, 0, 0, 0, table, 1, true);
+        int Dropped() => UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Where(d => d != meat).Sum(d => d.m_itemData.m_stack);
+        Host.Frames(1);
+        var zdo = body.GetComponent<ZNetView>().GetZDO();
+        Assert.True(ragdoll); Assert.Equal(2, Dropped()); Assert.True(zdo.GetBool("lorrira.bettertweaks.loot.spawned.v1")); Assert.Equal(0, zdo.GetInt(ZDOVars.s_drops));
+        Host.Frames(210);
+        Assert.False(ragdoll); Assert.Equal(2, Dropped());
+    }
+
+    [Fact]
+    public void ChainsAreCraftableAtTheForgeWhileTheSettingIsOn()
+    {
+        using var host = new Host("[Crafting]\nCraftable Chains = true\n"); host.Spawn();
+        var iron = Host.Prefab("Iron", 30); var chain = Host.Prefab("Chain", 10); var forge = new GameObject("forge").AddComponent<CraftingStation>();
+        Recipe(Host.Prefab("SwordIron"), Needs(iron, 20)).m_craftingStation = forge;
+        ObjectDB.instance.UpdateRegisters();
+        var made = ObjectDB.instance.m_recipes.Single(r => r.name == "Recipe_BetterTweaks_Chain"); var need = made.m_resources.Single();
+        Assert.Equal((chain, 1, forge, 1, iron, 1), (made.m_item, made.m_amount, made.m_craftingStation, made.m_minStationLevel, need.m_resItem, need.m_amount));
+        Set(host, "Crafting", "Craftable Chains", false);
+        Assert.DoesNotContain(made, ObjectDB.instance.m_recipes); Assert.False(made);
+    }
+
+    [Fact]
+    public void TheLanternIsCraftedAtTheForgeWhileTheSettingIsOn()
+    {
+        using var host = new Host("[Crafting]\nCraft Lantern at Forge = true\n"); host.Spawn();
+        var iron = Host.Prefab("Iron", 30); var forge = new GameObject("forge").AddComponent<CraftingStation>(); var workbench = new GameObject("piece_workbench").AddComponent<CraftingStation>();
+        Recipe(Host.Prefab("SwordIron"), Needs(iron, 20)).m_craftingStation = forge;
+        var lantern = Recipe(Host.Prefab("Lantern"), Needs(iron, 1)); lantern.m_craftingStation = workbench;
+        ObjectDB.instance.UpdateRegisters();
+        Assert.Equal(forge, lantern.m_craftingStation);
+        Set(host, "Crafting", "Craft Lantern at Forge", false);
+        Assert.Equal(workbench, lantern.m_craftingStation);
+    }
+
+    [Fact]
+    public void TheSnapToggleAloneTurnsSnappingOffWhileBuilding()
+    {
+        using var host = new Host("[Building]\nFree Placement Toggle = true\nSnap Toggle Key = F\n"); var player = Enter(host);
+        player.transform.position = new Vector3(0.3f, 0, 0); player.m_eye = new GameObject("eye").transform; player.m_eye.position = new Vector3(0.3f, 1.6f, 0);
+        new GameObject("GameCamera").AddComponent<GameCamera>();
+        var wall = new GameObject("wall"); wall.transform.position = new Vector3(0.3f, 2, 3); wall.AddComponent<SphereCollider>().radius = 1.9f;
+        var table = new GameObject("_HammerPieceTable").AddComponent<PieceTable>(); table.m_pieces.Add(new GameObject("wood_wall").AddComponent<Piece>().gameObject);
+        var hammer = Host.Prefab("Hammer", 1, ItemDrop.ItemData.ItemType.Tool).m_itemData.Clone(); hammer.m_shared.m_buildPieces = table;
+        player.GetInventory().AddItem(hammer); player.EquipItem(hammer);
+        Vector3 Ghost() => ((GameObject)AccessTools.Field(typeof(Player), "m_placementGhost").GetValue(player)).transform.position;
+        StandIn.SetKey(KeyCode.LeftShift, true); Host.Frames(3);
+        Assert.Equal(new Vector3(0.5f, 2, 1), Ghost());
+        StandIn.SetKey(KeyCode.F, true); Host.Frames(2);
+        Assert.Equal("Snapping off", Centre); Assert.Equal(0f, (Ghost() - new Vector3(0.3f, 2, 1.1f)).magnitude, 3);
+    }
+
+    [Fact]
+    public void OpeningTheInventoryAtAStationRepairsEveryWornItem()
+    {
+        using var host = new Host("[Player]\nautoRepair = true\n"); var player = Enter(host);
+        player.SetCraftingStation(new GameObject("forge").AddComponent<CraftingStation>());
+        var items = new[] { 10f, 50f }.Select(durability =>
+        {
+            var item = Host.Prefab("Axe" + durability, 1, ItemDrop.ItemData.ItemType.OneHandedWeapon).m_itemData.Clone();
+            item.m_shared.m_useDurability = true; item.m_shared.m_maxDurability = 100; item.m_durability = durability; player.GetInventory().AddItem(item); return item;
+        }).ToArray();
+        Gui(); Host.Frames(1);
+        Assert.Equal(new[] { 100f, 100f }, items.Select(i => i.m_durability));
+    }
 }

@@ -14,7 +14,18 @@ public class Ragdoll : MonoBehaviour
 
     public void Setup(Vector3 velocity, float hue, float saturation, float value, CharacterDrop characterDrop, int level, bool spawnLoot)
     {
-        if ((!m_dropItems || !spawnLoot) && m_nview && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_drops, 0, false);
+        if (!m_nview || !m_nview.IsValid()) return;
+        if (m_dropItems && spawnLoot && characterDrop) SaveLootList(characterDrop);
+        else m_nview.GetZDO().Set(ZDOVars.s_drops, 0, false);
+    }
+
+    // The body keeps the creature's loot in its ZDO until SpawnLoot drops it.
+    void SaveLootList(CharacterDrop characterDrop)
+    {
+        ZDO zdo = m_nview.GetZDO();
+        var drops = characterDrop.GenerateDropList();
+        zdo.Set(ZDOVars.s_drops, drops.Count, false);
+        for (int i = 0; i < drops.Count; i++) { zdo.Set("drop_hash" + i, drops[i].Key.name.GetStableHashCode()); zdo.Set("drop_amount" + i, drops[i].Value); }
     }
 
     void FixedUpdate()
