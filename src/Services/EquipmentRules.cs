@@ -25,6 +25,7 @@ namespace BetterTweaks.Services
         [ThreadStatic] private static Humanoid updating;
         [ThreadStatic] private static int automating;
         [ThreadStatic] private static int hiding;
+        [ThreadStatic] private static int equipping;
 
         private static bool Enabled(string key)
         {
@@ -34,7 +35,7 @@ namespace BetterTweaks.Services
         internal static void Install(PatchRegistry p)
         {
             p.Add(typeof(Player), "ToggleEquipped", new[] { typeof(ItemDrop.ItemData) }, typeof(EquipmentRules), "Queue", null, null);
-            p.Add(typeof(Humanoid), "EquipItem", new[] { typeof(ItemDrop.ItemData), typeof(bool) }, typeof(EquipmentRules), null, "Equipped", null);
+            p.Add(typeof(Humanoid), "EquipItem", new[] { typeof(ItemDrop.ItemData), typeof(bool) }, typeof(EquipmentRules), "Equipping", "Equipped", "EndEquip");
             p.Add(typeof(Humanoid), "UnequipItem", new[] { typeof(ItemDrop.ItemData), typeof(bool) }, typeof(EquipmentRules), null, "Unequipped", null);
             p.Add(typeof(Humanoid), "UpdateEquipment", new[] { typeof(float) }, typeof(EquipmentRules), "UpdateEquipment", null, "EndUpdate");
             p.Add(typeof(Humanoid), "HideHandItems", new[] { typeof(bool), typeof(bool) }, typeof(EquipmentRules), "Hide", "Hidden", "EndHide");
@@ -81,11 +82,14 @@ namespace BetterTweaks.Services
             finally { automating--; }
         }
 
+        private static void Equipping(out int __state) { __state = equipping; equipping++; }
+        private static Exception EndEquip(int __state, Exception __exception) { equipping = __state; return __exception; }
+
         private static void Unequipped(Humanoid __instance, ItemDrop.ItemData __0)
         {
             // If the weapon is still equipped, the unequip did not take effect, so the shield
-            // stays.
-            if (!(__instance is Player player) || player != Player.m_localPlayer || automating > 0 || hiding > 0 || !Enabled("autoUnequipShield") || __0 == null || __0.m_shared.m_itemType != ItemDrop.ItemData.ItemType.OneHandedWeapon || player.IsItemEquiped(__0)) return;
+            // stays. A weapon swapped out inside EquipItem keeps the shield too.
+            if (!(__instance is Player player) || player != Player.m_localPlayer || automating > 0 || hiding > 0 || equipping > 0 || !Enabled("autoUnequipShield") || __0 == null || __0.m_shared.m_itemType != ItemDrop.ItemData.ItemType.OneHandedWeapon || player.IsItemEquiped(__0)) return;
             var left = Fields.Get<ItemDrop.ItemData>(player, "m_leftItem");
             if (left == null || left.m_shared.m_itemType != ItemDrop.ItemData.ItemType.Shield) return;
             automating++;
