@@ -76,10 +76,9 @@ public class ZInput
     public static bool IsGamepadActive() => Gamepad.current != null;
     public static bool IsExclusiveGamepadActive() => IsGamepadActive();
     public static bool IsNonClassicFunctionality() => m_nonClassicFunctionality;
-    // The stand-in has no touch screen.
     public static bool IsTouchActive() => false;
-    public static bool IsTouchPressedDown() => false;
-    public static bool HasDoubleTapped() => false;
+    public static bool IsTouchPressedDown() => Input.touchCount > 0 && Input.GetTouch(0).phase == TouchPhase.Began;
+    public static bool HasDoubleTapped() => Input.touchCount > 0 && Input.GetTouch(0).tapCount >= 2;
     public static string KeyCodeToDisplayName(KeyCode key) => key.ToString();
 
     static string KeyCodeToPath(KeyCode keyCode, bool logWarning)

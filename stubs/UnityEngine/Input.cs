@@ -26,7 +26,11 @@ namespace UnityEngine
     static readonly Dictionary<KeyCode, (bool down, int frame)> keys = new Dictionary<KeyCode, (bool, int)>();
     internal static readonly Dictionary<string, float> axes = new Dictionary<string, float>();
     internal static void Set(KeyCode key, bool down) { if (GetKey(key) != down) keys[key] = (down, Time.frameCount + 1); }
-    internal static void Reset() { keys.Clear(); axes.Clear(); mousePosition = Vector3.zero; }
+    static (int taps, int frame) touch;
+    internal static void Touch(int taps) => touch = (taps, Time.frameCount + 1);
+    internal static void Reset() { keys.Clear(); axes.Clear(); mousePosition = Vector3.zero; touch = default; }
+    public static int touchCount => touch.taps > 0 ? 1 : 0;
+    public static Touch GetTouch(int index) => new Touch { tapCount = touch.taps, phase = touch.frame == Time.frameCount ? TouchPhase.Began : TouchPhase.Stationary };
     public static Vector3 mousePosition { get; internal set; }
     public static float GetAxis(string axisName) => axes.TryGetValue(axisName, out float v) ? v : 0f;
     public static bool GetKey(KeyCode key) => keys.TryGetValue(key, out var s) && s.down;
@@ -36,6 +40,9 @@ namespace UnityEngine
     public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
     public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
   }
+
+  public enum TouchPhase { Began, Moved, Stationary, Ended, Canceled }
+  public struct Touch { public TouchPhase phase; public int tapCount; }
 
   public static class Screen
   {

@@ -43,6 +43,8 @@ namespace UnityEngine
     }
 
     public static void SetKey(KeyCode key, bool down) => Input.Set(key, down);
+    // A finger on the screen from the next frame on, after the given number of quick taps; 0 lifts it.
+    public static void SetTouch(int taps) => Input.Touch(taps);
     public static void SetAxis(string axisName, float value) => Input.axes[axisName] = value;
     public static void SetMousePosition(Vector3 position) => Input.mousePosition = position;
   }
