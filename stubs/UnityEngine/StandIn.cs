@@ -39,7 +39,7 @@ namespace UnityEngine
       foreach (var o in Object.live.Values.ToArray()) Object.Kill(o);
       routines.Clear(); readbacks.Clear();
       Time.frameCount = 0; Time.time = Time.deltaTime = Time.unscaledTime = Time.unscaledDeltaTime = Time.fixedTime = 0f;
-      Input.Reset(); InputSystem.InputSystem.Reset();
+      Input.Reset(); InputSystem.InputSystem.Reset(); SystemInfo.graphicsDeviceType = Rendering.GraphicsDeviceType.Null;
     }
 
     public static void SetKey(KeyCode key, bool down) => Input.Set(key, down);
@@ -47,6 +47,7 @@ namespace UnityEngine
     public static void SetTouch(int taps) => Input.Touch(taps);
     public static void SetAxis(string axisName, float value) => Input.axes[axisName] = value;
     public static void SetMousePosition(Vector3 position) => Input.mousePosition = position;
+    public static void SetGraphicsDevice(Rendering.GraphicsDeviceType device) => SystemInfo.graphicsDeviceType = device;
   }
 
   public static class Time
