@@ -208,4 +208,84 @@ public sealed class InventorySlotsTests
         Assert.True(respawned.IsItemEquiped(helmet)); Assert.True(respawned.IsItemEquiped(sword));
         Assert.False(sword.m_customData.ContainsKey("bettertweaks_weaponshield"));
     }
+
+    [Fact]
+    public void CosmeticsLoadedWhileCosmeticSlotsAreOffAreStagedAndDroppedOnSpawn()
+    {
+        byte[] bytes;
+        using (var first = new Host(Slots + "[Equipment]\nCosmetic Slots = true\n"))
+        {
+            var player = first.Spawn(); Put(player, Item("Helmet", Type.Helmet), 0, 7);
+            var saved = new ZPackage(); player.Save(saved); bytes = saved.GetArray();
+        }
+        using var host = new Host(Slots); var again = host.Spawn(); Item("Helmet", Type.Helmet);
+        again.Load(new ZPackage(bytes));
+        var staged = Assert.Single(InventorySlots.RecoveryFor(again).GetAllItems());
+        Assert.Equal(0, again.GetInventory().NrOfItems()); Assert.False(staged.m_equipped);
+        Assert.Equal("true", staged.m_customData["lorrira.bettertweaks.dropCosmetic"]);
+        again.transform.position = new Vector3(10, 0, 0);
+        again.OnSpawned(false);
+        Assert.Equal(0, InventorySlots.RecoveryFor(again).NrOfItems());
+        var drop = UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Single(d => d.transform.position == new Vector3(10, 1, 1));
+        Assert.Equal("$Helmet", drop.m_itemData.m_shared.m_name); Assert.False(drop.m_itemData.m_customData.ContainsKey("lorrira.bettertweaks.dropCosmetic"));
+    }
+
+    [Fact]
+    public void ConsoleCommandsReportAndActOnTheLocalPlayer()
+    {
+        using var host = new Host(Slots); var player = host.Spawn(); var console = Console(); var inv = player.GetInventory();
+        var commands = HarmonyLib.Traverse.Create(typeof(Terminal)).Field<Dictionary<string, Terminal.ConsoleCommand>>("commands").Value;
+        Assert.All(new[] { "bettertweaks_validate", "invcheck", "bettertweaks_backups", "bettertweaks_restorebackup", "breakequipment", "dropall" }, c => Assert.True(commands[c].IsCheat));
+        var sword = Item("Sword", Type.OneHandedWeapon); sword.m_shared.m_useDurability = true; inv.AddItem(sword); player.EquipItem(sword);
+        Assert.Equal("Inventory 8x8, 1 stacks; visible rows 4; recovery 0\n$Sword x1 at 0,0, grid [equipped]", Typed(console, "invcheck"));
+        Assert.Equal("No archived slot backups.", Typed(console, "bettertweaks_backups"));
+        Typed(console, "breakequipment"); Assert.Equal(0, sword.m_durability);
+        Typed(console, "dropall"); Assert.Equal(0, inv.NrOfItems());
+        Assert.Contains(UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None), d => d.m_itemData.m_shared.m_name == "$Sword" && d.gameObject != ObjectDB.instance.GetItemPrefab("Sword"));
+        Plugin.LoadError = "blocked"; Assert.Equal("blocked", Typed(console, "invcheck")); Plugin.LoadError = null;
+        Player.m_localPlayer = null; Assert.Equal("No local player", Typed(console, "invcheck"));
+    }
+
+    [Fact]
+    public void TheTextsDialogShowsOrHidesThePluginsSaveData()
+    {
+        using var host = new Host(); var player = host.Spawn(); player.m_customData["bettertweaks_visible_rows"] = "4"; player.m_customData["note"] = "x";
+        var known = HarmonyLib.Traverse.Create(player).Field<Dictionary<string, string>>("m_knownTexts").Value; known["Lore"] = "a"; known["<|>bettertweaks"] = "b";
+        var dialog = new GameObject("Texts").AddComponent<TextsDialog>(); var texts = HarmonyLib.Traverse.Create(dialog).Field<List<TextsDialog.TextInfo>>("m_texts").Value;
+        dialog.UpdateTextsList();
+        Assert.Equal(new[] { "Lore" }, texts.Select(t => t.m_topic));
+        System.IO.File.WriteAllText(host.ConfigPath, System.IO.File.ReadAllText(host.ConfigPath).Replace("View Debug Save Data = false", "View Debug Save Data = true")); host.Plugin.Config.Reload();
+        dialog.UpdateTextsList();
+        Assert.Equal(new[] { "Lore a", "<|>bettertweaks b", "bettertweaks_visible_rows 4" }, texts.Select(t => t.m_topic + " " + t.m_text));
+    }
+
+    [Fact]
+    public void CarryWeightUsesTheConfiguredBaseAndEffectBonus()
+    {
+        using var host = new Host("[Player]\nbaseMaximumWeight = 400\nbaseMegingjordBuff = 250\n"); var player = host.Spawn();
+        Assert.Equal(400, player.GetMaxCarryWeight());
+        var belt = ScriptableObject.CreateInstance<SE_Stats>(); belt.name = "Belt"; belt.m_addMaxCarryWeight = 150; player.GetSEMan().AddStatusEffect(belt);
+        Assert.Equal(650, player.GetMaxCarryWeight()); Assert.Equal(300, player.m_maxCarryWeight);
+    }
+
+    [Fact]
+    public void TurningASlotKindOffMovesItsItemsAndLosesNone()
+    {
+        foreach (var full in new[] { false, true })
+        {
+            byte[] bytes;
+            using (var first = new Host(Slots))
+            {
+                var player = first.Spawn(); player.GetInventory().AddItem(Item("Helmet", Type.Helmet)); Put(player, Item("Sword", Type.OneHandedWeapon), 2, 4);
+                if (full) for (int cell = 0; cell < 32; cell++) Put(player, Item("Stone"), cell % 8, cell / 8);
+                var saved = new ZPackage(); player.Save(saved); bytes = saved.GetArray();
+            }
+            using var host = new Host(); var again = host.Spawn(); Item("Helmet", Type.Helmet); Item("Sword", Type.OneHandedWeapon); Item("Stone");
+            again.Load(new ZPackage(bytes));
+            var recovery = InventorySlots.RecoveryFor(again).GetAllItems(); var inv = again.GetInventory().GetAllItems();
+            Assert.Equal(full ? 32 : 2, inv.Count); Assert.Equal(full ? 2 : 0, recovery.Count);
+            Assert.Equal(new[] { "$Helmet", "$Sword" }, inv.Concat(recovery).Select(i => i.m_shared.m_name).Where(n => n != "$Stone").OrderBy(n => n));
+            Assert.All(inv, i => Assert.True(i.m_gridPos.y < 4 && !i.m_customData.ContainsKey("bettertweaks_slot")));
+        }
+    }
 }
