@@ -78,6 +78,10 @@ public sealed class InventorySlotsTests
         Assert.False(drop); Assert.Equal(count, inv.NrOfItems()); Assert.NotNull(inv.GetItemAt(7, 3));
         for (int x = 0; x < 6; x++) Assert.True(inv.AddItem(Item("Stone")));
         Assert.False(inv.CanAddItem(stone)); Assert.False(inv.AddItem(stone)); Assert.Equal(count + 6, inv.NrOfItems());
+        // Stack all takes from the visible grid, never from the quick and equipment rows.
+        inv.GetAllItems().Clear(); Put(player, Item("Wood", stack: 5), 0, 0); var quick = Put(player, Item("Wood", stack: 5), 0, 4);
+        var chest = new Inventory("Chest", null, 8, 4); chest.AddItem(Item("Wood"));
+        Assert.Equal(5, chest.StackAll(inv, false)); Assert.Equal(new[] { quick }, inv.GetAllItems()); Assert.Equal(5, quick.m_stack);
     }
 
     static Terminal Console() => new GameObject("Console").AddComponent<Console>();
