@@ -99,12 +99,17 @@ public sealed class EquipmentTests
     [Fact]
     public void HiddenUtilityModelsAreNotRendered()
     {
-        using var host = new Host(Slots + "[Equipment]\nHide Wishbone = true\n"); var player = host.Spawn();
+        using var host = new Host(Slots + "[Equipment]\nHide Wishbone = true\nHide Wisplight = true\n"); var player = host.Spawn();
+        var ball = new GameObject("demister_ball", typeof(Demister), typeof(MeshRenderer));
+        var wisp = ScriptableObject.CreateInstance<SE_Demister>(); wisp.name = "SE_Demister"; wisp.m_ballPrefab = ball;
+        var wisplight = Utility("Demister", "SE_Demister"); wisplight.m_itemData.m_shared.m_equipStatusEffect = wisp;
         var belt = Give(player, Skin(Utility("BeltStrength", "SE_Belt"))); var bone = Give(player, Skin(Utility("Wishbone", "SE_Wishbone")));
-        Assert.True(player.EquipItem(bone)); Assert.True(player.EquipItem(belt));
+        Assert.True(player.EquipItem(bone)); Assert.True(player.EquipItem(belt)); Assert.True(player.EquipItem(Give(player, wisplight)));
         Host.Frames(1);
         var models = player.GetComponentsInChildren<MeshRenderer>(true);
         Assert.True(models.Single(r => r.name.Contains("Wishbone")).forceRenderingOff); Assert.False(models.Single(r => r.name.Contains("Belt")).forceRenderingOff);
+        var spawned = UnityEngine.Object.FindObjectsByType<Demister>(FindObjectsInactive.Include, FindObjectsSortMode.None).Single(d => d.gameObject != ball);
+        Assert.True(spawned.GetComponent<MeshRenderer>().forceRenderingOff); Assert.False(ball.GetComponent<MeshRenderer>().forceRenderingOff);
     }
 
     [Fact]
@@ -193,5 +198,39 @@ public sealed class EquipmentTests
         Assert.Equal(0, Drawn("Feathers".GetStableHashCode() + ":0:1"));
         Skin(Utility("Feathers", "SE_Feathers"));
         Assert.Equal(1, Drawn("Feathers".GetStableHashCode() + ":0:1"));
+    }
+
+    static void Set<T>(Host host, string section, string key, T value) => host.Plugin.Config.Bind(new BepInEx.Configuration.ConfigDefinition(section, key), value).BoxedValue = value;
+
+    [Fact]
+    public void WithOneUtilitySlotASecondUtilityTakesThePlaceOfTheFirst()
+    {
+        using var host = new Host(Slots + "[Equipment.Equipment Slots]\nUtility Slot Count = 1\n"); var player = host.Spawn();
+        var belt = Give(player, Utility("BeltStrength", "SE_Belt")); var bone = Give(player, Utility("Wishbone", "SE_Wishbone")); var from = bone.m_gridPos;
+        Assert.True(player.EquipItem(belt)); Assert.True(player.EquipItem(bone));
+        Assert.Equal(12, InventorySlots.SlotFor(player, bone)); Assert.Equal(from, belt.m_gridPos);
+        Assert.False(belt.m_equipped); Assert.False(player.GetSEMan().HaveStatusEffect("SE_Belt".GetStableHashCode()));
+    }
+
+    [Fact]
+    public void TurningTheLanternSettingOffMakesItAHandItemAgain()
+    {
+        using var host = new Host("[Equipment]\nDvergr Lantern As Utility = true\n"); host.Spawn();
+        var shared = Host.Prefab("Lantern", 1, ItemDrop.ItemData.ItemType.Torch).m_itemData.m_shared;
+        Assert.Equal(ItemDrop.ItemData.ItemType.Utility, shared.m_itemType);
+        Set(host, "Equipment", "Dvergr Lantern As Utility", false);
+        Assert.Equal(ItemDrop.ItemData.ItemType.Torch, shared.m_itemType);
+    }
+
+    [Fact]
+    public void AHideFlagIsIgnoredAndDroppedAtLoadWhileItsButtonIsOff()
+    {
+        using var host = new Host(Slots + "[Interface]\nHide Helmet Button = true\n"); var player = host.Spawn();
+        CosmeticArmor.ToggleHelmet(player); Assert.True(CosmeticArmor.HelmetHidden(player));
+        var saved = new ZPackage(); player.Save(saved);
+        Set(host, "Interface", "Hide Helmet Button", false);
+        Assert.False(CosmeticArmor.HelmetHidden(player));
+        player.Load(new ZPackage(saved.GetArray()));
+        Assert.False(player.m_customData.ContainsKey("lorrira.bettertweaks.hideHelmet"));
     }
 }
