@@ -27,11 +27,19 @@ sealed class Host : IDisposable
     }
 
     /// <summary>
-    /// The world the game sets up before a character enters it, and a local player in it.
+    /// The world the game sets up before a character enters it: the session, the game and its object database.
+    /// </summary>
+    internal static void World()
+    {
+        if (ZNet.instance == null) { new GameObject("ZNet").AddComponent<ZNet>(); new GameObject("_GameMain").AddComponent<Game>(); new GameObject("ObjectDB").AddComponent<ObjectDB>(); }
+    }
+
+    /// <summary>
+    /// The world, and a local player in it.
     /// </summary>
     internal Player Spawn(string name = "Tester")
     {
-        if (ZNet.instance == null) { new GameObject("ZNet").AddComponent<ZNet>(); new GameObject("_GameMain").AddComponent<Game>(); new GameObject("ObjectDB").AddComponent<ObjectDB>(); }
+        World();
         var body = new GameObject("Player"); body.AddComponent<ZNetView>();
         var player = body.AddComponent<Player>(); Player.m_localPlayer = player; player.SetPlayerID(1, name);
         return player;
@@ -48,7 +56,7 @@ sealed class Host : IDisposable
         return drop;
     }
 
-    internal static void Frames(int count) { for (int i = 0; i < count; i++) StandIn.Frame(); }
+    internal static void Frames(int count, float seconds = 0.02f) { for (int i = 0; i < count; i++) StandIn.Frame(seconds); }
 
     public void Dispose()
     {

@@ -1,5 +1,6 @@
-// Stand-in for Unity's immediate-mode GUI (GUI, GUILayout) and JsonUtility: the GUI draws nothing and reports no clicks.
+// Stand-in for Unity's immediate-mode GUI (GUI, GUILayout) and JsonUtility: the GUI draws nothing; a test presses buttons and types.
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Reflection;
@@ -12,11 +13,19 @@ namespace UnityEngine
   {
     public static void Box(Rect position, string text) { }
   }
+  // What a user does in a window: Press(label) clicks the next button drawn with that label, Type(text) enters text into the
+  // next text field drawn; without them buttons stay up and fields keep their text. Drawn keeps the labels drawn.
   public static class GUILayout
   {
-    public static void Label(string text, params GUILayoutOption[] options) { }
-    public static bool Button(string text, params GUILayoutOption[] options) => false;
-    public static string TextField(string text, params GUILayoutOption[] options) => text;
+    static readonly HashSet<string> presses = new HashSet<string>();
+    static string typed;
+    public static readonly List<string> Drawn = new List<string>();
+    public static void Press(string label) => presses.Add(label);
+    public static void Type(string text) => typed = text;
+    internal static void Reset() { presses.Clear(); typed = null; Drawn.Clear(); }
+    public static void Label(string text, params GUILayoutOption[] options) => Drawn.Add(text);
+    public static bool Button(string text, params GUILayoutOption[] options) => presses.Remove(text);
+    public static string TextField(string text, params GUILayoutOption[] options) { string entered = typed ?? text; typed = null; return entered; }
     public static void BeginHorizontal(params GUILayoutOption[] options) { }
     public static void EndHorizontal() { }
     public static GUILayoutOption ExpandWidth(bool expand) => new GUILayoutOption();

@@ -39,7 +39,7 @@ namespace UnityEngine
       foreach (var o in Object.live.Values.ToArray()) Object.Kill(o);
       routines.Clear(); readbacks.Clear();
       Time.frameCount = 0; Time.time = Time.deltaTime = Time.unscaledTime = Time.unscaledDeltaTime = Time.fixedTime = 0f;
-      Input.Reset(); InputSystem.InputSystem.Reset();
+      Input.Reset(); InputSystem.InputSystem.Reset(); GUILayout.Reset();
     }
 
     public static void SetKey(KeyCode key, bool down) => Input.Set(key, down);
