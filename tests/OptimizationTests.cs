@@ -14,7 +14,7 @@ namespace BetterTweaks.Tests;
 /// </summary>
 public sealed class OptimizationTests
 {
-    static void Set<T>(Host host, string section, string key, T value) => host.Plugin.Config.Bind(new ConfigDefinition(section, key), value).BoxedValue = value;
+    internal static void Set<T>(Host host, string section, string key, T value) => host.Plugin.Config.Bind(new ConfigDefinition(section, key), value).BoxedValue = value;
 
     static Host Client(string config) { StandIn.SetGraphicsDevice(UnityEngine.Rendering.GraphicsDeviceType.Direct3D11); return new Host(config); }
 
@@ -132,22 +132,32 @@ public sealed class OptimizationTests
     }
 
     /// <summary>
-    /// A local player holding a tool whose table offers the piece, facing a post in reach, with the
-    /// game camera behind them: the next frames aim the placement ghost at the post.
+    /// A local player holding a tool (durability drain 1 a use) whose table offers the pieces,
+    /// facing a post in reach, with the game camera behind them: the next frames aim the placement
+    /// ghost at the post. The object database holds the tool and every terrain operation.
     /// </summary>
-    static Player Builder(Host host, string tool, GameObject piece)
+    internal static Player Builder(Host host, string tool, params GameObject[] pieces)
     {
         var player = host.Spawn(); var eye = new GameObject("Eye"); eye.transform.SetParent(player.transform); eye.transform.localPosition = new Vector3(0f, 1.6f, 0f); player.m_eye = eye.transform;
         new GameObject("_GameCamera").AddComponent<GameCamera>();
         new GameObject("post").AddComponent<SphereCollider>().transform.position = new Vector3(0f, 2f, 2f);
-        var item = Host.Prefab(tool, 1, ItemDrop.ItemData.ItemType.Tool).m_itemData.Clone();
-        item.m_shared.m_buildPieces = new GameObject("_" + tool + "PieceTable").AddComponent<PieceTable>(); item.m_shared.m_buildPieces.m_pieces.Add(piece);
-        player.GetInventory().AddItem(item); player.EquipItem(item);
+        var table = new GameObject("_" + tool + "PieceTable").AddComponent<PieceTable>(); table.m_pieces.AddRange(pieces);
+        var drop = new GameObject(tool).AddComponent<ItemDrop>(); drop.m_itemData.m_dropPrefab = drop.gameObject;
+        drop.m_itemData.m_shared = new() { m_name = "$item_" + tool.ToLowerInvariant(), m_itemType = ItemDrop.ItemData.ItemType.Tool, m_buildPieces = table, m_useDurability = true, m_durabilityDrain = 1f };
+        ObjectDB.instance.m_items.Add(drop.gameObject); ObjectDB.instance.m_terrainOps.AddRange(pieces.Select(p => p.GetComponent<TerrainOp>()).Where(op => op)); ObjectDB.instance.UpdateRegisters();
+        var item = drop.m_itemData.Clone(); player.GetInventory().AddItem(item); player.EquipItem(item);
         Host.Frames(2);
         return player;
     }
 
-    static GameObject Prefab(string name) { var prefab = new GameObject(name); prefab.SetActive(false); return prefab; }
+    /// <summary>The player clicks once; returns the pieces placed.</summary>
+    internal static Piece[] Place()
+    {
+        StandIn.SetKey(KeyCode.Mouse0, true); Host.Frames(1); StandIn.SetKey(KeyCode.Mouse0, false); Host.Frames(1);
+        return Object.FindObjectsByType<Piece>(FindObjectsSortMode.None).Where(p => p.name.EndsWith("(Clone)")).ToArray();
+    }
+
+    internal static GameObject Prefab(string name) { var prefab = new GameObject(name); prefab.SetActive(false); return prefab; }
 
     [Fact]
     public void PlacingWithBuildDustOffSpawnsNoDustAndKeepsTheEffectList()
@@ -156,8 +166,7 @@ public sealed class OptimizationTests
         var wall = new GameObject("wood_wall"); var piece = wall.AddComponent<Piece>();
         piece.m_placeEffect.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = Prefab("vfx_Place") }, new EffectList.EffectData { m_prefab = Prefab("sfx_build_hammer") } };
         Builder(host, "Hammer", wall);
-        StandIn.SetKey(KeyCode.Mouse0, true); Host.Frames(1);
-        var placed = Object.FindObjectsByType<Piece>(FindObjectsSortMode.None).Single(p => p.name == "wood_wall(Clone)");
+        var placed = Place().Single();
         Assert.NotNull(Utils.FindChild(placed.transform, "sfx_build_hammer(Clone)"));
         Assert.Null(Utils.FindChild(placed.transform, "vfx_Place(Clone)"));
         Assert.Equal(2, piece.m_placeEffect.m_effectPrefabs.Length);
