@@ -1,7 +1,9 @@
 // Stand-in for Valheim's InventoryGui (assembly_valheim): the inventory, container and crafting window. Keeps its state, draws nothing.
+using System;
 using System.Linq;
 using TMPro;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using ItemData = ItemDrop.ItemData;
 
@@ -25,6 +27,67 @@ public class InventoryGui : MonoBehaviour
     private Inventory m_dragInventory;
     private int m_dragAmount = 1, m_multiCraftAmount = 1, m_inventoryRows;
     private Recipe m_craftRecipe;
+
+    // The game's scene holds this window under its screen-space canvas. Create builds the same tree for a host: the canvas
+    // with its event system, the player, crafting, info and container panels with their backgrounds, grids, labels and
+    // buttons, inactive while the fields are set and then woken as a scene load wakes it.
+    public static InventoryGui Create()
+    {
+        var canvas = new GameObject("GUI", typeof(RectTransform), typeof(EventSystem)).transform as RectTransform;
+        canvas.localPosition = new Vector3(960, 540, 0); canvas.sizeDelta = new Vector2(1920, 1080);
+        var o = new GameObject("InventoryGui", typeof(RectTransform)); o.SetActive(false);
+        var rect = (RectTransform)o.transform; rect.SetParent(canvas, false); rect.anchorMin = Vector2.zero; rect.anchorMax = Vector2.one; rect.sizeDelta = Vector2.zero;
+        var gui = o.AddComponent<InventoryGui>();
+        gui.m_crafting = Panel("Crafting", rect, new Vector2(40, -100), new Vector2(460, 640));
+        gui.m_player = Panel("Player", rect, new Vector2(540, -100), new Vector2(600, 380));
+        gui.m_info = Panel("Info", rect, new Vector2(40, -760), new Vector2(460, 200));
+        gui.m_container = Panel("Container", rect, new Vector2(540, -520), new Vector2(600, 380));
+        gui.m_playerName = Node<TextMeshProUGUI>("Name", gui.m_player, new Vector2(20, -4), new Vector2(300, 30));
+        gui.m_weight = Node<TextMeshProUGUI>("Weight", gui.m_player, new Vector2(400, -4), new Vector2(80, 30));
+        gui.m_armor = Node<TextMeshProUGUI>("Armor", gui.m_player, new Vector2(500, -4), new Vector2(80, 30));
+        gui.m_playerGrid = Grid("PlayerGrid", gui.m_player); gui.m_containerGrid = Grid("ContainerGrid", gui.m_container);
+        gui.m_craftButton = Node<Button>("Craft", gui.m_crafting, new Vector2(20, -580), new Vector2(200, 40), typeof(Image));
+        gui.m_takeAllButton = Node<Button>("TakeAll", gui.m_container, new Vector2(380, -4), new Vector2(200, 30), typeof(Image), typeof(ButtonSfx));
+        foreach (var button in new[] { gui.m_craftButton, gui.m_takeAllButton }) { button.targetGraphic = button.GetComponent<Image>(); Node<TextMeshProUGUI>("Text", button.transform, Vector2.zero, new Vector2(200, 30)); }
+        gui.m_splitDialog = Node<SplitDialog>("SplitDialog", rect, Vector2.zero, Vector2.zero); gui.m_splitDialog.gameObject.SetActive(false);
+        gui.m_variantDialog = Node<VariantDialog>("VariantDialog", rect, Vector2.zero, Vector2.zero); gui.m_variantDialog.gameObject.SetActive(false);
+        gui.m_uiGroups = new[] { gui.m_playerGrid.m_uiGroup, gui.m_containerGrid.m_uiGroup };
+        gui.m_container.gameObject.SetActive(false);
+        o.SetActive(true);
+        return gui;
+    }
+
+    static T Node<T>(string name, Transform parent, Vector2 position, Vector2 size, params Type[] more) where T : Component
+    {
+        var rect = (RectTransform)new GameObject(name, new[] { typeof(RectTransform) }.Concat(more).ToArray()).transform;
+        rect.SetParent(parent, false); rect.pivot = rect.anchorMin = rect.anchorMax = new Vector2(0, 1); rect.anchoredPosition = position; rect.sizeDelta = size;
+        return rect.GetComponent<T>() ?? rect.gameObject.AddComponent<T>();
+    }
+
+    static RectTransform Panel(string name, Transform parent, Vector2 position, Vector2 size)
+    {
+        var panel = Node<RectTransform>(name, parent, position, size, typeof(Image));
+        Node<Image>("Bkg", panel, Vector2.zero, size);
+        return panel;
+    }
+
+    // A grid and its cell prefab: a 64x64 button with the icon, marks, labels, durability bar, tooltip and pointer handlers.
+    static InventoryGrid Grid(string name, RectTransform panel)
+    {
+        var grid = Node<InventoryGrid>(name, panel, new Vector2(20, -40), new Vector2(560, 320), typeof(UIGroupHandler));
+        grid.m_uiGroup = grid.GetComponent<UIGroupHandler>(); grid.m_tooltipAnchor = (RectTransform)grid.transform;
+        var cell = Node<InventoryElement>("Element", grid.transform, Vector2.zero, new Vector2(64, 64), typeof(Image), typeof(Button), typeof(UIInputHandler), typeof(UIDragHandler), typeof(UITooltip));
+        cell.gameObject.SetActive(false);
+        Image Mark(string part) { var image = Node<Image>(part, cell.transform, Vector2.zero, new Vector2(64, 64)); image.raycastTarget = false; return image; }
+        TMP_Text Label(string part) { var text = Node<TextMeshProUGUI>(part, cell.transform, Vector2.zero, new Vector2(64, 20)); text.raycastTarget = false; return text; }
+        cell.m_icon = Mark("icon"); cell.m_equiped = Mark("equiped"); cell.m_queued = Mark("queued"); cell.m_noteleport = Mark("noteleport"); cell.m_food = Mark("foodicon");
+        cell.m_amount = Label("amount"); cell.m_quality = Label("quality"); Label("binding");
+        cell.m_selected = Node<RectTransform>("selected", cell.transform, Vector2.zero, new Vector2(64, 64)).gameObject; cell.m_selected.SetActive(false);
+        cell.m_durability = Node<GuiBar>("durability", cell.transform, new Vector2(0, -58), new Vector2(64, 6));
+        cell.m_tooltip = cell.GetComponent<UITooltip>(); cell.m_button = cell.GetComponent<Button>(); cell.m_button.targetGraphic = cell.GetComponent<Image>();
+        grid.m_elementPrefab = cell.gameObject;
+        return grid;
+    }
 
     private void Awake()
     {

@@ -1,6 +1,7 @@
 // Stand-in for Unity UI (RectTransform, UnityEngine.UI, UnityEngine.EventSystems, UnityEngine.Events) and TextMeshPro (TMPro): layout state, events and no drawing.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine.EventSystems;
 
 namespace UnityEngine
@@ -11,10 +12,18 @@ namespace UnityEngine
     Vector2 ParentSize => p is RectTransform r ? r.rect.size : Vector2.zero;
     Vector2 Reference { get { var pr = p is RectTransform r ? r.rect : default; return new Vector2(pr.x, pr.y) + Vector2.Scale(pr.size, amin + Vector2.Scale(amax - amin, piv)); } }
     public Vector2 anchoredPosition { get => (Vector2)lp - Reference; set { var v = Reference + value; lp = new Vector3(v.x, v.y, lp.z); } }
-    public Vector2 anchorMin { get => amin; set { var a = anchoredPosition; amin = value; anchoredPosition = a; } }
-    public Vector2 anchorMax { get => amax; set { var a = anchoredPosition; amax = value; anchoredPosition = a; } }
-    public Vector2 pivot { get => piv; set { var a = anchoredPosition; piv = value; anchoredPosition = a; } }
-    public Vector2 sizeDelta { get => sd; set => sd = value; }
+    public Vector2 anchorMin { get => amin; set => Relayout(() => { var a = anchoredPosition; amin = value; anchoredPosition = a; }, amin != value); }
+    public Vector2 anchorMax { get => amax; set => Relayout(() => { var a = anchoredPosition; amax = value; anchoredPosition = a; }, amax != value); }
+    public Vector2 pivot { get => piv; set => Relayout(() => { var a = anchoredPosition; piv = value; anchoredPosition = a; }, piv != value); }
+    public Vector2 sizeDelta { get => sd; set => Relayout(() => sd = value, sd != value); }
+    // As in Unity, a rect that changes keeps the anchored positions of the rects under it, so they follow their anchors.
+    void Relayout(Action change, bool changed)
+    {
+      if (!changed) return;
+      var kept = GetComponentsInChildren<RectTransform>(true).Where(r => r != this).Select(r => (r, r.anchoredPosition)).ToArray();
+      change();
+      foreach (var (r, a) in kept) r.anchoredPosition = a;
+    }
     public Vector2 offsetMin
     {
       get => anchoredPosition - Vector2.Scale(sd, piv);
@@ -67,13 +76,61 @@ namespace UnityEngine.EventSystems
   public interface IDropHandler { void OnDrop(PointerEventData eventData); }
 
   public abstract class UIBehaviour : MonoBehaviour { }
+  // With the standalone input module's part: each frame the mouse that the host sets through StandIn is raycast against
+  // the active UI graphics (the last drawn on top), and its buttons become pointer events as Unity sends them: down on
+  // press, begin drag once it moves 10 pixels, drag, then up, click on the same handler, drop and end drag on release.
   public class EventSystem : UIBehaviour
   {
     public static EventSystem current { get; set; }
     public GameObject currentSelectedGameObject { get; private set; }
+    public int pixelDragThreshold { get; set; } = 10;
+    readonly PointerEventData[] pressed = new PointerEventData[3];
     public void SetSelectedGameObject(GameObject selected) => currentSelectedGameObject = selected;
     void OnEnable() { if (current == null) current = this; }
     void OnDisable() { if (current == this) current = null; }
+
+    void Update()
+    {
+      Vector2 at = Input.mousePosition; GameObject over = null;
+      foreach (var root in Object.live.Values.OfType<GameObject>().Where(g => g.tr.p is null).ToArray()) Raycast(root.tr, at, ref over);
+      for (int b = 0; b < pressed.Length; b++)
+      {
+        var data = pressed[b];
+        if (Input.GetMouseButtonDown(b))
+        {
+          data = pressed[b] = new PointerEventData(this) { button = (PointerEventData.InputButton)b, position = at, pressPosition = at, pointerPressRaycast = new RaycastResult { gameObject = over } };
+          data.pointerPress = Execute<IPointerDownHandler>(Handler<IPointerDownHandler>(over), h => h.OnPointerDown(data)) ?? Handler<IPointerClickHandler>(over);
+          data.pointerDrag = Handler<IDragHandler>(over);
+        }
+        if (data == null) continue;
+        bool moved = data.position != at; data.position = at;
+        if (data.pointerDrag != null && !data.dragging && (at - data.pressPosition).sqrMagnitude >= pixelDragThreshold * pixelDragThreshold)
+        { data.dragging = true; Execute<IBeginDragHandler>(data.pointerDrag, h => h.OnBeginDrag(data)); moved = true; }
+        if (data.dragging && moved) Execute<IDragHandler>(data.pointerDrag, h => h.OnDrag(data));
+        if (!Input.GetMouseButtonUp(b)) continue;
+        Execute<IPointerUpHandler>(data.pointerPress, h => h.OnPointerUp(data));
+        if (!data.dragging && data.pointerPress != null && data.pointerPress == Handler<IPointerClickHandler>(over)) Execute<IPointerClickHandler>(data.pointerPress, h => h.OnPointerClick(data));
+        if (data.dragging) { Execute<IDropHandler>(Handler<IDropHandler>(over), h => h.OnDrop(data)); Execute<IEndDragHandler>(data.pointerDrag, h => h.OnEndDrag(data)); }
+        pressed[b] = null;
+      }
+    }
+    static void Raycast(Transform t, Vector2 at, ref GameObject over)
+    {
+      if (!t.go.activeInHierarchy) return;
+      if (t is RectTransform r && t.go.comps.Any(c => c is UI.Graphic g && g.raycastTarget && g.enabled) && RectTransformUtility.RectangleContainsScreenPoint(r, at)) over = t.go;
+      foreach (var k in t.kids.ToArray()) Raycast(k, at, ref over);
+    }
+    static bool Receives<T>(Component c) => c is T && (!(c is Behaviour b) || b.isActiveAndEnabled);
+    static GameObject Handler<T>(GameObject over)
+    {
+      for (var t = over != null ? over.transform : null; t is object; t = t.p) if (t.go.comps.Any(Receives<T>)) return t.go;
+      return null;
+    }
+    static GameObject Execute<T>(GameObject target, Action<T> send)
+    {
+      if (target != null) foreach (var c in target.comps.Where(Receives<T>).ToArray()) send((T)(object)c);
+      return target;
+    }
   }
   public struct RaycastResult { public GameObject gameObject { get; set; } }
   public class PointerEventData
@@ -82,8 +139,12 @@ namespace UnityEngine.EventSystems
     public PointerEventData(EventSystem eventSystem) { }
     public InputButton button { get; set; }
     public Vector2 position { get; set; }
+    public Vector2 pressPosition { get; set; }
     public Camera pressEventCamera { get; set; }
     public RaycastResult pointerPressRaycast { get; set; }
+    public GameObject pointerPress { get; set; }
+    public GameObject pointerDrag { get; set; }
+    public bool dragging { get; set; }
   }
   public class EventTrigger : MonoBehaviour { }
 }

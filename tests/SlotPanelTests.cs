@@ -1,0 +1,62 @@
+using System.Linq;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.InputSystem;
+using Xunit;
+using ItemType = ItemDrop.ItemData.ItemType;
+
+namespace BetterTweaks.Tests;
+
+/// <summary>
+/// The slot panel, its drags, drops into slots, container transfers and window, and the ammo slot: the plug-in
+/// starts as example/ starts it, the inventory window opens in the stand-in GUI and the mouse acts through its
+/// event system.
+/// </summary>
+public sealed class SlotPanelTests
+{
+    const string Slots = "[Equipment.Toggles]\nEnable Quick Slots = true\nEnable Equipment Slots = true\n[Equipment]\nAmmo Slot = true\n";
+
+    static (Player, InventoryGui) Open(Host host, Container chest = null)
+    {
+        var player = host.Spawn(); var gui = InventoryGui.Create(); gui.Show(chest); Host.Frames(2);
+        return (player, gui);
+    }
+    static Vector2 At(Transform t, float x = .5f, float y = .5f) { var r = ((RectTransform)t).rect; return t.TransformPoint(new Vector2(r.x + r.width * x, r.y + r.height * y)); }
+    static Transform Slot(InventoryGui gui, string name) => gui.m_player.GetComponentsInChildren<InventoryElement>().First(e => e.name == "Slot " + name).transform;
+    static Transform Cell(InventoryGrid grid, int x, int y) => grid.transform.GetChild(1 + y * grid.GetInventory().GetWidth() + x);
+    static void Click(Vector2 at, int button = 0)
+    {
+        StandIn.SetMousePosition(at); StandIn.SetKey(KeyCode.Mouse0 + button, true); StandIn.Frame();
+        StandIn.SetKey(KeyCode.Mouse0 + button, false); StandIn.Frame();
+    }
+    static void Drag(Vector2 from, Vector2 by)
+    {
+        StandIn.SetMousePosition(from); StandIn.SetKey(KeyCode.Mouse0, true); StandIn.Frame();
+        StandIn.SetMousePosition(from + by); StandIn.Frame(); StandIn.SetKey(KeyCode.Mouse0, false); StandIn.Frame();
+    }
+    static void Pad(KeyCode button) { StandIn.SetKey(button, true); StandIn.Frame(); StandIn.SetKey(button, false); StandIn.Frame(); }
+    static ItemDrop.ItemData Item(string name, ItemType type, int stack = 1, int max = 1)
+    { var item = Host.Prefab(name, max, type).m_itemData.Clone(); item.m_stack = stack; return item; }
+
+    [Fact]
+    public void OpenedInventoryBuildsTheSlotPanelAndTheGamepadMovesBetweenItsCells()
+    {
+        using var host = new Host(Slots + "[Interface]\nHide Helmet Button = true\n");
+        var (player, gui) = Open(host);
+        var root = gui.m_player.Find("BetterTweaks slots");
+        Assert.Equal(new[] { "Equipment panel", "Quick slots panel", "Ammo panel", "Helmet visibility", "Cape visibility" }, root.Cast<Transform>().Select(t => t.name));
+        Assert.True(Slot(gui, "Quick1").gameObject.activeInHierarchy && Slot(gui, "Helmet").gameObject.activeInHierarchy && Slot(gui, "Ammo").gameObject.activeInHierarchy);
+        Assert.Equal("Hide Helmet", root.Find("Helmet visibility").GetComponentInChildren<TMPro.TMP_Text>().text);
+        Assert.False(root.Find("Cape visibility").gameObject.activeSelf);
+        // Placed right of the player panel, top-aligned with it.
+        Assert.Equal(At(gui.m_player, 1, 1) + new Vector2(8, 0), (Vector2)root.position);
+        var belt = Item("Belt", ItemType.Utility); player.GetInventory().AddItem(belt);
+        // A press on a cell gives the panel focus; the d-pad then moves from the helmet to the utility cell beside it,
+        // and X uses the belt there.
+        InputSystem.AddDevice<Gamepad>(); Click(At(Slot(gui, "Quick1")));
+        Pad(KeyCode.JoystickButton11);
+        Assert.Equal("Slot Utility", EventSystem.current.currentSelectedGameObject.name);
+        Pad(KeyCode.JoystickButton2);
+        Assert.True(player.IsItemEquiped(belt));
+    }
+}
