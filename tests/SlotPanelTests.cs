@@ -29,9 +29,11 @@ public sealed class SlotPanelTests
         StandIn.SetMousePosition(at); StandIn.SetKey(KeyCode.Mouse0 + button, true); StandIn.Frame();
         StandIn.SetKey(KeyCode.Mouse0 + button, false); StandIn.Frame();
     }
+    // The pointer first moves past the 10 pixels that start a drag, then by the given offset.
     static void Drag(Vector2 from, Vector2 by)
     {
         StandIn.SetMousePosition(from); StandIn.SetKey(KeyCode.Mouse0, true); StandIn.Frame();
+        StandIn.SetMousePosition(from += by.normalized * 12); StandIn.Frame();
         StandIn.SetMousePosition(from + by); StandIn.Frame(); StandIn.SetKey(KeyCode.Mouse0, false); StandIn.Frame();
     }
     static void Pad(KeyCode button) { StandIn.SetKey(button, true); StandIn.Frame(); StandIn.SetKey(button, false); StandIn.Frame(); }
@@ -58,5 +60,33 @@ public sealed class SlotPanelTests
         Assert.Equal("Slot Utility", EventSystem.current.currentSelectedGameObject.name);
         Pad(KeyCode.JoystickButton2);
         Assert.True(player.IsItemEquiped(belt));
+    }
+
+    [Fact]
+    public void DraggingTheSlotPanelKeepsItsPosition()
+    {
+        using var host = new Host(Slots + "[Equipment.Equipment Panel]\nEquipment Panel Draggable = true\n");
+        var (_, gui) = Open(host);
+        var root = gui.m_player.Find("BetterTweaks slots"); var before = (Vector2)root.position;
+        // From the empty strip of the equipment panel, right of its second column.
+        Drag(At(root.Find("Equipment panel"), .98f, .5f), new Vector2(100, -150));
+        // x from the parent's left edge and y down from its top: default spot (1148, 100) moved by the drag.
+        Assert.Equal(new Vector2(1248, 250), Plugin.Settings.Get<Vector2>("Equipment.Equipment Panel", "Equipment Panel Position"));
+        Host.Frames(2);
+        Assert.Equal(before + new Vector2(100, -150), (Vector2)root.position);
+    }
+
+    [Fact]
+    public void DraggingTheAmmoPanelStoresItsAnchoredPosition()
+    {
+        using var host = new Host(Slots + "[Interface]\nDrag Ammo Slot Panel = true\n");
+        var (_, gui) = Open(host);
+        var root = (RectTransform)gui.m_player.Find("BetterTweaks slots"); var ammo = (RectTransform)root.Find("Ammo panel");
+        Assert.Equal(new Vector2(436, -388), ammo.anchoredPosition);
+        Drag(At(ammo, .5f, .95f), new Vector2(60, -40));
+        Host.Frames(1);
+        Assert.Equal(new Vector2(496, -428), Plugin.Settings.Get<Vector2>("Interface", "Ammo Slot Panel Position"));
+        Assert.Equal(new Vector2(496, -428), ammo.anchoredPosition);
+        Assert.Equal(new Vector2(584, 532), root.sizeDelta);
     }
 }
