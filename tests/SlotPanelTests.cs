@@ -89,4 +89,41 @@ public sealed class SlotPanelTests
         Assert.Equal(new Vector2(496, -428), ammo.anchoredPosition);
         Assert.Equal(new Vector2(584, 532), root.sizeDelta);
     }
+
+    [Fact]
+    public void ClicksMoveItemsIntoAndOutOfSlots()
+    {
+        using var host = new Host(Slots);
+        var (player, gui) = Open(host); var inventory = player.GetInventory();
+        var sword = Item("Sword", ItemType.OneHandedWeapon); var helmet = Item("Helmet", ItemType.Helmet);
+        inventory.AddItem(sword, new Vector2i(0, 0)); inventory.AddItem(helmet, new Vector2i(1, 0)); Host.Frames(1);
+        // A sword is no helmet: the drop onto the helmet slot changes nothing.
+        Click(At(Cell(gui.m_playerGrid, 0, 0))); Click(At(Slot(gui, "Helmet")));
+        Assert.Equal(new Vector2i(0, 0), sword.m_gridPos);
+        Click(At(Cell(gui.m_playerGrid, 1, 0))); Click(At(Slot(gui, "Helmet")));
+        Assert.Equal(new Vector2i(0, 5), helmet.m_gridPos);
+        Assert.Equal("Helmet", helmet.m_customData["bettertweaks_slot"]);
+        Assert.True(player.IsItemEquiped(helmet));
+        // Out again onto an empty cell of the bag: the worn helmet is unequipped there.
+        Click(At(Slot(gui, "Helmet"))); Click(At(Cell(gui.m_playerGrid, 3, 2))); Host.Frames(2);
+        Assert.Equal(new Vector2i(3, 2), helmet.m_gridPos);
+        Assert.False(player.IsItemEquiped(helmet));
+    }
+
+    [Fact]
+    public void ContainerWindowSitsBelowTheBagDragsAndResetsOnRightClick()
+    {
+        using var host = new Host(Slots + "[Equipment.Container Window]\nContainer Draggable = true\n");
+        var chest = new GameObject("Chest").AddComponent<Container>();
+        var (_, gui) = Open(host, chest); var window = gui.m_container;
+        // The bag's bottom edge is at -480, so the chest's top edge goes to -492.
+        Assert.Equal(new Vector2(540, -492), window.anchoredPosition);
+        Drag(At(window, .95f, .05f), new Vector2(-200, 100)); Host.Frames(1);
+        Assert.Equal(new Vector2(340, -392), Plugin.Settings.Get<Vector2>("Equipment.Container Window", "Container Position"));
+        Assert.Equal(new Vector2(340, -392), window.anchoredPosition);
+        Click(At(window, .95f, .05f), 1); Host.Frames(1);
+        Assert.Equal(Vector2.zero, Plugin.Settings.Get<Vector2>("Equipment.Container Window", "Container Position"));
+        // Automatic again: back up to 12 below the bag, where it was dragged across.
+        Assert.Equal(new Vector2(340, -492), window.anchoredPosition);
+    }
 }
