@@ -126,4 +126,63 @@ public sealed class SlotPanelTests
         // Automatic again: back up to 12 below the bag, where it was dragged across.
         Assert.Equal(new Vector2(340, -492), window.anchoredPosition);
     }
+
+    [Fact]
+    public void ChestTransfersStackTakeAndSplitSlotAware()
+    {
+        using var host = new Host(Slots);
+        var chest = new GameObject("Chest").AddComponent<Container>();
+        var (player, gui) = Open(host, chest); var bag = player.GetInventory(); var box = chest.GetInventory();
+        var wood = Item("Wood", ItemType.Material, 40, 50); bag.AddItem(wood, new Vector2i(0, 0));
+        var stored = wood.Clone(); stored.m_stack = 30; box.AddItem(stored, new Vector2i(0, 0));
+        // Stack all tops the chest's 30 up to 50 and starts a stack of 20 beside it.
+        Assert.Equal(40, box.StackAll(bag, true));
+        Assert.Equal(new[] { 50, 20 }, box.GetAllItems().Select(i => i.m_stack));
+        Assert.Empty(bag.GetAllItems());
+        // Take all: the helmet goes to its slot, each wood stack whole into the bag.
+        var helmet = Item("Helmet", ItemType.Helmet); box.AddItem(helmet, new Vector2i(2, 1));
+        bag.MoveAll(box);
+        Assert.Empty(box.GetAllItems());
+        Assert.Equal(new Vector2i(0, 5), helmet.m_gridPos);
+        Assert.Equal(new[] { 50, 20 }, bag.GetAllItems().Where(i => i.m_shared.m_name == "$Wood").Select(i => i.m_stack));
+        // Split with Shift: half of the 50 picked up in the bag and dropped into the chest.
+        var full = bag.GetAllItems().First(i => i.m_stack == 50);
+        StandIn.SetKey(KeyCode.LeftShift, true); Click(At(Cell(gui.m_playerGrid, full.m_gridPos.x, full.m_gridPos.y))); StandIn.SetKey(KeyCode.LeftShift, false);
+        Click(At(Cell(gui.m_containerGrid, 1, 1)));
+        Assert.Equal(25, full.m_stack);
+        Assert.Equal(25, box.GetItemAt(1, 1).m_stack);
+    }
+
+    [Fact]
+    public void AFailedTransferRestoresBothSidesAndBlocksSaving()
+    {
+        using var host = new Host(Slots);
+        var chest = new GameObject("Chest").AddComponent<Container>();
+        var (player, _) = Open(host, chest); var bag = player.GetInventory(); var box = chest.GetInventory();
+        var wood = Item("Wood", ItemType.Material, 30, 50); box.AddItem(wood, new Vector2i(1, 1));
+        box.m_onChanged += () => throw new System.IO.IOException("disk full");
+        Assert.Throws<System.IO.IOException>(() => bag.MoveAll(box));
+        Assert.Same(wood, box.GetItemAt(1, 1)); Assert.Equal(30, wood.m_stack);
+        Assert.Empty(bag.GetAllItems());
+        Assert.Equal("Inventory transfer interrupted; records restored and saving blocked: disk full", Plugin.LoadError);
+        Assert.Throws<System.InvalidOperationException>(() => bag.MoveAll(box));
+        Assert.Throws<System.InvalidOperationException>(() => player.Save(new ZPackage()));
+    }
+
+    [Fact]
+    public void ArrowsInTheAmmoSlotStayEquippedAndAreCounted()
+    {
+        using var host = new Host(Slots);
+        var (player, gui) = Open(host); var bag = player.GetInventory();
+        var arrows = Item("ArrowWood", ItemType.Ammo, 50, 100); var spare = arrows.Clone(); spare.m_stack = 20;
+        bag.AddItem(arrows, new Vector2i(0, 0)); bag.AddItem(spare, new Vector2i(1, 0)); Host.Frames(1);
+        Click(At(Cell(gui.m_playerGrid, 0, 0))); Click(At(Slot(gui, "Ammo")));
+        // Slot 28 is (4, Rows + 3).
+        Assert.Equal(new Vector2i(4, 7), arrows.m_gridPos);
+        Assert.Same(arrows, player.GetAmmoItem());
+        Assert.Equal(70, BetterTweaks.Services.AmmoSlots.Count(player, BetterTweaks.Services.AmmoSlots.Current(player)));
+        // Unequipped, the slot's arrows are equipped again at the next inventory change.
+        player.UnequipItem(arrows, false); bag.AddItem(Item("Stone", ItemType.Material));
+        Assert.Same(arrows, player.GetAmmoItem());
+    }
 }
