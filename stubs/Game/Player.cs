@@ -42,7 +42,7 @@ public class Player : Humanoid
     bool m_isLoading, m_noPlacementCost, m_autoRun;
     bool m_attack, m_secondaryAttack, m_attackHold, m_secondaryAttackHold;
     float m_stamina, m_eitr, m_eiterRegen = 5f, m_staminaRegenTimer;
-    float m_queuedAttackTimer, m_queuedSecondAttackTimer, m_queuedDodgeTimer, m_dodgeTimer, m_placeRotation;
+    float m_queuedAttackTimer, m_queuedSecondAttackTimer, m_queuedDodgeTimer, m_dodgeTimer, m_placeRotation, m_lookPitch;
     float[] m_equipmentModifierValues = new float[s_equipmentModifierSourceFields.Length];
     readonly List<MinorActionData> m_actionQueue = new List<MinorActionData>();
     readonly List<Food> m_foods = new List<Food>();
@@ -145,6 +145,7 @@ public class Player : Humanoid
         UpdateAvailablePiecesList();
     }
 
+    public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool interrupt = false) { if (MessageHud.instance) MessageHud.instance.ShowMessage(type, msg, amount, icon); }
     public List<KeyValuePair<string, string>> GetKnownTexts() => m_knownTexts.ToList();
     public void AddUniqueKeyValue(string key, string value) => m_uniqueKeyValues[key] = value;
     public bool TryGetUniqueKeyValue(string key, out string value) => m_uniqueKeyValues.TryGetValue(key, out value);
@@ -353,7 +354,11 @@ public class Player : Humanoid
         if (dodge) Dodge(movedir);
     }
 
-    public void SetMouseLook(Vector2 mouseLook) { transform.rotation *= Quaternion.Euler(0f, mouseLook.x, 0f); m_lookDir = transform.forward; }
+    public void SetMouseLook(Vector2 mouseLook)
+    {
+        transform.rotation *= Quaternion.Euler(0f, mouseLook.x, 0f); m_lookPitch = Mathf.Clamp(m_lookPitch - mouseLook.y, -89f, 89f);
+        m_lookDir = transform.rotation * Quaternion.Euler(m_lookPitch, 0f, 0f) * Vector3.forward;
+    }
 
     public void PlayerAttackInput(float dt)
     {
