@@ -24,7 +24,7 @@ public class InventoryGrid : MonoBehaviour
     public void UpdateInventory(Inventory inventory, Player player, ItemDrop.ItemData dragItem)
     {
         m_inventory = inventory; m_width = inventory.GetWidth(); m_height = inventory.GetHeight();
-        while (m_elements.Count < m_width * m_height)
+        while (m_elementPrefab != null && m_elements.Count < m_width * m_height)
         {
             var pos = new Vector2i(m_elements.Count % m_width, m_elements.Count / m_width);
             var element = Instantiate(m_elementPrefab, transform); element.SetActive(true); element.GetComponent<InventoryElement>().Initialize(pos.x, pos.y);
