@@ -1,0 +1,241 @@
+using System;
+using System.Linq;
+using BepInEx.Configuration;
+using HarmonyLib;
+using UnityEngine;
+using Xunit;
+
+namespace BetterTweaks.Tests;
+
+/// <summary>
+/// Chests, recycling, crafting stations, production, creature loot, forge recipes, free placement
+/// and auto repair (notes E, J1–J8, J14–J16, J25), each through the plug-in as Plugin.Awake installs it.
+/// </summary>
+public sealed class ChestsStationsTests : IDisposable
+{
+    public void Dispose() => StandIn.Reset();
+
+    /// <summary>
+    /// The world's scene objects that these jobs use, beside the session that Host.Spawn starts.
+    /// </summary>
+    static Player Enter(Host host)
+    {
+        var player = host.Spawn(); new GameObject("ZNetScene").AddComponent<ZNetScene>(); new GameObject("ZoneSystem").AddComponent<ZoneSystem>();
+        new GameObject("MessageHud").AddComponent<MessageHud>(); return player;
+    }
+
+    static void Set<T>(Host host, string section, string key, T value) => host.Plugin.Config.Bind(new ConfigDefinition(section, key), value).Value = value;
+
+    static string Centre => MessageHud.instance.m_centerMessage;
+
+    /// <summary>
+    /// A chest the player placed at a point, holding the given items.
+    /// </summary>
+    static Container Chest(Vector3 at, params (ItemDrop Prefab, int Stack)[] items)
+    {
+        var body = new GameObject("piece_chest_wood"); body.transform.position = at; body.AddComponent<ZNetView>();
+        body.AddComponent<Piece>().SetCreator(Player.m_localPlayer.GetPlayerID()); var chest = body.AddComponent<Container>();
+        foreach (var (prefab, stack) in items) { var item = prefab.m_itemData.Clone(); item.m_stack = stack; chest.GetInventory().AddItem(item); }
+        return chest;
+    }
+
+    static Piece.Requirement Needs(ItemDrop prefab, int amount) => new() { m_resItem = prefab, m_amount = amount };
+
+    static Recipe Recipe(ItemDrop result, params Piece.Requirement[] needs)
+    {
+        var recipe = ScriptableObject.CreateInstance<Recipe>(); recipe.m_item = result; recipe.m_resources = needs;
+        ObjectDB.instance.m_recipes.Add(recipe); return recipe;
+    }
+
+    /// <summary>
+    /// The game's inventory window, its grids and badges set before it wakes as the game's scene holds them.
+    /// </summary>
+    static InventoryGui Gui()
+    {
+        var body = new GameObject("InventoryGui"); body.SetActive(false); var gui = body.AddComponent<InventoryGui>();
+        gui.m_playerGrid = new GameObject("PlayerGrid").AddComponent<InventoryGrid>(); gui.m_containerGrid = new GameObject("ContainerGrid").AddComponent<InventoryGrid>();
+        gui.m_container = new GameObject("Container", typeof(RectTransform)).GetComponent<RectTransform>();
+        body.SetActive(true); gui.Show(null); return gui;
+    }
+
+    [Fact]
+    public void CraftingCountsNearbyChestsAndSpendsFromOwnedOnesAfterTheHandOver()
+    {
+        using var host = new Host("[CraftFromChest]\nenabled = true\n"); var player = Enter(host);
+        var wood = Host.Prefab("Wood", 50); var club = Host.Prefab("Club");
+        var chest = Chest(new Vector3(3, 0, 0), (wood, 10)); var zdo = chest.GetComponent<ZNetView>().GetZDO(); zdo.SetOwner(99);
+        var gui = Gui(); AccessTools.Field(typeof(InventoryGui), "m_craftRecipe").SetValue(gui, Recipe(club, Needs(wood, 6)));
+        Host.Frames(2);
+        Assert.Equal(0, player.GetInventory().CountItems("$Wood"));
+        var piece = new GameObject("piece").AddComponent<Piece>(); piece.m_resources = new[] { Needs(wood, 10) };
+        Assert.True(player.HaveRequirements(piece, Player.RequirementMode.CanBuild));
+        gui.DoCrafting(player);
+        Assert.Equal("Waiting for nearby storage. Try again in a moment.", Centre);
+        Assert.Equal(10, chest.GetInventory().CountItems("$Wood")); Assert.Equal(0, player.GetInventory().CountItems("$Club"));
+        zdo.SetOwner(ZDOMan.GetSessionID());
+        gui.DoCrafting(player);
+        Assert.Equal(1, player.GetInventory().CountItems("$Club")); Assert.Equal(4, chest.GetInventory().CountItems("$Wood"));
+        var saved = new Inventory("saved", null, 3, 2); saved.Load(new ZPackage(Convert.FromBase64String(zdo.GetString("items"))));
+        Assert.Equal(4, saved.CountItems("$Wood"));
+    }
+
+    [Fact]
+    public void CookingTakesTheIngredientFromAChestNearTheStation()
+    {
+        using var host = new Host("[CraftFromChest]\nenabled = true\n"); var player = Enter(host);
+        var raw = Host.Prefab("RawMeat", 20); var cooked = Host.Prefab("CookedMeat", 20);
+        var body = new GameObject("piece_cookingstation"); body.transform.position = new Vector3(2, 0, 0); body.AddComponent<ZNetView>();
+        var station = body.AddComponent<CookingStation>(); station.m_conversion.Add(new CookingStation.ItemConversion { m_from = raw, m_to = cooked });
+        var chest = Chest(new Vector3(4, 0, 0), (raw, 5));
+        Host.Frames(2);
+        Assert.True(station.Interact(player, false, false));
+        Assert.Equal(4, chest.GetInventory().CountItems("$RawMeat")); Assert.Empty(player.GetInventory().GetAllItems());
+    }
+
+    [Fact]
+    public void StackAllAlsoTopsUpStacksInOtherNearbyChests()
+    {
+        using var host = new Host("[AutoStack]\nenabled = true\nignoreFood = true\n"); var player = Enter(host);
+        var wood = Host.Prefab("Wood", 50); var stone = Host.Prefab("Stone", 50); var berries = Host.Prefab("Raspberry", 50);
+        berries.m_itemData.m_shared.m_food = 7;
+        var open = Chest(new Vector3(1, 0, 0), (wood, 5)); var other = Chest(new Vector3(2, 0, 0), (stone, 3), (berries, 1));
+        foreach (var (prefab, stack) in new[] { (wood, 20), (stone, 10), (berries, 4) }) { var item = prefab.m_itemData.Clone(); item.m_stack = stack; player.GetInventory().AddItem(item); }
+        Host.Frames(2);
+        open.GetInventory().StackAll(player.GetInventory(), true);
+        Assert.Equal(25, open.GetInventory().CountItems("$Wood")); Assert.Equal(13, other.GetInventory().CountItems("$Stone"));
+        Assert.Equal(new[] { "$Raspberry 4" }, player.GetInventory().GetAllItems().Select(i => i.m_shared.m_name + " " + i.m_stack));
+    }
+
+    static (CraftingStation, SphereCollider, StationExtension) Workbench()
+    {
+        var body = new GameObject("piece_workbench"); var area = body.AddComponent<SphereCollider>(); area.radius = 5;
+        var station = body.AddComponent<CraftingStation>(); station.m_effectAreaCollider = area;
+        var extension = new GameObject("piece_workbench_ext1").AddComponent<StationExtension>(); Host.Frames(2);
+        return (station, area, extension);
+    }
+
+    [Fact]
+    public void StationsTakeTheConfiguredRangesAndNeedNoRoof()
+    {
+        using var host = new Host("[Workbench]\nworkbenchRange = 30\ndisableRoofCheck = true\nworkbenchAttachmentRange = 8\nworkbenchEnemySpawnRange = 40\n"); Enter(host);
+        var (station, area, extension) = Workbench();
+        Assert.Equal((30f, false, 8f, 40f), (station.m_rangeBuild, station.m_craftRequireRoof, extension.m_maxStationDistance, area.radius));
+    }
+
+    [Fact]
+    public void EnemySpawnRadiusReturnsToTheGamesWhenTurnedOffOrUnloaded()
+    {
+        using var host = new Host("[Workbench]\nworkbenchEnemySpawnRange = 30\n"); Enter(host);
+        var (_, area, _) = Workbench();
+        Assert.Equal(30f, area.radius);
+        Set(host, "Workbench", "workbenchEnemySpawnRange", 0f); Host.Frames(1);
+        Assert.Equal(5f, area.radius);
+        Set(host, "Workbench", "workbenchEnemySpawnRange", 30f); Assert.Equal(30f, area.radius);
+        UnityEngine.Object.Destroy(host.Plugin.gameObject); Assert.Equal(5f, area.radius);
+    }
+
+    [Fact]
+    public void CompactSpacingCutsLargeSpaceRequirementsUntilTurnedOff()
+    {
+        using var host = new Host("[Tweaks]\nStation Extensions Changes = true\n"); host.Spawn();
+        var body = new GameObject("_NetScene"); body.SetActive(false); var scene = body.AddComponent<ZNetScene>();
+        var pieces = new[] { 3f, 1.5f }.Select(space => { var piece = new GameObject("piece").AddComponent<Piece>(); piece.m_spaceRequirement = space; scene.m_prefabs.Add(piece.gameObject); return piece; }).ToArray();
+        body.SetActive(true);
+        Assert.Equal(new[] { 1f, 1.5f }, pieces.Select(p => p.m_spaceRequirement));
+        Set(host, "Tweaks", "Station Extensions Changes", false);
+        Assert.Equal(new[] { 3f, 1.5f }, pieces.Select(p => p.m_spaceRequirement));
+    }
+
+    [Fact]
+    public void ProductionRunsAtTheConfiguredSpeeds()
+    {
+        using var host = new Host("[Crafting]\nWorkstation Speed (%) = 200\nCooking Station Speed (%) = 200\nFermenter Speed (%) = 200\n"); var player = Enter(host);
+        var smelter = new GameObject("smelter").AddComponent<Smelter>(); var fermenter = new GameObject("fermenter").AddComponent<Fermenter>();
+        double Run(object o, string method) => (double)AccessTools.Method(o.GetType(), method).Invoke(o, null);
+        var raw = Host.Prefab("RawMeat", 20); var item = raw.m_itemData.Clone(); item.m_stack = 1; player.GetInventory().AddItem(item);
+        var station = new GameObject("piece_cookingstation").AddComponent<CookingStation>(); station.m_overCookedItem = Host.Prefab("CookedMeat_Burnt");
+        station.m_conversion.Add(new CookingStation.ItemConversion { m_from = raw, m_to = Host.Prefab("CookedMeat"), m_cookTime = 10 });
+        Host.Frames(1); Run(smelter, "GetDeltaTime"); Assert.Equal(-1, Run(fermenter, "GetFermentationTime"));
+        AccessTools.Field(typeof(Fermenter), "m_startTime").SetValue(fermenter, Time.time); Assert.True(station.Interact(player, false, false));
+        var status = (CookingStation.Status[])AccessTools.Field(typeof(CookingStation), "m_slotStatus").GetValue(station);
+        StandIn.Frame(4.9f); Assert.Equal(CookingStation.Status.NotDone, status[0]);
+        Assert.Equal(9.8, Run(smelter, "GetDeltaTime"), 3); Assert.Equal(9.8, Run(fermenter, "GetFermentationTime"), 3);
+        StandIn.Frame(0.2f); Assert.Equal(CookingStation.Status.Done, status[0]);
+        // Past the cook time it burns at the game's rate: 10 s more, not 5.
+        StandIn.Frame(9.8f); Assert.Equal(CookingStation.Status.Done, status[0]);
+        StandIn.Frame(0.2f); Assert.Equal(CookingStation.Status.Burnt, status[0]);
+    }
+
+    [Fact]
+    public void CreatureLootDropsWhenTheBodyFallsAndOnlyOnce()
+    {
+        using var host = new Host("[Enemies]\nInstant Loot Drops = true\n"); Enter(host);
+        var meat = Host.Prefab("RawMeat", 20); var table = new GameObject("Boar").AddComponent<CharacterDrop>();
+        table.m_drops.Add(new CharacterDrop.Drop { m_prefab = meat.gameObject, m_amountMin = 2, m_amountMax = 2 });
+        var body = new GameObject("boar_ragdoll"); body.AddComponent<ZNetView>(); var ragdoll = body.AddComponent<Ragdoll>();
+        ragdoll.Setup(Vector3.zero, 0, 0, 0, table, 1, true);
+        int Dropped() => UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Where(d => d != meat).Sum(d => d.m_itemData.m_stack);
+        Host.Frames(1);
+        var zdo = body.GetComponent<ZNetView>().GetZDO();
+        Assert.True(ragdoll); Assert.Equal(2, Dropped()); Assert.True(zdo.GetBool("lorrira.bettertweaks.loot.spawned.v1")); Assert.Equal(0, zdo.GetInt(ZDOVars.s_drops));
+        Host.Frames(210);
+        Assert.False(ragdoll); Assert.Equal(2, Dropped());
+    }
+
+    [Fact]
+    public void ChainsAreCraftableAtTheForgeWhileTheSettingIsOn()
+    {
+        using var host = new Host("[Crafting]\nCraftable Chains = true\n"); host.Spawn();
+        var iron = Host.Prefab("Iron", 30); var chain = Host.Prefab("Chain", 10); var forge = new GameObject("forge").AddComponent<CraftingStation>();
+        Recipe(Host.Prefab("SwordIron"), Needs(iron, 20)).m_craftingStation = forge;
+        ObjectDB.instance.UpdateRegisters();
+        var made = ObjectDB.instance.m_recipes.Single(r => r.name == "Recipe_BetterTweaks_Chain"); var need = made.m_resources.Single();
+        Assert.Equal((chain, 1, forge, 1, iron, 1), (made.m_item, made.m_amount, made.m_craftingStation, made.m_minStationLevel, need.m_resItem, need.m_amount));
+        Set(host, "Crafting", "Craftable Chains", false);
+        Assert.DoesNotContain(made, ObjectDB.instance.m_recipes); Assert.False(made);
+    }
+
+    [Fact]
+    public void TheLanternIsCraftedAtTheForgeWhileTheSettingIsOn()
+    {
+        using var host = new Host("[Crafting]\nCraft Lantern at Forge = true\n"); host.Spawn();
+        var iron = Host.Prefab("Iron", 30); var forge = new GameObject("forge").AddComponent<CraftingStation>(); var workbench = new GameObject("piece_workbench").AddComponent<CraftingStation>();
+        Recipe(Host.Prefab("SwordIron"), Needs(iron, 20)).m_craftingStation = forge;
+        var lantern = Recipe(Host.Prefab("Lantern"), Needs(iron, 1)); lantern.m_craftingStation = workbench;
+        ObjectDB.instance.UpdateRegisters();
+        Assert.Equal(forge, lantern.m_craftingStation);
+        Set(host, "Crafting", "Craft Lantern at Forge", false);
+        Assert.Equal(workbench, lantern.m_craftingStation);
+    }
+
+    [Fact]
+    public void TheSnapToggleAloneTurnsSnappingOffWhileBuilding()
+    {
+        using var host = new Host("[Building]\nFree Placement Toggle = true\nSnap Toggle Key = F\n"); var player = Enter(host);
+        player.transform.position = new Vector3(0.3f, 0, 0); player.m_eye = new GameObject("eye").transform; player.m_eye.position = new Vector3(0.3f, 1.6f, 0);
+        new GameObject("GameCamera").AddComponent<GameCamera>();
+        var wall = new GameObject("wall"); wall.transform.position = new Vector3(0.3f, 2, 3); wall.AddComponent<SphereCollider>().radius = 1.9f;
+        var table = new GameObject("_HammerPieceTable").AddComponent<PieceTable>(); table.m_pieces.Add(new GameObject("wood_wall").AddComponent<Piece>().gameObject);
+        var hammer = Host.Prefab("Hammer", 1, ItemDrop.ItemData.ItemType.Tool).m_itemData.Clone(); hammer.m_shared.m_buildPieces = table;
+        player.GetInventory().AddItem(hammer); player.EquipItem(hammer);
+        Vector3 Ghost() => ((GameObject)AccessTools.Field(typeof(Player), "m_placementGhost").GetValue(player)).transform.position;
+        StandIn.SetKey(KeyCode.LeftShift, true); Host.Frames(3);
+        Assert.Equal(new Vector3(0.5f, 2, 1), Ghost());
+        StandIn.SetKey(KeyCode.F, true); Host.Frames(2);
+        Assert.Equal("Snapping off", Centre); Assert.Equal(0f, (Ghost() - new Vector3(0.3f, 2, 1.1f)).magnitude, 3);
+    }
+
+    [Fact]
+    public void OpeningTheInventoryAtAStationRepairsEveryWornItem()
+    {
+        using var host = new Host("[Player]\nautoRepair = true\n"); var player = Enter(host);
+        player.SetCraftingStation(new GameObject("forge").AddComponent<CraftingStation>());
+        var items = new[] { 10f, 50f }.Select(durability =>
+        {
+            var item = Host.Prefab("Axe" + durability, 1, ItemDrop.ItemData.ItemType.OneHandedWeapon).m_itemData.Clone();
+            item.m_shared.m_useDurability = true; item.m_shared.m_maxDurability = 100; item.m_durability = durability; player.GetInventory().AddItem(item); return item;
+        }).ToArray();
+        Gui(); Host.Frames(1);
+        Assert.Equal(new[] { 100f, 100f }, items.Select(i => i.m_durability));
+    }
+}
