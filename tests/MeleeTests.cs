@@ -282,4 +282,55 @@ public sealed class MeleeTests
         var player = Fighter(); var enemy = Enemy(new Vector3(0f, 0f, 3f));
         Assert.Equal(30f, player.GetSlideAngle()); Assert.Equal(50f, enemy.GetSlideAngle());
     }
+    [Fact]
+    public void RangedParriesStaggerNothingAndABrokenParryCostsOnce()
+    {
+        using var host = Start("Parry Window = 0.6\nPrevent Ranged Parry Stagger = true");
+        var player = Fighter(); Equip(player, Weapon("ShieldWood", Skills.SkillType.Blocking, ItemType.Shield));
+        var archer = Enemy(new Vector3(0f, 0f, 1f));
+        StandIn.SetKey(KeyCode.Mouse1, true); Host.Frames(5);
+        var arrow = Hit(archer, 30f); arrow.m_ranged = true; player.Damage(arrow);
+        Assert.Equal(0f, CombatRefinements.Meter(archer));
+        // 60 breaks the block power of 40: the full drain of 10 once, where the game charges it twice.
+        player.Damage(Hit(archer, 60f));
+        Assert.Equal(50f - 7.5f - 10f, Stamina(player), 3); Assert.True(archer.IsStaggering());
+    }
+
+    [Fact]
+    public void KnockbackOfSecondaryAndTwoHandedAttacksIsKept()
+    {
+        using var host = Start("Melee Knockback Multiplier = 2");
+        var player = Fighter(); Equip(player, Weapon("SwordIron", Skills.SkillType.Swords));
+        var enemy = Enemy(new Vector3(0f, 0f, 1f), 1000f);
+        Press(KeyCode.Mouse2); Host.Frames(26); Assert.True(enemy.IsKnockedBack());
+        Equip(player, Weapon("SwordGreat", Skills.SkillType.Swords, ItemType.TwoHandedWeapon)); Host.Frames(60);
+        Assert.False(enemy.IsKnockedBack());
+        Press(KeyCode.Mouse0); Host.Frames(26); Assert.True(enemy.IsKnockedBack());
+    }
+
+    [Fact]
+    public void BlockAndDodgeSupersedeBufferedAttacks()
+    {
+        using var host = Start("Combat Input Buffer = true\nInput Buffer Duration = 0.2");
+        var player = Fighter(); Equip(player, Weapon("SwordIron", Skills.SkillType.Swords));
+        // Raising the block drops the attack buffered just before it.
+        Press(KeyCode.Mouse0); Host.Frames(44); Press(KeyCode.Mouse0); Press(KeyCode.Mouse1); Host.Frames(10);
+        Assert.False(player.InAttack());
+        // A dodge buffered during a swing wins over the attack pressed after it.
+        Press(KeyCode.Mouse0); Host.Frames(44); Press(KeyCode.LeftAlt); Press(KeyCode.Mouse0); Host.Frames(6);
+        Assert.False(player.InAttack()); Assert.True(player.InDodge());
+    }
+
+    [Fact]
+    public void SpearThrowsKeepTheGameGrip()
+    {
+        using var host = Start("Spear Thrust Improvements = true\nSpear Thrust Reach = 3");
+        var player = Fighter(); var spear = Weapon("SpearFlint", Skills.SkillType.Spears); var shared = spear.m_itemData.m_shared;
+        shared.m_attack.m_attackAnimation = "spear_poke"; shared.m_secondaryAttack.m_attackAnimation = "spear_throw";
+        new GameObject("attach").transform.SetParent(spear.transform, false);
+        Equip(player, spear); StandIn.Frame(); var grip = player.GetComponent<VisEquipment>().m_rightHand.GetChild(0);
+        Assert.NotEqual(Quaternion.identity, grip.localRotation);
+        Press(KeyCode.Mouse2); Host.Frames(5);
+        Assert.Equal(Quaternion.identity, grip.localRotation); Assert.Equal(Vector3.zero, grip.localPosition);
+    }
 }
