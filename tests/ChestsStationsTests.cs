@@ -238,4 +238,26 @@ public sealed class ChestsStationsTests : IDisposable
         Gui(); Host.Frames(1);
         Assert.Equal(new[] { 100f, 100f }, items.Select(i => i.m_durability));
     }
+
+    [Fact]
+    public void OnlyPlacedOpenChestsInRangeAndOutsideForeignWardsCountAndAShortPlanSpendsNothing()
+    {
+        using var host = new Host("[CraftFromChest]\nenabled = true\nrange = 10\n"); var player = Enter(host);
+        var wood = Host.Prefab("Wood", 100);
+        var chests = new[] { Chest(new Vector3(2, 0, 0), (wood, 1)), Chest(new Vector3(12, 0, 0), (wood, 2)), Chest(new Vector3(0, 0, 2), (wood, 4)),
+            Chest(new Vector3(0, 0, 3), (wood, 8)), Chest(new Vector3(-2, 0, 0), (wood, 16)), Chest(new Vector3(0, 0, -6), (wood, 32)) };
+        chests[2].m_privacy = Container.PrivacySetting.Private; chests[2].GetComponent<Piece>().SetCreator(7); chests[3].GetComponent<Piece>().SetCreator(0);
+        chests[4].gameObject.AddComponent<Vagon>();
+        var ward = new GameObject("guard_stone"); ward.transform.position = new Vector3(0, 0, -6); ward.AddComponent<ZNetView>().GetZDO().Set("enabled", true);
+        ward.AddComponent<Piece>().SetCreator(7); ward.AddComponent<PrivateArea>().m_radius = 3;
+        var element = new GameObject("res", typeof(RectTransform)); var label = new GameObject("res_amount").AddComponent<TMPro.TextMeshProUGUI>(); label.transform.SetParent(element.transform, false);
+        Host.Frames(1);
+        string Counted() { InventoryGui.SetupRequirement(element.transform, Needs(wood, 60), player, true, 1, 1); return label.text; }
+        Assert.Equal("1/60", Counted());
+        Set(host, "CraftFromChest", "ignorePrivateAreaCheck", true); Set(host, "CraftFromChest", "allowCraftingFromCarts", true);
+        Assert.Equal("49/60", Counted());
+        var gui = Gui(); AccessTools.Field(typeof(InventoryGui), "m_craftRecipe").SetValue(gui, Recipe(Host.Prefab("Club"), Needs(wood, 60)));
+        gui.DoCrafting(player);
+        Assert.Equal("Nearby materials changed or are unavailable. Try again.", Centre); Assert.Equal(new[] { 1, 2, 4, 8, 16, 32 }, chests.Select(c => c.GetInventory().CountItems("$Wood")));
+    }
 }
