@@ -159,4 +159,42 @@ public sealed class FoodMagicPlayerTests
         player.PickupPrefab(Host.Prefab("Stone", 500).gameObject, 400);
         Assert.False(player.IsEncumbered());
     }
+
+    // The Dead Raiser (quality 2) in the local player's hands: its cast is a projectile that raises two friendly skeletons.
+    static Player Necromancer(Host host)
+    {
+        var player = host.Spawn(); player.gameObject.AddComponent<PlayerController>();
+        var skeleton = new GameObject("Skeleton_Friendly", typeof(ZNetView)); skeleton.AddComponent<Humanoid>();
+        var raise = new GameObject("staff_skeleton_projectile").AddComponent<SpawnAbility>(); raise.m_spawnPrefab = new[] { skeleton, skeleton }; raise.m_preSpawnDelay = 0.1f;
+        var staff = Host.Prefab("StaffSkeleton", 1, ItemDrop.ItemData.ItemType.TwoHandedWeapon).m_itemData.m_shared; staff.m_name = "$item_staffskeleton";
+        staff.m_attack = new Attack { m_attackType = Attack.AttackType.Projectile, m_attackProjectile = raise.gameObject, m_attackStamina = 0f, m_projectileVel = 0f };
+        var item = player.PickupPrefab(ObjectDB.instance.GetItemPrefab("StaffSkeleton")); item.m_quality = 2; player.EquipItem(item);
+        return player;
+    }
+
+    static Humanoid[] Skeletons() => Object.FindObjectsByType<Humanoid>(FindObjectsSortMode.None).Where(h => h.name == "Skeleton_Friendly(Clone)").ToArray();
+
+    [Fact]
+    public void DeadRaiserSkeletonsGetTheLoadoutOfTheStaffsQualityTheirSpeedsAndDamage()
+    {
+        using var host = new Host("[Magic.Dead Raiser]\nSkeleton Walk Speed = 3\nSkeleton Run Speed = 9\nSkeleton Damage Multiplier = 200\n"); var player = Necromancer(host);
+        foreach (var name in new[] { "SwordIron", "MaceIron" }) Host.Prefab(name, 1, ItemDrop.ItemData.ItemType.OneHandedWeapon);
+        foreach (var name in new[] { "ShieldIronBuckler", "ShieldBanded" }) Host.Prefab(name, 1, ItemDrop.ItemData.ItemType.Shield);
+        Host.Prefab("ArmorIronChest", 1, ItemDrop.ItemData.ItemType.Chest); Host.Prefab("ArmorIronLegs", 1, ItemDrop.ItemData.ItemType.Legs); Host.Prefab("CapeLinen", 1, ItemDrop.ItemData.ItemType.Shoulder);
+        Host.Prefab("skeleton_sword2", 1, ItemDrop.ItemData.ItemType.OneHandedWeapon).m_itemData.m_shared.m_damages.m_slash = 20f;
+        StandIn.SetKey(KeyCode.Mouse0, true); Host.Frames(2); StandIn.SetKey(KeyCode.Mouse0, false); Host.Frames(40);
+        var skeletons = Skeletons(); Assert.Equal(2, skeletons.Length);
+        foreach (var skeleton in skeletons)
+        {
+            var zdo = skeleton.GetComponent<ZNetView>().GetZDO();
+            Assert.Equal(2, zdo.GetInt("lorrira.bettertweaks.summon.quality.v1".GetStableHashCode()));
+            Assert.Equal(player.GetPlayerID(), zdo.GetLong("lorrira.bettertweaks.summon.owner.v1".GetStableHashCode()));
+            Assert.Equal((3f, 9f), (skeleton.m_speed, skeleton.m_runSpeed));
+            var items = skeleton.GetInventory().GetAllItems();
+            Assert.Equal(new[] { "ArmorIronChest", "ArmorIronLegs", "CapeLinen" }, items.Skip(2).Select(i => i.m_dropPrefab.name));
+            Assert.Contains(items[0].m_dropPrefab.name, new[] { "SwordIron", "MaceIron" }); Assert.Contains(items[1].m_dropPrefab.name, new[] { "ShieldIronBuckler", "ShieldBanded" });
+            // The weapon fights with the skeleton sword's damage, doubled.
+            Assert.Equal(40f, items[0].m_shared.m_damages.m_slash);
+        }
+    }
 }

@@ -8,7 +8,7 @@ public class Humanoid : Character
 {
     public float m_perfectBlockStaminaDrain = 10f, m_blockStaminaDrain = 10f, m_attackSpeedFactorMovement = 0.2f, m_attackSpeedFactorRotation = 0.2f;
     public GameObject[] m_defaultItems = new GameObject[0];
-    protected Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
+    protected Inventory m_inventory;
     protected ItemData m_rightItem, m_leftItem, m_chestItem, m_legItem, m_helmetItem, m_shoulderItem, m_utilityItem, m_trinketItem, m_ammoItem, m_hiddenRightItem, m_hiddenLeftItem;
     protected HashSet<StatusEffect> m_equipmentStatusEffects = new HashSet<StatusEffect>();
     protected VisEquipment m_visEquipment;
@@ -16,7 +16,8 @@ public class Humanoid : Character
     protected bool m_currentAttackIsSecondary, m_blocking;
     protected float m_blockTimer = -1f, m_attackDrawTime;
 
-    protected override void Awake() { base.Awake(); m_visEquipment = GetComponent<VisEquipment>(); }
+    // Each character gets its own inventory when it wakes; a copy made by Instantiate shares none.
+    protected override void Awake() { base.Awake(); m_inventory = new Inventory("Inventory", null, 8, 4); m_visEquipment = GetComponent<VisEquipment>(); }
     protected virtual void OnDestroy() { }
     protected virtual void Start() { if (IsOwner()) GiveDefaultItems(); }
     protected virtual void ResetLoadedWeapon() { }
