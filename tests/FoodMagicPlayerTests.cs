@@ -197,4 +197,18 @@ public sealed class FoodMagicPlayerTests
             Assert.Equal(40f, items[0].m_shared.m_damages.m_slash);
         }
     }
+
+    [Fact]
+    public void UnsummoningDismissesTheSkeletonsAndGivesBackHalfTheirHealthCost()
+    {
+        using var host = new Host("[Magic.Dead Raiser]\nUnsummoning = true\nUnsummon Eitr Cost = 0\n"); var player = Necromancer(host);
+        var scene = new GameObject("_NetScene").AddComponent<ZNetScene>(); scene.m_prefabs.Add(ObjectDB.instance.GetItemPrefab("StaffSkeleton").GetComponent<ItemDrop>()
+            .m_itemData.m_shared.m_attack.m_attackProjectile.GetComponent<SpawnAbility>().m_spawnPrefab[0]);
+        player.GetCurrentWeapon().m_shared.m_attack.m_attackHealth = 30f;
+        StandIn.SetKey(KeyCode.Mouse0, true); Host.Frames(2); StandIn.SetKey(KeyCode.Mouse0, false); Host.Frames(40);
+        Assert.Equal(2, Skeletons().Length); Assert.Equal(70f, player.GetHealth());
+        // The secondary attack sends the dismissal to the skeletons' owner, which answers with 50% of their 30 health.
+        StandIn.SetKey(KeyCode.Mouse2, true); Host.Frames(2); StandIn.SetKey(KeyCode.Mouse2, false); Host.Frames(40);
+        Assert.Empty(Skeletons()); Assert.Equal(85f, player.GetHealth());
+    }
 }

@@ -13,7 +13,7 @@ public class Attack
     public AttackType m_attackType;
     public string m_attackAnimation = "", m_attackOriginJoint = "", m_drawAnimationState = "";
     public int m_attackRandomAnimations, m_attackChainLevels, m_projectiles = 1;
-    public float m_attackStamina = 20f, m_attackHeight = 1f, m_attackRange = 1.5f, m_attackOffset, m_attackAngle = 90f, m_attackRayWidth, m_forceMultiplier = 1f, m_reloadTime = 2f;
+    public float m_attackStamina = 20f, m_attackHeight = 1f, m_attackRange = 1.5f, m_attackOffset, m_attackAngle = 90f, m_attackRayWidth, m_forceMultiplier = 1f, m_reloadTime = 2f, m_attackHealth;
     public bool m_lowerDamagePerHit = true, m_bowDraw, m_pickaxeSpecial, m_requiresReload;
     public float m_projectileVel = 10f, m_projectileVelMin = 2f, m_projectileAccuracy = 10f, m_projectileAccuracyMin = 20f;
     public AnimationCurve m_drawVelocityCurve = AnimationCurve.Linear(0f, 0f, 1f, 1f);
@@ -50,7 +50,7 @@ public class Attack
     {
         if (m_done) return;
         m_time += dt;
-        if (!m_staminaUsed) { m_staminaUsed = true; m_character.UseStamina(GetAttackStamina()); }
+        if (!m_staminaUsed) { m_staminaUsed = true; m_character.UseStamina(GetAttackStamina()); m_character.UseHealth(m_attackHealth); }
         // Without animations, the attack's events come at fixed times of its one second: the hit at 0.5, the
         // model's trail-off at 0.6 and its chain window at 0.7.
         if (!m_triggered && m_time >= 0.5f) { m_triggered = true; m_character.OnAttackTrigger(); }
