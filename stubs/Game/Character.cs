@@ -28,7 +28,6 @@ public class Character : MonoBehaviour, IDestructible
         Transform visual = transform.Find("Visual");
         m_visual = visual ? visual.gameObject : gameObject;
         m_seman = new SEMan(this, m_nview);
-        if (IsOwner()) Zdo.Set(ZDOVars.s_maxHealth, m_health);
     }
 
     protected virtual void FixedUpdate()

@@ -19,7 +19,8 @@ public class Humanoid : Character
     // Each character gets its own inventory when it wakes; a copy made by Instantiate shares none.
     protected override void Awake() { base.Awake(); m_inventory = new Inventory("Inventory", null, 8, 4); m_visEquipment = GetComponent<VisEquipment>(); }
     protected virtual void OnDestroy() { }
-    protected virtual void Start() { if (IsOwner()) GiveDefaultItems(); }
+    // The owner records the character's health in its ZDO and hands out its default items.
+    protected virtual void Start() { if (IsOwner()) { SetHealth(GetHealth()); GiveDefaultItems(); } }
     protected virtual void ResetLoadedWeapon() { }
     protected virtual bool IsWeaponLoaded() => true;
 
