@@ -260,4 +260,65 @@ public sealed class ChestsStationsTests : IDisposable
         gui.DoCrafting(player);
         Assert.Equal("Nearby materials changed or are unavailable. Try again.", Centre); Assert.Equal(new[] { 1, 2, 4, 8, 16, 32 }, chests.Select(c => c.GetInventory().CountItems("$Wood")));
     }
+
+    /// <summary>
+    /// The inventory window with the armor badge that the can is cloned from, and the game's audio mixer.
+    /// </summary>
+    static InventoryGui RecyclingGui()
+    {
+        var mixer = new UnityEngine.Audio.AudioMixer(); mixer.AddGroup("GUI"); new GameObject("AudioMan").AddComponent<AudioMan>().m_masterMixer = mixer;
+        var gui = Gui(); gui.m_player = (RectTransform)new GameObject("Player", typeof(RectTransform)).transform;
+        gui.m_splitDialog = new GameObject("split").AddComponent<InventoryGui.SplitDialog>(); gui.m_splitDialog.gameObject.SetActive(false); gui.m_variantDialog = new GameObject("variant").AddComponent<InventoryGui.VariantDialog>(); gui.m_variantDialog.gameObject.SetActive(false);
+        var badge = new GameObject("Armor", typeof(RectTransform)).transform; badge.SetParent(gui.m_player, false);
+        new GameObject("armor_icon", typeof(RectTransform)).AddComponent<UnityEngine.UI.Image>().transform.SetParent(badge, false);
+        new GameObject("ac_text", typeof(RectTransform)).AddComponent<TMPro.TextMeshProUGUI>().transform.SetParent(badge, false);
+        return gui;
+    }
+
+    /// <summary>
+    /// Picks the item up from its cell (Split takes half) and presses the discard hotkey.
+    /// </summary>
+    static void Discard(InventoryGui gui, ItemDrop.ItemData item, InventoryGrid.Modifier pick = InventoryGrid.Modifier.Select)
+    {
+        Host.Frames(1); gui.m_playerGrid.m_onSelected(gui.m_playerGrid, item, item.m_gridPos, pick); Host.Frames(1);
+        StandIn.SetKey(KeyCode.Delete, true); Host.Frames(2); StandIn.SetKey(KeyCode.Delete, false); gui.Hide(); gui.Show(null); Host.Frames(1);
+    }
+
+    [Fact]
+    public void TheHotkeyAndTheCanRecycleTheDraggedItemByThePlan()
+    {
+        using var host = new Host("[Recycling]\nEnabled = true\n"); var player = Enter(host);
+        var bronze = Host.Prefab("Bronze", 30); var wood = Host.Prefab("Wood", 50); var sword = Host.Prefab("SwordBronze", 1, ItemDrop.ItemData.ItemType.OneHandedWeapon);
+        Recipe(sword, Needs(bronze, 8), Needs(wood, 2));
+        var gui = RecyclingGui();
+        var item = sword.m_itemData.Clone(); player.GetInventory().AddItem(item); Host.Frames(1);
+        gui.m_playerGrid.m_onSelected(gui.m_playerGrid, item, item.m_gridPos, InventoryGrid.Modifier.Select); Host.Frames(1);
+        var can = gui.m_player.Find("Trash");
+        Assert.Equal("Recycle 1 $SwordBronze\nReturns:\n4 $Bronze\n1 $Wood", can.GetComponent<UITooltip>().m_text);
+        StandIn.SetKey(KeyCode.Delete, true); Host.Frames(2);
+        Assert.Equal("Item Recycled", Centre); Assert.Equal(new[] { "$Bronze 4", "$Wood 1" }, player.GetInventory().GetAllItems().Select(i => i.m_shared.m_name + " " + i.m_stack));
+    }
+
+    [Fact]
+    public void RecyclingRefundsWholeCraftsOnlyAndChangesNothingWhenRefundsDoNotFitOrTheIngredientIsUnknown()
+    {
+        using var host = new Host("[Recycling]\nEnabled = true\n"); var player = Enter(host); var inventory = player.GetInventory();
+        var bronze = Host.Prefab("Bronze", 30); var wood = Host.Prefab("Wood", 50); var sword = Host.Prefab("SwordBronze", 1, ItemDrop.ItemData.ItemType.OneHandedWeapon);
+        var arrow = Host.Prefab("ArrowWood", 100); var bait = Host.Prefab("Bait", 20); var stone = Host.Prefab("Stone");
+        Recipe(sword, Needs(bronze, 8), Needs(wood, 2)); Recipe(arrow, Needs(wood, 8)).m_amount = 20; Recipe(bait, Needs(wood, 1), Needs(stone, 1)).m_requireOnlyOneIngredient = true;
+        var gui = RecyclingGui();
+        ItemDrop.ItemData Add(ItemDrop prefab, int stack) { var item = prefab.m_itemData.Clone(); item.m_stack = stack; inventory.AddItem(item); return item; }
+        var items = new[] { Add(sword, 1), Add(arrow, 50), Add(bait, 5) }.Concat(Enumerable.Range(0, 29).Select(_ => Add(stone, 1))).ToList();
+        string Held() => string.Join(",", inventory.GetAllItems().Select(i => i.m_shared.m_name + " " + i.m_stack + " " + i.m_gridPos));
+        var before = Held();
+        Discard(gui, items[0]);
+        Assert.Equal("Not enough inventory space for recycling refunds", Centre); Assert.Equal(before, Held());
+        Discard(gui, items[2]);
+        Assert.Equal("The ingredient used for this recipe is unknown; this item cannot be recycled.", Centre); Assert.Equal(before, Held());
+        Discard(gui, items[3]);
+        Assert.Equal("Item Deleted", Centre); Assert.DoesNotContain(items[3], inventory.GetAllItems()); Assert.Equal(0, inventory.CountItems("$Wood"));
+        // 25 of a recipe that yields 20 is one whole craft.
+        Discard(gui, items[1], InventoryGrid.Modifier.Split);
+        Assert.Equal("Item Recycled", Centre); Assert.Equal(25, items[1].m_stack); Assert.Equal(4, inventory.CountItems("$Wood"));
+    }
 }
