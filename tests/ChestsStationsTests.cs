@@ -47,16 +47,7 @@ public sealed class ChestsStationsTests : IDisposable
         ObjectDB.instance.m_recipes.Add(recipe); return recipe;
     }
 
-    /// <summary>
-    /// The game's inventory window, its grids and badges set before it wakes as the game's scene holds them.
-    /// </summary>
-    static InventoryGui Gui()
-    {
-        var body = new GameObject("InventoryGui"); body.SetActive(false); var gui = body.AddComponent<InventoryGui>();
-        gui.m_playerGrid = new GameObject("PlayerGrid").AddComponent<InventoryGrid>(); gui.m_containerGrid = new GameObject("ContainerGrid").AddComponent<InventoryGrid>();
-        gui.m_container = new GameObject("Container", typeof(RectTransform)).GetComponent<RectTransform>();
-        body.SetActive(true); gui.Show(null); return gui;
-    }
+    static InventoryGui Gui() { var gui = InventoryGui.Create(); gui.Show(null); return gui; }
 
     [Fact]
     public void CraftingCountsNearbyChestsAndSpendsFromOwnedOnesAfterTheHandOver()
@@ -262,16 +253,12 @@ public sealed class ChestsStationsTests : IDisposable
     }
 
     /// <summary>
-    /// The inventory window with the armor badge that the can is cloned from, and the game's audio mixer.
+    /// The inventory window and the game's audio mixer, which the can plays through.
     /// </summary>
     static InventoryGui RecyclingGui()
     {
         var mixer = new UnityEngine.Audio.AudioMixer(); mixer.AddGroup("GUI"); new GameObject("AudioMan").AddComponent<AudioMan>().m_masterMixer = mixer;
-        var gui = Gui(); gui.m_player = (RectTransform)new GameObject("Player", typeof(RectTransform)).transform;
-        gui.m_splitDialog = new GameObject("split").AddComponent<InventoryGui.SplitDialog>(); gui.m_splitDialog.gameObject.SetActive(false); gui.m_variantDialog = new GameObject("variant").AddComponent<InventoryGui.VariantDialog>(); gui.m_variantDialog.gameObject.SetActive(false);
-        var badge = new GameObject("Armor", typeof(RectTransform)).transform; badge.SetParent(gui.m_player, false);
-        new GameObject("armor_icon", typeof(RectTransform)).AddComponent<UnityEngine.UI.Image>().transform.SetParent(badge, false);
-        new GameObject("ac_text", typeof(RectTransform)).AddComponent<TMPro.TextMeshProUGUI>().transform.SetParent(badge, false);
+        var gui = Gui();
         return gui;
     }
 
@@ -290,13 +277,16 @@ public sealed class ChestsStationsTests : IDisposable
         using var host = new Host("[Recycling]\nEnabled = true\n"); var player = Enter(host);
         var bronze = Host.Prefab("Bronze", 30); var wood = Host.Prefab("Wood", 50); var sword = Host.Prefab("SwordBronze", 1, ItemDrop.ItemData.ItemType.OneHandedWeapon);
         Recipe(sword, Needs(bronze, 8), Needs(wood, 2));
-        var gui = RecyclingGui();
-        var item = sword.m_itemData.Clone(); player.GetInventory().AddItem(item); Host.Frames(1);
-        gui.m_playerGrid.m_onSelected(gui.m_playerGrid, item, item.m_gridPos, InventoryGrid.Modifier.Select); Host.Frames(1);
-        var can = gui.m_player.Find("Trash");
+        var gui = RecyclingGui(); var first = sword.m_itemData.Clone(); var second = sword.m_itemData.Clone(); player.GetInventory().AddItem(first); player.GetInventory().AddItem(second);
+        Discard(gui, first);
+        Assert.Equal("Item Recycled", Centre); Assert.Equal(new[] { "$SwordBronze 1", "$Bronze 4", "$Wood 1" }, player.GetInventory().GetAllItems().Select(i => i.m_shared.m_name + " " + i.m_stack));
+        // The player drags the other sword from its cell and lets it go over the can.
+        var can = gui.m_player.Find("Trash"); var cell = gui.m_playerGrid.transform.GetChild(2);
+        StandIn.SetMousePosition(((RectTransform)cell).position + new Vector3(32, -32, 0)); StandIn.SetKey(KeyCode.Mouse0, true); Host.Frames(1);
+        StandIn.SetMousePosition(can.Find("ButtonCanvas").position); Host.Frames(2);
         Assert.Equal("Recycle 1 $SwordBronze\nReturns:\n4 $Bronze\n1 $Wood", can.GetComponent<UITooltip>().m_text);
-        StandIn.SetKey(KeyCode.Delete, true); Host.Frames(2);
-        Assert.Equal("Item Recycled", Centre); Assert.Equal(new[] { "$Bronze 4", "$Wood 1" }, player.GetInventory().GetAllItems().Select(i => i.m_shared.m_name + " " + i.m_stack));
+        StandIn.SetKey(KeyCode.Mouse0, false); Host.Frames(1);
+        Assert.Equal(new[] { "$Bronze 8", "$Wood 2" }, player.GetInventory().GetAllItems().Select(i => i.m_shared.m_name + " " + i.m_stack));
     }
 
     [Fact]

@@ -30,7 +30,7 @@ public class InventoryGui : MonoBehaviour
 
     // The game's scene holds this window under its screen-space canvas. Create builds the same tree for a host: the canvas
     // with its event system, the player, crafting, info and container panels with their backgrounds, grids, labels and
-    // buttons, inactive while the fields are set and then woken as a scene load wakes it.
+    // buttons and the armor badge, inactive while the fields are set and then woken as a scene load wakes it.
     public static InventoryGui Create()
     {
         var canvas = new GameObject("GUI", typeof(RectTransform), typeof(EventSystem)).transform as RectTransform;
@@ -44,7 +44,8 @@ public class InventoryGui : MonoBehaviour
         gui.m_container = Panel("Container", rect, new Vector2(540, -520), new Vector2(600, 380));
         gui.m_playerName = Node<TextMeshProUGUI>("Name", gui.m_player, new Vector2(20, -4), new Vector2(300, 30));
         gui.m_weight = Node<TextMeshProUGUI>("Weight", gui.m_player, new Vector2(400, -4), new Vector2(80, 30));
-        gui.m_armor = Node<TextMeshProUGUI>("Armor", gui.m_player, new Vector2(500, -4), new Vector2(80, 30));
+        var armor = Node<RectTransform>("Armor", gui.m_player, new Vector2(500, -4), new Vector2(80, 30)); Node<Image>("armor_icon", armor, Vector2.zero, new Vector2(30, 30));
+        gui.m_armor = Node<TextMeshProUGUI>("ac_text", armor, new Vector2(30, 0), new Vector2(50, 30));
         gui.m_playerGrid = Grid("PlayerGrid", gui.m_player); gui.m_containerGrid = Grid("ContainerGrid", gui.m_container);
         gui.m_craftButton = Node<Button>("Craft", gui.m_crafting, new Vector2(20, -580), new Vector2(200, 40), typeof(Image));
         gui.m_takeAllButton = Node<Button>("TakeAll", gui.m_container, new Vector2(380, -4), new Vector2(200, 30), typeof(Image), typeof(ButtonSfx));

@@ -91,8 +91,8 @@ namespace UnityEngine.EventSystems
 
     void Update()
     {
-      Vector2 at = Input.mousePosition; GameObject over = null;
-      foreach (var root in Object.live.Values.OfType<GameObject>().Where(g => g.tr.p is null).ToArray()) Raycast(root.tr, at, ref over);
+      Vector2 at = Input.mousePosition; GameObject over = null; int top = int.MinValue;
+      foreach (var root in Object.live.Values.OfType<GameObject>().Where(g => g.tr.p is null).ToArray()) Raycast(root.tr, at, ref over, ref top);
       for (int b = 0; b < pressed.Length; b++)
       {
         var data = pressed[b];
@@ -114,11 +114,13 @@ namespace UnityEngine.EventSystems
         pressed[b] = null;
       }
     }
-    static void Raycast(Transform t, Vector2 at, ref GameObject over)
+    // A canvas with override sorting draws its graphics in its own order, above those of lower orders.
+    static void Raycast(Transform t, Vector2 at, ref GameObject over, ref int top, int order = 0)
     {
       if (!t.go.activeInHierarchy) return;
-      if (t is RectTransform r && t.go.comps.Any(c => c is UI.Graphic g && g.raycastTarget && g.enabled) && RectTransformUtility.RectangleContainsScreenPoint(r, at)) over = t.go;
-      foreach (var k in t.kids.ToArray()) Raycast(k, at, ref over);
+      if (t.go.comps.FirstOrDefault(c => c is Canvas) is Canvas canvas && canvas.overrideSorting) order = canvas.sortingOrder;
+      if (t is RectTransform r && order >= top && t.go.comps.Any(c => c is UI.Graphic g && g.raycastTarget && g.enabled) && RectTransformUtility.RectangleContainsScreenPoint(r, at)) { over = t.go; top = order; }
+      foreach (var k in t.kids.ToArray()) Raycast(k, at, ref over, ref top, order);
     }
     static bool Receives<T>(Component c) => c is T && (!(c is Behaviour b) || b.isActiveAndEnabled);
     static GameObject Handler<T>(GameObject over)
