@@ -47,16 +47,7 @@ public sealed class ChestsStationsTests : IDisposable
         ObjectDB.instance.m_recipes.Add(recipe); return recipe;
     }
 
-    /// <summary>
-    /// The game's inventory window, its grids and badges set before it wakes as the game's scene holds them.
-    /// </summary>
-    static InventoryGui Gui()
-    {
-        var body = new GameObject("InventoryGui"); body.SetActive(false); var gui = body.AddComponent<InventoryGui>();
-        gui.m_playerGrid = new GameObject("PlayerGrid").AddComponent<InventoryGrid>(); gui.m_containerGrid = new GameObject("ContainerGrid").AddComponent<InventoryGrid>();
-        gui.m_container = new GameObject("Container", typeof(RectTransform)).GetComponent<RectTransform>();
-        body.SetActive(true); gui.Show(null); return gui;
-    }
+    static InventoryGui Gui() { var gui = InventoryGui.Create(); gui.Show(null); return gui; }
 
     [Fact]
     public void CraftingCountsNearbyChestsAndSpendsFromOwnedOnesAfterTheHandOver()
@@ -259,5 +250,65 @@ public sealed class ChestsStationsTests : IDisposable
         var gui = Gui(); AccessTools.Field(typeof(InventoryGui), "m_craftRecipe").SetValue(gui, Recipe(Host.Prefab("Club"), Needs(wood, 60)));
         gui.DoCrafting(player);
         Assert.Equal("Nearby materials changed or are unavailable. Try again.", Centre); Assert.Equal(new[] { 1, 2, 4, 8, 16, 32 }, chests.Select(c => c.GetInventory().CountItems("$Wood")));
+    }
+
+    /// <summary>
+    /// The inventory window and the game's audio mixer, which the can plays through.
+    /// </summary>
+    static InventoryGui RecyclingGui()
+    {
+        var mixer = new UnityEngine.Audio.AudioMixer(); mixer.AddGroup("GUI"); new GameObject("AudioMan").AddComponent<AudioMan>().m_masterMixer = mixer;
+        var gui = Gui();
+        return gui;
+    }
+
+    /// <summary>
+    /// Picks the item up from its cell (Split takes half) and presses the discard hotkey.
+    /// </summary>
+    static void Discard(InventoryGui gui, ItemDrop.ItemData item, InventoryGrid.Modifier pick = InventoryGrid.Modifier.Select)
+    {
+        Host.Frames(1); gui.m_playerGrid.m_onSelected(gui.m_playerGrid, item, item.m_gridPos, pick); Host.Frames(1);
+        StandIn.SetKey(KeyCode.Delete, true); Host.Frames(2); StandIn.SetKey(KeyCode.Delete, false); gui.Hide(); gui.Show(null); Host.Frames(1);
+    }
+
+    [Fact]
+    public void TheHotkeyAndTheCanRecycleTheDraggedItemByThePlan()
+    {
+        using var host = new Host("[Recycling]\nEnabled = true\n"); var player = Enter(host);
+        var bronze = Host.Prefab("Bronze", 30); var wood = Host.Prefab("Wood", 50); var sword = Host.Prefab("SwordBronze", 1, ItemDrop.ItemData.ItemType.OneHandedWeapon);
+        Recipe(sword, Needs(bronze, 8), Needs(wood, 2));
+        var gui = RecyclingGui(); var first = sword.m_itemData.Clone(); var second = sword.m_itemData.Clone(); player.GetInventory().AddItem(first); player.GetInventory().AddItem(second);
+        Discard(gui, first);
+        Assert.Equal("Item Recycled", Centre); Assert.Equal(new[] { "$SwordBronze 1", "$Bronze 4", "$Wood 1" }, player.GetInventory().GetAllItems().Select(i => i.m_shared.m_name + " " + i.m_stack));
+        // The player drags the other sword from its cell and lets it go over the can.
+        var can = gui.m_player.Find("Trash"); var cell = gui.m_playerGrid.transform.GetChild(2);
+        StandIn.SetMousePosition(((RectTransform)cell).position + new Vector3(32, -32, 0)); StandIn.SetKey(KeyCode.Mouse0, true); Host.Frames(1);
+        StandIn.SetMousePosition(can.Find("ButtonCanvas").position); Host.Frames(2);
+        Assert.Equal("Recycle 1 $SwordBronze\nReturns:\n4 $Bronze\n1 $Wood", can.GetComponent<UITooltip>().m_text);
+        StandIn.SetKey(KeyCode.Mouse0, false); Host.Frames(1);
+        Assert.Equal(new[] { "$Bronze 8", "$Wood 2" }, player.GetInventory().GetAllItems().Select(i => i.m_shared.m_name + " " + i.m_stack));
+    }
+
+    [Fact]
+    public void RecyclingRefundsWholeCraftsOnlyAndChangesNothingWhenRefundsDoNotFitOrTheIngredientIsUnknown()
+    {
+        using var host = new Host("[Recycling]\nEnabled = true\n"); var player = Enter(host); var inventory = player.GetInventory();
+        var bronze = Host.Prefab("Bronze", 30); var wood = Host.Prefab("Wood", 50); var sword = Host.Prefab("SwordBronze", 1, ItemDrop.ItemData.ItemType.OneHandedWeapon);
+        var arrow = Host.Prefab("ArrowWood", 100); var bait = Host.Prefab("Bait", 20); var stone = Host.Prefab("Stone");
+        Recipe(sword, Needs(bronze, 8), Needs(wood, 2)); Recipe(arrow, Needs(wood, 8)).m_amount = 20; Recipe(bait, Needs(wood, 1), Needs(stone, 1)).m_requireOnlyOneIngredient = true;
+        var gui = RecyclingGui();
+        ItemDrop.ItemData Add(ItemDrop prefab, int stack) { var item = prefab.m_itemData.Clone(); item.m_stack = stack; inventory.AddItem(item); return item; }
+        var items = new[] { Add(sword, 1), Add(arrow, 50), Add(bait, 5) }.Concat(Enumerable.Range(0, 29).Select(_ => Add(stone, 1))).ToList();
+        string Held() => string.Join(",", inventory.GetAllItems().Select(i => i.m_shared.m_name + " " + i.m_stack + " " + i.m_gridPos));
+        var before = Held();
+        Discard(gui, items[0]);
+        Assert.Equal("Not enough inventory space for recycling refunds", Centre); Assert.Equal(before, Held());
+        Discard(gui, items[2]);
+        Assert.Equal("The ingredient used for this recipe is unknown; this item cannot be recycled.", Centre); Assert.Equal(before, Held());
+        Discard(gui, items[3]);
+        Assert.Equal("Item Deleted", Centre); Assert.DoesNotContain(items[3], inventory.GetAllItems()); Assert.Equal(0, inventory.CountItems("$Wood"));
+        // 25 of a recipe that yields 20 is one whole craft.
+        Discard(gui, items[1], InventoryGrid.Modifier.Split);
+        Assert.Equal("Item Recycled", Centre); Assert.Equal(25, items[1].m_stack); Assert.Equal(4, inventory.CountItems("$Wood"));
     }
 }
