@@ -185,4 +185,69 @@ public sealed class SlotPanelTests
         player.UnequipItem(arrows, false); bag.AddItem(Item("Stone", ItemType.Material));
         Assert.Same(arrows, player.GetAmmoItem());
     }
+
+    [Fact]
+    public void ACellPrefabWithoutItsElementDisablesThePanelOnceWithAWarning()
+    {
+        using var host = new Host(Slots);
+        host.Spawn(); var gui = InventoryGui.Create();
+        Object.Destroy(gui.m_playerGrid.m_elementPrefab.GetComponent<InventoryElement>());
+        gui.Show(null); Host.Frames(3);
+        Assert.Single(host.Log, l => l == "Warning: Native slot panel disabled: Native inventory cell is unavailable.");
+        Assert.False(gui.m_player.Find("BetterTweaks slots").gameObject.activeSelf);
+    }
+
+    [Fact]
+    public void RecoveredStacksArePagedScrolledWithoutTheDragKeyAndTakenBackByAClick()
+    {
+        using var host = new Host(Slots + "[Equipment.Equipment Panel]\nEquipment Panel Draggable = true\nEquipment Panel Drag Key = LeftAlt\n");
+        var player = host.Spawn(); var bag = player.GetInventory(); var stone = Host.Prefab("Stone", 1, ItemType.Material).m_itemData;
+        for (int i = 0; i < 32; i++) bag.AddItem(stone.Clone(), new Vector2i(i % 8, i / 8));
+        // Thirteen stacks left in the unused hidden cells by an older layout find no free visible cell when saving.
+        foreach (var x in new[] { 6, 7, 0, 1, 2, 3, 4, 5, 6, 7, 5, 6, 7 }.Select((x, i) => (x, y: i < 2 ? 4 : i < 10 ? 6 : 7)))
+        { var lost = stone.Clone(); lost.m_gridPos = new Vector2i(x.x, x.y); bag.GetAllItems().Add(lost); }
+        player.Save(new ZPackage());
+        var gui = InventoryGui.Create(); gui.Show(null); Host.Frames(2);
+        var root = gui.m_player.Find("BetterTweaks slots"); var content = (RectTransform)root.GetComponentsInChildren<RectTransform>().First(r => r.name == "Slots content");
+        var heading = content.Find("Recovery heading").GetComponent<TMPro.TMP_Text>();
+        Assert.Equal("Recovery: 13 stacks · 1/2", heading.text);
+        // Alt is not held, so the drag scrolls the taller content up instead of moving the panel.
+        Drag(At(root.Find("Equipment panel"), .98f, .5f), new Vector2(0, 100));
+        Assert.Equal(Vector2.zero, Plugin.Settings.Get<Vector2>("Equipment.Equipment Panel", "Equipment Panel Position"));
+        Assert.Equal(100, content.anchoredPosition.y);
+        Click(At(content.Find("Next"))); Host.Frames(1);
+        Assert.Equal("Recovery: 13 stacks · 2/2", heading.text);
+        bag.RemoveItem(bag.GetItemAt(5, 3));
+        Click(At(content.GetComponentsInChildren<InventoryElement>().First(e => e.name == "Recovery cell").transform)); Host.Frames(1);
+        Assert.Equal("Recovery: 12 stacks · 1/1", heading.text);
+        Assert.NotNull(bag.GetItemAt(5, 3));
+    }
+
+    [Fact]
+    public void ASwapIntoASlotGivesEachItemTheAssignmentWhereItLands()
+    {
+        using var host = new Host(Slots);
+        var (player, gui) = Open(host); var bag = player.GetInventory();
+        var worn = Item("HelmetBronze", ItemType.Helmet); var other = Item("HelmetLeather", ItemType.Helmet);
+        bag.AddItem(worn); bag.AddItem(other, new Vector2i(2, 1)); Host.Frames(1);
+        Assert.Equal(new Vector2i(0, 5), worn.m_gridPos);
+        Click(At(Cell(gui.m_playerGrid, 2, 1))); Click(At(Slot(gui, "Helmet")));
+        Assert.Equal(new Vector2i(0, 5), other.m_gridPos); Assert.Equal("Helmet", other.m_customData["bettertweaks_slot"]);
+        Assert.Equal(new Vector2i(2, 1), worn.m_gridPos); Assert.False(worn.m_customData.ContainsKey("bettertweaks_slot"));
+        Assert.True(player.IsItemEquiped(other));
+    }
+
+    [Fact]
+    public void ItemsMadeByNameForAFullBagAreDroppedInFullStacks()
+    {
+        using var host = new Host();
+        var player = host.Spawn(); var bag = player.GetInventory(); var stone = Host.Prefab("Stone", 1, ItemType.Material).m_itemData;
+        var wood = Host.Prefab("Wood", 50, ItemType.Material);
+        for (int i = 0; i < 32; i++) bag.AddItem(stone.Clone(), new Vector2i(i % 8, i / 8));
+        Assert.NotNull(bag.AddItem("Wood", 120, 1, 0, 0, "", new Vector2i(-1, -1), false, false, true));
+        Assert.Equal(new[] { 20, 50, 50 }, Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Where(d => d != wood && d.m_itemData.m_shared.m_name == "$Wood").Select(d => d.m_itemData.m_stack).Order());
+        Assert.Null(bag.AddItem("Nothing", 5, 1, 0, 0, "", new Vector2i(-1, -1), false, false, true));
+        Assert.Null(bag.AddItem("Wood", 0, 1, 0, 0, "", new Vector2i(-1, -1), false, false, true));
+        Assert.Equal(32, bag.NrOfItems());
+    }
 }

@@ -27,7 +27,7 @@ public class InventoryGrid : MonoBehaviour
         while (m_elementPrefab != null && m_elements.Count < m_width * m_height)
         {
             var pos = new Vector2i(m_elements.Count % m_width, m_elements.Count / m_width);
-            var element = Instantiate(m_elementPrefab, transform); element.SetActive(true); element.GetComponent<InventoryElement>().Initialize(pos.x, pos.y);
+            var element = Instantiate(m_elementPrefab, transform); element.SetActive(true);
             ((RectTransform)element.transform).anchoredPosition = new Vector2(pos.x * 70, -pos.y * 70);
             var input = element.GetComponent<UIInputHandler>();
             input.m_onLeftDown = _ => m_onSelected?.Invoke(this, m_inventory.GetItemAt(pos.x, pos.y), pos, ZInput.GetKey(KeyCode.LeftShift) ? Modifier.Split : ZInput.GetKey(KeyCode.LeftControl) ? Modifier.Move : Modifier.Select);
