@@ -125,6 +125,9 @@ public sealed class SlotPanelTests
         Assert.Equal(Vector2.zero, Plugin.Settings.Get<Vector2>("Equipment.Container Window", "Container Position"));
         // Automatic again: back up to 12 below the bag, where it was dragged across.
         Assert.Equal(new Vector2(340, -492), window.anchoredPosition);
+        // When the GUI is destroyed the window gets its own place back and loses the handle.
+        var handle = window.GetComponent<BetterTweaks.Services.ContainerWindowDrag>(); Object.Destroy(gui.gameObject);
+        Assert.Equal(new Vector2(540, -520), window.anchoredPosition); Assert.False(handle);
     }
 
     [Fact]
