@@ -179,4 +179,57 @@ public sealed class ArcheryTests
         Assert.False(remote.GetComponent<BowDrawDriver>().Drawing);
         Assert.Equal(0f, Quaternion.Angle(Quaternion.Euler(0f, 0f, 20f), Bone(remote, "LeftForeArm").localRotation), 1);
     }
+
+    [Fact]
+    public void OnlyABowsDrawAndShotAreAdjusted()
+    {
+        using var host = new Host("[Archery]\nArrow Velocity Multiplier = 150\nImproved Draw Time = true\n"); var player = Archer(host);
+        // A drawn weapon that is not a bow keeps the game's draw time and speed.
+        player.GetCurrentWeapon().m_shared.m_itemType = ItemDrop.ItemData.ItemType.TwoHandedWeapon;
+        StandIn.SetKey(KeyCode.Mouse0, true); Host.Frames(40);
+        Assert.Equal(0.4f, player.GetAttackDrawPercentage(), 2);
+        var arrow = Assert.Single(Shoot(70)); var from = arrow.transform.position; Host.Frames(1);
+        Assert.Equal(60f, (arrow.transform.position - from).magnitude / 0.02f, 2);
+    }
+
+    [Fact]
+    public void BowVisualsNeedTheSettingAllThirteenBonesAndAString()
+    {
+        using (var host = new Host())
+        {
+            var player = Archer(host, true); Host.Frames(2); var bow = Bone(player, "attach(Clone)");
+            StandIn.SetKey(KeyCode.Mouse0, true); Host.Frames(20);
+            // Off: the game's strung bow, no halves shown and the animator's pose.
+            Assert.Equal("bow", bow.GetComponent<MeshFilter>().sharedMesh.name); Assert.False(bow.Find("bowstring_lower").gameObject.activeSelf);
+            Assert.Equal(0f, Quaternion.Angle(Quaternion.Euler(0f, 0f, 20f), Bone(player, "LeftForeArm").localRotation), 1);
+        }
+        using (var host = new Host("[Archery]\nDynamic Vertical Bow Aiming = true\n"))
+        {
+            var player = Archer(host, true); Object.DestroyImmediate(Bone(player, "Neck").gameObject);
+            ObjectDB.instance.GetItemPrefab("Bow").transform.Find("attach").GetComponent<MeshFilter>().sharedMesh.triangles = new[] { 0, 1, 2 };
+            Host.Frames(2);
+            Assert.Contains("Error: Bow animation binding failed: 11/13 rendered body bones found.", host.Log);
+            Assert.Contains("Info: No bowstring geometry found in mesh bow.", host.Log);
+            Assert.Equal("bow", Bone(player, "attach(Clone)").GetComponent<MeshFilter>().sharedMesh.name);
+        }
+    }
+
+    [Fact]
+    public void ARemoteArcherReadsTheFirstStateVersionAndFallsBackFromABadOne()
+    {
+        using var host = new Host("[Archery]\nDynamic Vertical Bow Aiming = true\n"); var player = Archer(host);
+        var remote = host.Spawn("Remote"); Model(remote); Player.m_localPlayer = player; var zdo = remote.GetComponent<ZNetView>().GetZDO();
+        zdo.SetOwner(ZDOMan.GetSessionID() + 1); remote.EquipItem(remote.PickupPrefab(ObjectDB.instance.GetItemPrefab("Bow"))); Host.Frames(2);
+        var driver = remote.GetComponent<BowDrawDriver>(); int bow = "Bow".GetStableHashCode();
+        // Version 1 has no yaw: "1|bow|ammo|pitch×10|charge×1000|drawing|cycle|shot cycle".
+        zdo.Set(BowDrawDriver.NetworkKey, $"1|{bow}|0|0|1000|1|3|-1"); Host.Frames(2);
+        Assert.True(driver.Drawing);
+        // A pitch past 90° is refused, and so is another bow: the game's own draw flag (unset) decides.
+        zdo.Set(BowDrawDriver.NetworkKey, $"2|{bow}|0|901|1000|1|3|-1|0"); Host.Frames(2);
+        Assert.False(driver.Drawing);
+        zdo.Set(BowDrawDriver.NetworkKey, $"2|{bow + 1}|0|0|1000|1|3|-1|0"); Host.Frames(2);
+        Assert.False(driver.Drawing);
+        zdo.Set(BowDrawDriver.NetworkKey, $"2|{bow}|0|0|1000|1|3|-1|0"); Host.Frames(2);
+        Assert.True(driver.Drawing);
+    }
 }
