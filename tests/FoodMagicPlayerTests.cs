@@ -42,6 +42,18 @@ public sealed class FoodMagicPlayerTests
     }
 
     [Fact]
+    public void ALoadedFoodKeepsTheShareLeftOfTheDurationItWasSavedWith()
+    {
+        using var host = new Host(); var player = host.Spawn();
+        var meat = Consumable("CookedMeat", 30f, 1200f); new GameObject("_NetScene").AddComponent<ZNetScene>();
+        Assert.True(Eat(player, meat)); var saved = new ZPackage(); player.Save(saved);
+        // Saved with all 1200 s of 1200 left; loaded once the food lasts half as long, all of its 600 s are left.
+        host.Plugin.Config.Bind(new ConfigDefinition("Food", "foodDurationMultiplier"), 100f, null).BoxedValue = 50f;
+        var again = host.Spawn(); again.Load(new ZPackage(saved.GetArray()));
+        Assert.Equal(600f, again.GetFoods().Single().m_time);
+    }
+
+    [Fact]
     public void DisabledDegradationKeepsAFoodsFullValuesUntilItRunsOut()
     {
         using var host = new Host("[Food]\ndisableFoodDegradation = true\n"); var player = host.Spawn();
