@@ -139,7 +139,8 @@ public sealed class SlotPanelTests
         var wood = Item("Wood", ItemType.Material, 40, 50); bag.AddItem(wood, new Vector2i(0, 0));
         var stored = wood.Clone(); stored.m_stack = 30; box.AddItem(stored, new Vector2i(0, 0));
         // Stack all tops the chest's 30 up to 50 and starts a stack of 20 beside it.
-        Assert.Equal(40, box.StackAll(bag, true));
+        var hud = new GameObject("MessageHud").AddComponent<MessageHud>();
+        Assert.Equal(40, box.StackAll(bag, true)); Assert.Equal("$msg_stackall 40", hud.m_centerMessage);
         Assert.Equal(new[] { 50, 20 }, box.GetAllItems().Select(i => i.m_stack));
         Assert.Empty(bag.GetAllItems());
         // Take all: the helmet goes to its slot, each wood stack whole into the bag.
@@ -252,5 +253,18 @@ public sealed class SlotPanelTests
         Assert.Null(bag.AddItem("Nothing", 5, 1, 0, 0, "", new Vector2i(-1, -1), false, false, true));
         Assert.Null(bag.AddItem("Wood", 0, 1, 0, 0, "", new Vector2i(-1, -1), false, false, true));
         Assert.Equal(32, bag.NrOfItems());
+    }
+
+    [Fact]
+    public void AStoredPositionPastTheEdgeIsPulledBackIntoTheFreeAreaBesideAnOpenChest()
+    {
+        using var host = new Host(Slots + "[Equipment.Equipment Panel]\nEquipment Panel Position = {\"x\":1900.0,\"y\":100.0}\n" +
+            "[Equipment.Container Window]\nContainer Position = {\"x\":1150.0,\"y\":-100.0}\n");
+        var (_, gui) = Open(host, new GameObject("Chest").AddComponent<Container>());
+        var root = gui.m_player.Find("BetterTweaks slots");
+        // The chest right of the bag leaves a strip too narrow beside it, so the 524-wide panel goes under the chest,
+        // 8 units below its bottom (at 600 on screen) and 8 inside the right edge of the screen, at full size.
+        Assert.Equal(new Vector2(1920 - 8 - 524, 600 - 8), (Vector2)root.position);
+        Assert.Equal(Vector3.one, root.lossyScale);
     }
 }
