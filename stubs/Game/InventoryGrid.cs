@@ -14,10 +14,9 @@ public class InventoryGrid : MonoBehaviour
     public Action<InventoryGrid, ItemDrop.ItemData, Vector2i> m_onRightClick;
     private Inventory m_inventory;
     private int m_width, m_height;
+    private readonly List<GameObject> m_elements = new List<GameObject>();
 
     public Inventory GetInventory() => m_inventory;
-
-    private readonly List<GameObject> m_elements = new List<GameObject>();
 
     // One cell a grid position, cloned from the element prefab 70 units apart; a left press selects (Shift splits,
     // Ctrl moves) and a right press uses the item in that cell.
