@@ -77,8 +77,11 @@ public sealed class ChestsStationsTests : IDisposable
         var raw = Host.Prefab("RawMeat", 20); var cooked = Host.Prefab("CookedMeat", 20);
         var body = new GameObject("piece_cookingstation"); body.transform.position = new Vector3(2, 0, 0); body.AddComponent<ZNetView>();
         var station = body.AddComponent<CookingStation>(); station.m_conversion.Add(new CookingStation.ItemConversion { m_from = raw, m_to = cooked });
-        var chest = Chest(new Vector3(4, 0, 0), (raw, 5));
+        var chest = Chest(new Vector3(4, 0, 0), (raw, 5)); var zdo = chest.GetComponent<ZNetView>().GetZDO(); zdo.SetOwner(99);
         Host.Frames(2);
+        Assert.False(station.Interact(player, false, false)); Assert.Equal("Waiting for nearby storage. Try again in a moment.", Centre);
+        Assert.Equal(5, chest.GetInventory().CountItems("$RawMeat"));
+        zdo.SetOwner(ZDOMan.GetSessionID());
         Assert.True(station.Interact(player, false, false));
         Assert.Equal(4, chest.GetInventory().CountItems("$RawMeat")); Assert.Empty(player.GetInventory().GetAllItems());
     }
@@ -199,21 +202,43 @@ public sealed class ChestsStationsTests : IDisposable
         Assert.Equal(workbench, lantern.m_craftingStation);
     }
 
-    [Fact]
-    public void TheSnapToggleAloneTurnsSnappingOffWhileBuilding()
+    /// <summary>
+    /// The player at x 0.3 holding a hammer with one piece, facing a wall 1.1 m ahead that the camera's ray hits at eye height.
+    /// </summary>
+    static Piece Builder(Player player)
     {
-        using var host = new Host("[Building]\nFree Placement Toggle = true\nSnap Toggle Key = F\n"); var player = Enter(host);
         player.transform.position = new Vector3(0.3f, 0, 0); player.m_eye = new GameObject("eye").transform; player.m_eye.position = new Vector3(0.3f, 1.6f, 0);
         new GameObject("GameCamera").AddComponent<GameCamera>();
         var wall = new GameObject("wall"); wall.transform.position = new Vector3(0.3f, 2, 3); wall.AddComponent<SphereCollider>().radius = 1.9f;
         var table = new GameObject("_HammerPieceTable").AddComponent<PieceTable>(); table.m_pieces.Add(new GameObject("wood_wall").AddComponent<Piece>().gameObject);
         var hammer = Host.Prefab("Hammer", 1, ItemDrop.ItemData.ItemType.Tool).m_itemData.Clone(); hammer.m_shared.m_buildPieces = table;
         player.GetInventory().AddItem(hammer); player.EquipItem(hammer);
+        return table.m_pieces[0].GetComponent<Piece>();
+    }
+
+    [Fact]
+    public void BuildingSpendsTheMaterialsFromANearbyChest()
+    {
+        using var host = new Host("[CraftFromChest]\nenabled = true\n"); var player = Enter(host);
+        var wood = Host.Prefab("Wood", 50); var chest = Chest(new Vector3(-3, 0, 0), (wood, 10));
+        var piece = Builder(player); piece.m_resources = new[] { Needs(wood, 10) };
+        Host.Frames(2); StandIn.SetKey(KeyCode.Mouse0, true); Host.Frames(1);
+        Assert.Equal(0, chest.GetInventory().CountItems("$Wood")); Assert.Single(UnityEngine.Object.FindObjectsByType<Piece>(FindObjectsSortMode.None), p => p.name == "wood_wall(Clone)");
+    }
+
+    [Fact]
+    public void TheSnapToggleAloneTurnsSnappingOffWhileBuilding()
+    {
+        using var host = new Host("[Building]\nFree Placement Toggle = true\nSnap Toggle Key = F\n"); var player = Enter(host);
+        Builder(player);
         Vector3 Ghost() => ((GameObject)AccessTools.Field(typeof(Player), "m_placementGhost").GetValue(player)).transform.position;
         StandIn.SetKey(KeyCode.LeftShift, true); Host.Frames(3);
         Assert.Equal(new Vector3(0.5f, 2, 1), Ghost());
         StandIn.SetKey(KeyCode.F, true); Host.Frames(2);
         Assert.Equal("Snapping off", Centre); Assert.Equal(0f, (Ghost() - new Vector3(0.3f, 2, 1.1f)).magnitude, 3);
+        // Leaving build mode turns snapping back on.
+        var hammer = player.GetCurrentWeapon(); player.UnequipItem(hammer); Host.Frames(1); player.EquipItem(hammer); Host.Frames(2);
+        Assert.Equal(new Vector3(0.5f, 2, 1), Ghost());
     }
 
     [Fact]
