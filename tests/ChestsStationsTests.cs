@@ -336,4 +336,18 @@ public sealed class ChestsStationsTests : IDisposable
         Discard(gui, items[1], InventoryGrid.Modifier.Split);
         Assert.Equal("Item Recycled", Centre); Assert.Equal(25, items[1].m_stack); Assert.Equal(4, inventory.CountItems("$Wood"));
     }
+
+    [Fact]
+    public void AOneIngredientRecipeTakesTheFirstRequirementThatTheChestsCoverAtOneQuality()
+    {
+        using var host = new Host("[CraftFromChest]\nenabled = true\n"); var player = Enter(host);
+        var wood = Host.Prefab("Wood", 50); var stone = Host.Prefab("Stone", 50); stone.m_itemData.m_shared.m_maxQuality = 2;
+        var good = stone.m_itemData.Clone(); good.m_quality = 2; good.m_stack = 3; player.GetInventory().AddItem(good);
+        var chest = Chest(new Vector3(3, 0, 0), (wood, 3), (stone, 5));
+        var recipe = Recipe(Host.Prefab("Torch", 20), Needs(wood, 4), Needs(stone, 4)); recipe.m_requireOnlyOneIngredient = true; recipe.m_amount = 2;
+        var gui = Gui(); AccessTools.Field(typeof(InventoryGui), "m_craftRecipe").SetValue(gui, recipe); Host.Frames(1);
+        // 3 wood, and 3 + 5 stones of two qualities, cover no need of 4 but that of the chest's quality-1 stones; the yield is 2 at quality 1.
+        gui.DoCrafting(player);
+        Assert.Equal((3, 1, 3, 2), (chest.GetInventory().CountItems("$Wood"), chest.GetInventory().CountItems("$Stone"), good.m_stack, player.GetInventory().CountItems("$Torch")));
+    }
 }

@@ -155,9 +155,12 @@ public class InventoryGui : MonoBehaviour
     {
         if (m_craftRecipe == null || !player.HaveRequirements(m_craftRecipe, false, CraftQuality(), CraftMultiplier())) return;
         int quality = CraftQuality();
-        player.ConsumeResources(m_craftRecipe.m_resources, quality, -1, CraftMultiplier());
+        // A recipe that takes only one of its ingredients spends the first that the player has enough of, and yields by its quality.
+        int amount = m_craftRecipe.GetAmount(quality, out int need, out ItemData single, CraftMultiplier());
+        if (single != null) player.GetInventory().RemoveItem(single.m_shared.m_name, need, single.m_quality);
+        else player.ConsumeResources(m_craftRecipe.m_resources, quality, -1, CraftMultiplier());
         if (m_craftUpgradeItem != null) { m_craftUpgradeItem.m_quality = quality; m_craftUpgradeItem.m_durability = m_craftUpgradeItem.GetMaxDurability(); }
-        else player.GetInventory().AddItem(m_craftRecipe.m_item.gameObject.name, m_craftRecipe.m_amount * CraftMultiplier(), quality, 0, player.GetPlayerID(), player.GetPlayerName(), new Vector2i(-1, -1), false, false, true);
+        else player.GetInventory().AddItem(m_craftRecipe.m_item.gameObject.name, amount, quality, 0, player.GetPlayerID(), player.GetPlayerName(), new Vector2i(-1, -1), false, false, true);
     }
 
     private bool CanRepair(ItemData item) => item.m_shared.m_useDurability && item.m_durability < item.GetMaxDurability();
