@@ -172,11 +172,13 @@ public sealed class FoodMagicPlayerTests
         Assert.False(player.IsEncumbered());
     }
 
-    // The Dead Raiser (quality 2) in the local player's hands: its cast is a projectile that raises two friendly skeletons.
+    // The Dead Raiser (quality 2) in the local player's hands: its cast is a projectile that raises two friendly skeletons,
+    // which the network scene knows.
     static Player Necromancer(Host host)
     {
         var player = host.Spawn(); player.gameObject.AddComponent<PlayerController>();
         var skeleton = new GameObject("Skeleton_Friendly", typeof(ZNetView)); skeleton.AddComponent<Humanoid>();
+        new GameObject("_NetScene").AddComponent<ZNetScene>().m_prefabs.Add(skeleton);
         var raise = new GameObject("staff_skeleton_projectile").AddComponent<SpawnAbility>(); raise.m_spawnPrefab = new[] { skeleton, skeleton }; raise.m_preSpawnDelay = 0.1f;
         var staff = Host.Prefab("StaffSkeleton", 1, ItemDrop.ItemData.ItemType.TwoHandedWeapon).m_itemData.m_shared; staff.m_name = "$item_staffskeleton";
         staff.m_attack = new Attack { m_attackType = Attack.AttackType.Projectile, m_attackProjectile = raise.gameObject, m_attackStamina = 0f, m_projectileVel = 0f };
@@ -214,13 +216,24 @@ public sealed class FoodMagicPlayerTests
     public void UnsummoningDismissesTheSkeletonsAndGivesBackHalfTheirHealthCost()
     {
         using var host = new Host("[Magic.Dead Raiser]\nUnsummoning = true\nUnsummon Eitr Cost = 0\n"); var player = Necromancer(host);
-        var scene = new GameObject("_NetScene").AddComponent<ZNetScene>(); scene.m_prefabs.Add(ObjectDB.instance.GetItemPrefab("StaffSkeleton").GetComponent<ItemDrop>()
-            .m_itemData.m_shared.m_attack.m_attackProjectile.GetComponent<SpawnAbility>().m_spawnPrefab[0]);
         player.GetCurrentWeapon().m_shared.m_attack.m_attackHealth = 30f;
         StandIn.SetKey(KeyCode.Mouse0, true); Host.Frames(2); StandIn.SetKey(KeyCode.Mouse0, false); Host.Frames(40);
         Assert.Equal(2, Skeletons().Length); Assert.Equal(70f, player.GetHealth());
         // The secondary attack sends the dismissal to the skeletons' owner, which answers with 50% of their 30 health.
         StandIn.SetKey(KeyCode.Mouse2, true); Host.Frames(2); StandIn.SetKey(KeyCode.Mouse2, false); Host.Frames(40);
         Assert.Empty(Skeletons()); Assert.Equal(85f, player.GetHealth());
+    }
+
+    [Fact]
+    public void UnsummoningNeedsTheSettingAndEnoughEitr()
+    {
+        using var host = new Host("[Magic.Dead Raiser]\nUnsummon Eitr Cost = 20\n"); var player = Necromancer(host);
+        StandIn.SetKey(KeyCode.Mouse0, true); Host.Frames(2); StandIn.SetKey(KeyCode.Mouse0, false); Host.Frames(40);
+        // Off: the staff has no secondary attack.
+        Assert.False(player.StartAttack(null, true));
+        // On, without the 20 eitr: nothing is dismissed.
+        host.Plugin.Config.Bind(new ConfigDefinition("Magic.Dead Raiser", "Unsummoning"), false, null).BoxedValue = true;
+        Assert.True(player.StartAttack(null, true)); Host.Frames(40);
+        Assert.Equal(2, Skeletons().Length);
     }
 }
