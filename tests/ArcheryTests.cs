@@ -61,6 +61,14 @@ public sealed class ArcheryTests
         return Object.FindObjectsByType<Projectile>(FindObjectsSortMode.None).Where(p => p.name.EndsWith("(Clone)")).ToArray();
     }
 
+    // Where the arrow passes z 39.5, the point the crosshair ray meets on the target.
+    static Vector3 AtTarget(Projectile arrow)
+    {
+        Vector3 last;
+        do { last = arrow.transform.position; Host.Frames(1); } while (arrow.transform.position.z < 39.5f);
+        return Vector3.Lerp(last, arrow.transform.position, (39.5f - last.z) / (arrow.transform.position.z - last.z));
+    }
+
     [Fact]
     public void ArrowVelocityMultiplierScalesTheLaunchSpeed()
     {
@@ -97,9 +105,7 @@ public sealed class ArcheryTests
         using var host = new Host("[Archery]\nImproved Projectile Alignment = true\n"); Archer(host, gravity: 5f);
         // The camera looks from 2 m up along the player's forward; the crosshair ray meets this target at z 39.5.
         new GameObject("Target", typeof(SphereCollider)).transform.position = new Vector3(0f, 2f, 40f);
-        var arrow = Assert.Single(Shoot(110)); Vector3 last;
-        do { last = arrow.transform.position; Host.Frames(1); } while (arrow.transform.position.z < 39.5f);
-        Vector3 next = arrow.transform.position, at = Vector3.Lerp(last, next, (39.5f - last.z) / (next.z - last.z));
+        var at = AtTarget(Assert.Single(Shoot(110)));
         Assert.Equal(2f, at.y, 2); Assert.Equal(0f, at.x, 3);
     }
 
@@ -231,5 +237,15 @@ public sealed class ArcheryTests
         Assert.False(driver.Drawing);
         zdo.Set(BowDrawDriver.NetworkKey, $"2|{bow}|0|0|1000|1|3|-1|0"); Host.Frames(2);
         Assert.True(driver.Drawing);
+    }
+
+    [Fact]
+    public void AlignmentLeavesAProjectileWithDragToTheGame()
+    {
+        using var host = new Host("[Archery]\nImproved Projectile Alignment = true\n"); Archer(host, gravity: 5f);
+        ObjectDB.instance.GetItemPrefab("ArrowWood").GetComponent<ItemDrop>().m_itemData.m_shared.m_attack.m_attackProjectile.GetComponent<Projectile>().m_drag = 0.1f;
+        new GameObject("Target", typeof(SphereCollider)).transform.position = new Vector3(0f, 2f, 40f);
+        // Shot straight along the look from 1 m up, it has dropped about a metre by the target.
+        Assert.Equal(-0.03f, AtTarget(Assert.Single(Shoot(110))).y, 2);
     }
 }
