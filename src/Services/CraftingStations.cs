@@ -154,10 +154,20 @@ internal static class CraftingStations
 
         if (__instance.m_effectAreaCollider
             is SphereCollider sphere)
-            overrides.Set(__instance, "radius", () => sphere.radius, value => sphere.radius = value, radius);
+            overrides.Set(
+                __instance,
+                "radius",
+                () => sphere.radius,
+                value => sphere.radius = value,
+                radius);
         else if (__instance.m_effectAreaCollider
                  is CapsuleCollider capsule)
-            overrides.Set(__instance, "radius", () => capsule.radius, value => capsule.radius = value, radius);
+            overrides.Set(
+                __instance,
+                "radius",
+                () => capsule.radius,
+                value => capsule.radius = value,
+                radius);
     }
 
     private static void CompactSpacing()
