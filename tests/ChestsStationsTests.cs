@@ -70,6 +70,37 @@ public sealed class ChestsStationsTests : IDisposable
         Assert.Equal(4, saved.CountItems("$Wood"));
     }
 
+    /// <summary>The client's copy of the host's chest, as the ZDO reaches it, asks for it the way OwnForWrite does.</summary>
+    static void Ask(long host, uint chest)
+    {
+        var view = new GameObject("piece_chest_wood").AddComponent<ZNetView>(); view.GetZDO().m_uid = new ZDOID(host, chest); view.GetZDO().SetOwner(host);
+        view.InvokeRPC("BetterTweaks_RequestResourceOwnership_v3", 42L, "CraftFromChest", ZDOID.None);
+    }
+
+    [Fact]
+    public void TheOwnerHandsTheChestToAnotherPlayerOnlyWhenThatPlayerMayReachIt()
+    {
+        using var peers = new Peers("[CraftFromChest]\nenabled = true\n"); peers.Join(); peers.Frames(5);
+        long client = peers.Client.Run(() => ZNet.instance.GetUID());
+        // The host placed a private chest; the client's character (player 42) stands 3 m away.
+        var (host, chest, character) = peers.Server.Run(() =>
+        {
+            Enter(Peers.Current); var view = Chest(Vector3.zero).GetComponent<ZNetView>(); view.GetComponent<Container>().m_privacy = Container.PrivacySetting.Private;
+            var zdo = ZDOMan.instance.CreateNewZDO(new Vector3(3, 0, 0), 0); zdo.SetOwner(client); zdo.Set("playerID", 42L);
+            ZNet.instance.GetPeers().Single().m_characterID = zdo.m_uid; return (ZNet.instance.GetUID(), view.GetZDO().m_uid.ID, zdo.m_uid.ID);
+        });
+        long Owner() => peers.Server.Run(() => ZDOMan.instance.GetZDO(new ZDOID(host, chest)).GetOwner());
+        void Stand(float x) => peers.Server.Run(() => ZDOMan.instance.GetZDO(new ZDOID(host, character)).SetPosition(new Vector3(x, 0, 0)));
+        peers.Client.Run(() => Ask(host, chest)); peers.Frames(2);
+        Assert.Equal(host, Owner());
+        // Made public, it is still refused from 50 m (range 20), and handed over from 3 m.
+        peers.Server.Run(() => { ZNetScene.instance.FindInstance(new ZDOID(host, chest)).GetComponent<Container>().m_privacy = Container.PrivacySetting.Public; });
+        Stand(50); peers.Client.Run(() => Ask(host, chest)); peers.Frames(2);
+        Assert.Equal(host, Owner());
+        Stand(3); peers.Client.Run(() => Ask(host, chest)); peers.Frames(2);
+        Assert.Equal(client, Owner());
+    }
+
     [Fact]
     public void CookingTakesTheIngredientFromAChestNearTheStation()
     {

@@ -1,4 +1,5 @@
-// Stand-in for Valheim's ZNetView: links a GameObject to its ZDO (created in Awake while a ZDOMan exists) and runs its RPCs locally (assembly_valheim).
+// Stand-in for Valheim's ZNetView: links a GameObject to its ZDO (created in Awake while a ZDOMan exists); its RPCs run here when addressed to
+// this session or everybody, and go through ZRoutedRpc, addressed to the ZDO, to any other peer (assembly_valheim).
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -32,6 +33,9 @@ public class ZNetView : MonoBehaviour
     public void InvokeRPC(long targetID, string method, params object[] parameters)
     {
         var pkg = new ZPackage(); ZRpc.Serialize(parameters, pkg); pkg.SetPos(0);
-        if (m_functions.TryGetValue(method, out var f)) f(ZDOMan.GetSessionID(), pkg);
+        if (targetID == Everybody || targetID == ZDOMan.GetSessionID()) HandleRoutedRPC(ZDOMan.GetSessionID(), method, pkg);
+        if (targetID != ZDOMan.GetSessionID() && m_zdo != null) ZRoutedRpc.instance?.InvokeRoutedRPC(targetID, m_zdo.m_uid, method, parameters);
     }
+
+    internal void HandleRoutedRPC(long sender, string method, ZPackage pkg) { if (m_functions.TryGetValue(method, out var f)) f(sender, pkg); }
 }

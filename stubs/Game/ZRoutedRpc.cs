@@ -1,6 +1,8 @@
-// Stand-in for Valheim's ZRoutedRpc: calls addressed to a peer uid (or Everybody), sent over the peers' ZRpc and forwarded by the server (assembly_valheim).
+// Stand-in for Valheim's ZRoutedRpc: calls addressed to a peer uid (or Everybody), sent over the peers' ZRpc and forwarded by the server;
+// a call addressed to a ZDO runs on that ZDO's ZNetView in the receiving session (assembly_valheim).
 using System;
 using System.Collections.Generic;
+using UnityEngine;
 
 public class ZRoutedRpc
 {
@@ -18,9 +20,10 @@ public class ZRoutedRpc
     public void RemovePeer(ZNetPeer peer) => m_peers.Remove(peer);
     public void Register<T>(string name, Action<long, T> f) => m_functions[name] = (sender, pkg) => f(sender, (T)ZRpc.Read(pkg, typeof(T)));
 
-    public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
+    public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters) => InvokeRoutedRPC(targetPeerID, ZDOID.None, methodName, parameters);
+    public void InvokeRoutedRPC(long targetPeerID, ZDOID targetZDO, string methodName, params object[] parameters)
     {
-        var pkg = new ZPackage(); pkg.Write(m_id); pkg.Write(targetPeerID); pkg.Write(methodName);
+        var pkg = new ZPackage(); pkg.Write(m_id); pkg.Write(targetPeerID); pkg.Write(targetZDO); pkg.Write(methodName);
         ZRpc.Serialize(parameters, pkg);
         pkg.SetPos(0); Route(pkg);
     }
@@ -31,10 +34,14 @@ public class ZRoutedRpc
     void Route(ZPackage pkg)
     {
         long sender = pkg.ReadLong(), target = pkg.ReadLong();
-        string method = pkg.ReadString();
+        ZDOID zdo = pkg.ReadZDOID(); string method = pkg.ReadString();
         foreach (ZNetPeer peer in m_peers.ToArray())
             if (peer.m_uid != sender && (m_server ? target == Everybody || target == peer.m_uid : sender == m_id && target != m_id))
                 peer.m_rpc.Invoke("RoutedRPC", pkg);
-        if ((target == Everybody || target == m_id) && m_functions.TryGetValue(method, out var f)) f(sender, pkg);
+        if (target != Everybody && target != m_id) return;
+        // A view's own call to everybody has already run on the sender's view.
+        GameObject view = zdo.IsNone() || sender == m_id || !ZNetScene.instance ? null : ZNetScene.instance.FindInstance(zdo);
+        if (view) view.GetComponent<ZNetView>().HandleRoutedRPC(sender, method, pkg);
+        else if (zdo.IsNone() && m_functions.TryGetValue(method, out var f)) f(sender, pkg);
     }
 }
