@@ -89,16 +89,13 @@ public sealed class ChestsStationsTests : IDisposable
             var zdo = ZDOMan.instance.CreateNewZDO(new Vector3(3, 0, 0), 0); zdo.SetOwner(client); zdo.Set("playerID", 42L);
             ZNet.instance.GetPeers().Single().m_characterID = zdo.m_uid; return (ZNet.instance.GetUID(), view.GetZDO().m_uid.ID, zdo.m_uid.ID);
         });
-        long Owner() => peers.Server.Run(() => ZDOMan.instance.GetZDO(new ZDOID(host, chest)).GetOwner());
+        long Asked() { peers.Client.Run(() => Ask(host, chest)); peers.Frames(2); return peers.Server.Run(() => ZDOMan.instance.GetZDO(new ZDOID(host, chest)).GetOwner()); }
         void Stand(float x) => peers.Server.Run(() => ZDOMan.instance.GetZDO(new ZDOID(host, character)).SetPosition(new Vector3(x, 0, 0)));
-        peers.Client.Run(() => Ask(host, chest)); peers.Frames(2);
-        Assert.Equal(host, Owner());
+        Assert.Equal(host, Asked());
         // Made public, it is still refused from 50 m (range 20), and handed over from 3 m.
         peers.Server.Run(() => { ZNetScene.instance.FindInstance(new ZDOID(host, chest)).GetComponent<Container>().m_privacy = Container.PrivacySetting.Public; });
-        Stand(50); peers.Client.Run(() => Ask(host, chest)); peers.Frames(2);
-        Assert.Equal(host, Owner());
-        Stand(3); peers.Client.Run(() => Ask(host, chest)); peers.Frames(2);
-        Assert.Equal(client, Owner());
+        Stand(50); Assert.Equal(host, Asked());
+        Stand(3); Assert.Equal(client, Asked());
     }
 
     [Fact]
