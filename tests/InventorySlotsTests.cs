@@ -25,17 +25,6 @@ public sealed class InventorySlotsTests
     static ItemDrop.ItemData Put(Player player, ItemDrop.ItemData item, int x, int y)
     { item.m_gridPos = new Vector2i(x, y); player.GetInventory().GetAllItems().Add(item); return item; }
 
-    /// <summary>
-    /// The game's inventory window, its grids set before it wakes as the game's scene holds them.
-    /// </summary>
-    static InventoryGui Gui()
-    {
-        var body = new GameObject("InventoryGui"); body.SetActive(false); var gui = body.AddComponent<InventoryGui>();
-        gui.m_playerGrid = new GameObject("PlayerGrid").AddComponent<InventoryGrid>(); gui.m_containerGrid = new GameObject("ContainerGrid").AddComponent<InventoryGrid>();
-        gui.m_container = new GameObject("Container", typeof(RectTransform)).GetComponent<RectTransform>();
-        body.SetActive(true); gui.Show(null); return gui;
-    }
-
     [Fact]
     public void ExtraRowsMakeTheBagBiggerAndTheGameSeesOnlyVisibleRows()
     {
@@ -45,7 +34,7 @@ public sealed class InventorySlotsTests
         for (int cell = 0; cell < 48; cell++) Put(player, Item("Stone"), cell % 8, cell / 8);
         Assert.Equal(new Vector2i(-1, -1), inv.FindEmptySlot(true)); Assert.False(inv.HaveEmptySlot());
         // The window draws the visible rows only.
-        var gui = Gui(); Host.Frames(1);
+        var gui = InventoryGui.Create(); gui.Show(null); Host.Frames(1);
         Assert.Equal(6, HarmonyLib.Traverse.Create(gui.m_playerGrid).Field<int>("m_height").Value);
         var helmet = Put(player, Item("Helmet", Type.Helmet), 0, 7);
         // The game asks for 6 rows: 8 with the 2 extra, the helmet keeps its slot 2 rows lower.
