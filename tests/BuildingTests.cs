@@ -135,7 +135,7 @@ public sealed class BuildingTests
         table.m_selectedPiece = 1; Host.Frames(1);
         Assert.Single(Place());
         Assert.Equal(-1f, ground.m_heights.Min());
-        Set(host, "LowerGround", "enabled", false);
+        host.Set("LowerGround", "enabled", false);
         Assert.Single(table.m_pieces);
     }
 
@@ -181,7 +181,7 @@ public sealed class BuildingTests
         var prefab = Prefab("guard_stone"); var ward = prefab.AddComponent<PrivateArea>(); ward.m_areaMarker = new GameObject("AreaMarker").AddComponent<CircleProjector>(); ward.m_areaMarker.transform.SetParent(prefab.transform);
         var placed = Object.Instantiate(prefab); placed.SetActive(true); var area = placed.GetComponent<PrivateArea>();
         Assert.Equal((50f, 50f), (area.m_radius, area.m_areaMarker.m_radius));
-        Set(host, "Building", "Ward Radius (m)", 40f);
+        host.Set("Building", "Ward Radius (m)", 40f);
         Assert.Equal((40f, 40f), (area.m_radius, area.m_areaMarker.m_radius));
     }
 }

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
 using Xunit;
@@ -24,7 +23,6 @@ public sealed class ChestsStationsTests : IDisposable
         new GameObject("MessageHud").AddComponent<MessageHud>(); return player;
     }
 
-    static void Set<T>(Host host, string section, string key, T value) => host.Plugin.Config.Bind(new ConfigDefinition(section, key), value).Value = value;
 
     static string Centre => MessageHud.instance.m_centerMessage;
 
@@ -150,9 +148,9 @@ public sealed class ChestsStationsTests : IDisposable
         using var host = new Host("[Workbench]\nworkbenchEnemySpawnRange = 30\n"); Enter(host);
         var (_, area, _) = Workbench();
         Assert.Equal(30f, area.radius);
-        Set(host, "Workbench", "workbenchEnemySpawnRange", 0f); Host.Frames(1);
+        host.Set("Workbench", "workbenchEnemySpawnRange", 0f); Host.Frames(1);
         Assert.Equal(5f, area.radius);
-        Set(host, "Workbench", "workbenchEnemySpawnRange", 30f); Assert.Equal(30f, area.radius);
+        host.Set("Workbench", "workbenchEnemySpawnRange", 30f); Assert.Equal(30f, area.radius);
         UnityEngine.Object.Destroy(host.Plugin.gameObject); Assert.Equal(5f, area.radius);
     }
 
@@ -164,7 +162,7 @@ public sealed class ChestsStationsTests : IDisposable
         var pieces = new[] { 3f, 1.5f }.Select(space => { var piece = new GameObject("piece").AddComponent<Piece>(); piece.m_spaceRequirement = space; scene.m_prefabs.Add(piece.gameObject); return piece; }).ToArray();
         body.SetActive(true);
         Assert.Equal(new[] { 1f, 1.5f }, pieces.Select(p => p.m_spaceRequirement));
-        Set(host, "Tweaks", "Station Extensions Changes", false);
+        host.Set("Tweaks", "Station Extensions Changes", false);
         Assert.Equal(new[] { 3f, 1.5f }, pieces.Select(p => p.m_spaceRequirement));
     }
 
@@ -213,7 +211,7 @@ public sealed class ChestsStationsTests : IDisposable
         ObjectDB.instance.UpdateRegisters();
         var made = ObjectDB.instance.m_recipes.Single(r => r.name == "Recipe_BetterTweaks_Chain"); var need = made.m_resources.Single();
         Assert.Equal((chain, 1, forge, 1, iron, 1), (made.m_item, made.m_amount, made.m_craftingStation, made.m_minStationLevel, need.m_resItem, need.m_amount));
-        Set(host, "Crafting", "Craftable Chains", false);
+        host.Set("Crafting", "Craftable Chains", false);
         Assert.DoesNotContain(made, ObjectDB.instance.m_recipes); Assert.False(made);
     }
 
@@ -226,7 +224,7 @@ public sealed class ChestsStationsTests : IDisposable
         var lantern = Recipe(Host.Prefab("Lantern"), Needs(iron, 1)); lantern.m_craftingStation = workbench;
         ObjectDB.instance.UpdateRegisters();
         Assert.Equal(forge, lantern.m_craftingStation);
-        Set(host, "Crafting", "Craft Lantern at Forge", false);
+        host.Set("Crafting", "Craft Lantern at Forge", false);
         Assert.Equal(workbench, lantern.m_craftingStation);
     }
 
@@ -298,7 +296,7 @@ public sealed class ChestsStationsTests : IDisposable
         Host.Frames(1);
         string Counted() { InventoryGui.SetupRequirement(element.transform, Needs(wood, 60), player, true, 1, 1); return label.text; }
         Assert.Equal("1/60", Counted());
-        Set(host, "CraftFromChest", "ignorePrivateAreaCheck", true); Set(host, "CraftFromChest", "allowCraftingFromCarts", true);
+        host.Set("CraftFromChest", "ignorePrivateAreaCheck", true); host.Set("CraftFromChest", "allowCraftingFromCarts", true);
         Assert.Equal("49/60", Counted());
         var gui = Gui(); AccessTools.Field(typeof(InventoryGui), "m_craftRecipe").SetValue(gui, Recipe(Host.Prefab("Club"), Needs(wood, 60)));
         gui.DoCrafting(player);
@@ -311,8 +309,7 @@ public sealed class ChestsStationsTests : IDisposable
     static InventoryGui RecyclingGui()
     {
         var mixer = new UnityEngine.Audio.AudioMixer(); mixer.AddGroup("GUI"); new GameObject("AudioMan").AddComponent<AudioMan>().m_masterMixer = mixer;
-        var gui = Gui();
-        return gui;
+        return Gui();
     }
 
     /// <summary>

@@ -200,7 +200,6 @@ public sealed class EquipmentTests
         Assert.Equal(1, Drawn("Feathers".GetStableHashCode() + ":0:1"));
     }
 
-    static void Set<T>(Host host, string section, string key, T value) => host.Plugin.Config.Bind(new BepInEx.Configuration.ConfigDefinition(section, key), value).BoxedValue = value;
 
     [Fact]
     public void WithOneUtilitySlotASecondUtilityTakesThePlaceOfTheFirst()
@@ -218,7 +217,7 @@ public sealed class EquipmentTests
         using var host = new Host("[Equipment]\nDvergr Lantern As Utility = true\n"); host.Spawn();
         var shared = Host.Prefab("Lantern", 1, ItemDrop.ItemData.ItemType.Torch).m_itemData.m_shared;
         Assert.Equal(ItemDrop.ItemData.ItemType.Utility, shared.m_itemType);
-        Set(host, "Equipment", "Dvergr Lantern As Utility", false);
+        host.Set("Equipment", "Dvergr Lantern As Utility", false);
         Assert.Equal(ItemDrop.ItemData.ItemType.Torch, shared.m_itemType);
     }
 
@@ -228,7 +227,7 @@ public sealed class EquipmentTests
         using var host = new Host(Slots + "[Interface]\nHide Helmet Button = true\n"); var player = host.Spawn();
         CosmeticArmor.ToggleHelmet(player); Assert.True(CosmeticArmor.HelmetHidden(player));
         var saved = new ZPackage(); player.Save(saved);
-        Set(host, "Interface", "Hide Helmet Button", false);
+        host.Set("Interface", "Hide Helmet Button", false);
         Assert.False(CosmeticArmor.HelmetHidden(player));
         player.Load(new ZPackage(saved.GetArray()));
         Assert.False(player.m_customData.ContainsKey("lorrira.bettertweaks.hideHelmet"));

@@ -56,6 +56,11 @@ sealed class Host : IDisposable
         return drop;
     }
 
+    /// <summary>
+    /// Changes a setting while the game runs, as ConfigurationManager does.
+    /// </summary>
+    internal void Set<T>(string section, string key, T value) => Plugin.Config.Bind(new BepInEx.Configuration.ConfigDefinition(section, key), value).Value = value;
+
     internal static void Frames(int count, float seconds = 0.02f) { for (int i = 0; i < count; i++) StandIn.Frame(seconds); }
 
     public void Dispose()

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using BepInEx.Bootstrap;
-using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
 using Xunit;
@@ -14,7 +13,6 @@ namespace BetterTweaks.Tests;
 /// </summary>
 public sealed class OptimizationTests
 {
-    internal static void Set<T>(Host host, string section, string key, T value) => host.Plugin.Config.Bind(new ConfigDefinition(section, key), value).BoxedValue = value;
 
     static Host Client(string config) { StandIn.SetGraphicsDevice(UnityEngine.Rendering.GraphicsDeviceType.Direct3D11); return new Host(config); }
 
@@ -205,7 +203,7 @@ public sealed class OptimizationTests
         var torch = Fire("piece_groundtorch"); var bonfire = Fire("bonfire");
         Assert.True(torch.m_infiniteFuel);
         Assert.False(bonfire.m_infiniteFuel);
-        Set(host, "FireSource", "torches", false);
+        host.Set("FireSource", "torches", false);
         Assert.False(torch.m_infiniteFuel);
     }
 
@@ -235,7 +233,7 @@ public sealed class OptimizationTests
         env.m_environments.Add(new EnvSetup { m_name = "Rain", m_psystems = new[] { rain } }); env.SetForceEnvironment("Rain");
         (float, float, ClutterSystem.Quality, float) State() => (Rate(fire, "flames"), fire.GetComponentInChildren<LightLod>(true).m_shadowDistance, Session(manager).m_vegetation, drops.emission.rateOverTimeMultiplier);
         Assert.Equal((20f, 10f, ClutterSystem.Quality.Med, 20f), State());
-        foreach (var key in new[] { "Reduce Fire Particles", "Optimize Decorative Lights", "Reduce Vegetation Density", "Reduce Weather Particles" }) Set(host, "Optimization", key, false);
+        foreach (var key in new[] { "Reduce Fire Particles", "Optimize Decorative Lights", "Reduce Vegetation Density", "Reduce Weather Particles" }) host.Set("Optimization", key, false);
         Assert.Equal((40f, 20f, ClutterSystem.Quality.High, 40f), State());
     }
 
@@ -244,7 +242,7 @@ public sealed class OptimizationTests
     {
         using var host = Client("[Optimization]\nReduce Fire Particles = true\nFire Particle Density = 0.5\n");
         var fire = Fire("piece_firepit");
-        Set(host, "Optimization", "Fire Particle Density", 0.25f);
+        host.Set("Optimization", "Fire Particle Density", 0.25f);
         Assert.Equal(10f, Rate(fire, "flames"));
     }
 }
