@@ -25,8 +25,8 @@ public sealed class OptimizationTests
     }
 
     /// <summary>
-    /// A fire prefab with flames of rate 40, a smoke column of 40 and a light, placed as the game
-    /// places a piece: instantiated, then awake.
+    /// A fire prefab with flames of rate 40, a smoke column of 40, a light and a low variant, off
+    /// until switched on, with smoke of 40; placed as the game places a piece: instantiated, then awake.
     /// </summary>
     static Fireplace Fire(string name)
     {
@@ -34,6 +34,8 @@ public sealed class OptimizationTests
         var fire = prefab.AddComponent<Fireplace>(); fire.m_enabledObject = new GameObject("_enabled"); fire.m_enabledObject.transform.SetParent(prefab.transform);
         Particles(fire.m_enabledObject, "flames", 40f); Particles(fire.m_enabledObject, "smoke", 40f).gameObject.AddComponent<Smoke>();
         new GameObject("light").AddComponent<LightLod>().transform.SetParent(fire.m_enabledObject.transform);
+        fire.m_enabledObjectLow = new GameObject("_low"); fire.m_enabledObjectLow.transform.SetParent(prefab.transform); fire.m_enabledObjectLow.SetActive(false);
+        Particles(fire.m_enabledObjectLow, "smoke_low", 40f).gameObject.AddComponent<Smoke>();
         var placed = Object.Instantiate(prefab); placed.SetActive(true);
         return placed.GetComponent<Fireplace>();
     }
@@ -85,6 +87,7 @@ public sealed class OptimizationTests
         var fire = Fire("piece_firepit");
         Assert.Equal(20f, Rate(fire, "flames"));
         Assert.Equal(40f, Rate(fire, "smoke"));
+        Assert.Equal(40f, Rate(fire, "smoke_low"));
     }
 
     [Fact]

@@ -273,7 +273,7 @@ internal static class CosmeticParticles
             // Tracked systems are skipped, or a second pass would scale them again (density 0.5
             // would give 0.25). Systems under Smoke, or using collision, trigger, sub-emitter or
             // light modules, keep their full rates.
-            if (particles.ContainsKey(system) || system.GetComponentInParent<Smoke>() || system.collision.enabled ||
+            if (particles.ContainsKey(system) || system.GetComponentInParent<Smoke>(true) || system.collision.enabled ||
                 system.trigger.enabled || system.subEmitters.enabled || system.lights.enabled) continue;
             ParticleSystem.EmissionModule emission = system.emission;
             Rates rates = new() { time = emission.rateOverTimeMultiplier, distance = emission.rateOverDistanceMultiplier };
