@@ -198,8 +198,10 @@ public sealed class ChestsStationsTests : IDisposable
         Host.Frames(1);
         var zdo = body.GetComponent<ZNetView>().GetZDO();
         Assert.True(ragdoll); Assert.Equal(2, Dropped()); Assert.True(zdo.GetBool("lorrira.bettertweaks.loot.spawned.v1")); Assert.Equal(0, zdo.GetInt(ZDOVars.s_drops));
-        Host.Frames(210);
-        Assert.False(ragdoll); Assert.Equal(2, Dropped());
+        // The body is removed at the end of its frame, after the postfixes ran, so nothing throws.
+        var errors = new System.IO.StringWriter(); var before = System.Console.Error; System.Console.SetError(errors);
+        try { Host.Frames(210); } finally { System.Console.SetError(before); }
+        Assert.False(ragdoll); Assert.Equal(2, Dropped()); Assert.DoesNotContain("Exception", errors.ToString());
     }
 
     [Fact]

@@ -31,7 +31,8 @@ namespace UnityEngine
     public static bool operator ==(Object a, Object b) { bool an = !(a is object && a.alive), bn = !(b is object && b.alive); return an || bn ? an && bn : ReferenceEquals(a, b); }
     public static bool operator !=(Object a, Object b) => !(a == b);
 
-    public static void Destroy(Object obj) => Kill(obj);
+    // Within a frame, Unity removes the object when that frame's loop ends; between frames, at once.
+    public static void Destroy(Object obj) { if (StandIn.framing) StandIn.doomed.Add(obj); else Kill(obj); }
     public static void DestroyImmediate(Object obj, bool allowDestroyingAssets = false) => Kill(obj);
     public static void DontDestroyOnLoad(Object target) { }
     internal static void Kill(Object o)

@@ -9,6 +9,7 @@ namespace UnityEngine
   {
     internal static readonly List<Coroutine> routines = new List<Coroutine>();
     internal static readonly List<System.Action> readbacks = new List<System.Action>();
+    internal static readonly List<Object> doomed = new List<Object>(); internal static bool framing;
     static readonly Dictionary<System.Type, int> orders = new Dictionary<System.Type, int>();
     static int Order(MonoBehaviour m)
     {
@@ -18,6 +19,12 @@ namespace UnityEngine
     }
 
     public static void Frame(float deltaTime = 0.02f)
+    {
+      framing = true;
+      try { Loop(deltaTime); }
+      finally { framing = false; var gone = doomed.ToArray(); doomed.Clear(); foreach (var o in gone) Object.Kill(o); }
+    }
+    static void Loop(float deltaTime)
     {
       Time.frameCount++;
       Time.unscaledDeltaTime = deltaTime; Time.unscaledTime += deltaTime;
@@ -37,7 +44,7 @@ namespace UnityEngine
     {
       foreach (var g in Object.live.Values.OfType<GameObject>().Where(g => g.tr.p is null).ToArray()) Object.Kill(g);
       foreach (var o in Object.live.Values.ToArray()) Object.Kill(o);
-      routines.Clear(); readbacks.Clear();
+      routines.Clear(); readbacks.Clear(); doomed.Clear();
       Time.frameCount = 0; Time.time = Time.deltaTime = Time.unscaledTime = Time.unscaledDeltaTime = Time.fixedTime = 0f;
       Input.Reset(); InputSystem.InputSystem.Reset(); GUILayout.Reset(); SystemInfo.graphicsDeviceType = Rendering.GraphicsDeviceType.Null;
     }
