@@ -148,13 +148,14 @@ public sealed class MeleeTests
     [Fact]
     public void BlockingIsPossibleOnceTheAttackRecovers()
     {
-        using var host = Start("Attack to Block Recovery Multiplier = 0");
+        using var host = Start("Attack to Block Recovery Multiplier = 50");
         var player = Fighter(); Equip(player, Weapon("SwordIron", Skills.SkillType.Swords));
         StandIn.SetKey(KeyCode.Mouse1, true); Press(KeyCode.Mouse0); Host.Frames(20);
         Assert.True(player.InAttack()); Assert.False(player.IsBlocking());
-        // After the trail-off at 0.6 s the attack is in recovery and the block holds.
-        Host.Frames(15);
-        Assert.True(player.InAttack()); Assert.True(player.IsBlocking());
+        // Recovery runs from the trail-off at 0.6 s to the end at 1 s: at 0.7 s a quarter of it has
+        // passed and the block is refused; at 0.86 s, past half, the block holds.
+        Host.Frames(15); Assert.True(player.InAttack()); Assert.False(player.IsBlocking());
+        Host.Frames(8); Assert.True(player.InAttack()); Assert.True(player.IsBlocking());
     }
 
     [Fact]
@@ -177,10 +178,13 @@ public sealed class MeleeTests
     {
         using var host = Start("Attack Directional Control = true\nSword Attack Movement = 40");
         var player = Fighter(); Equip(player, Weapon("SwordIron", Skills.SkillType.Swords));
-        // Windup turns at least 0.15 + 40%; from the hit at 0.5 s on, at most 0.06; after the attack, freely.
+        // Windup turns at least 0.15 + 40%; from the hit at 0.5 s on, at most 0.06; through recovery,
+        // from the trail-off at 0.6 s, 0.06 + 0.94 × the share of it played; after the attack, freely.
         Press(KeyCode.Mouse0); Host.Frames(10); Assert.Equal(0.55f, player.GetAttackSpeedFactorRotation(), 3);
         Host.Frames(17); Assert.Equal(0.06f, player.GetAttackSpeedFactorRotation(), 3);
-        Host.Frames(30); Assert.Equal(1f, player.GetAttackSpeedFactorRotation());
+        Host.Frames(10); Assert.Equal(0.36f, player.GetAttackSpeedFactorRotation(), 2);
+        Host.Frames(10); Assert.Equal(0.85f, player.GetAttackSpeedFactorRotation(), 2);
+        Host.Frames(10); Assert.Equal(1f, player.GetAttackSpeedFactorRotation());
     }
 
     [Fact]

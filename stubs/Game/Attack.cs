@@ -22,6 +22,7 @@ public class Attack
     static readonly RaycastHit[] s_hits = new RaycastHit[128];
     Humanoid m_character;
     CharacterAnimEvent m_animEvent;
+    Animator m_animator;
     ItemDrop.ItemData m_weapon, m_ammoItem;
     float m_attackDrawPercentage, m_time;
     bool m_staminaUsed, m_triggered, m_done;
@@ -29,7 +30,7 @@ public class Attack
     public Attack Clone() => (Attack)MemberwiseClone();
     public ItemDrop.ItemData GetWeapon() => m_weapon;
     public bool IsDone() => m_done;
-    public void Stop() => m_done = true;
+    public void Stop() { m_done = true; if (m_animator) m_animator.Play("", 0f); }
     public bool CanStartChainAttack() => m_attackChainLevels > 1 && m_animEvent && m_animEvent.CanChain();
     float GetAttackStamina() => m_attackStamina;
 
@@ -37,7 +38,7 @@ public class Attack
     {
         if (!character.HaveStamina(GetAttackStamina())) return false;
         m_character = character; m_weapon = weapon;
-        m_animEvent = character.GetComponentInChildren<CharacterAnimEvent>();
+        m_animEvent = character.GetComponentInChildren<CharacterAnimEvent>(); m_animator = character.GetComponentInChildren<Animator>();
         if (m_animEvent) m_animEvent.ResetChain();
         if (m_bowDraw || m_requiresReload) m_ammoItem = character.GetAmmoItem();
         m_attackDrawPercentage = character.GetAttackDrawPercentage();
@@ -50,6 +51,8 @@ public class Attack
     {
         if (m_done) return;
         m_time += dt;
+        // The model plays the attack's state, tagged "attack", through its second; then it is back in its default state.
+        if (m_animator) m_animator.Play(m_time >= 1f ? "" : "attack", m_time);
         if (!m_staminaUsed) { m_staminaUsed = true; m_character.UseStamina(GetAttackStamina()); m_character.UseHealth(m_attackHealth); }
         // Without animations, the attack's events come at fixed times of its one second: the hit at 0.5, the
         // model's trail-off at 0.6 and its chain window at 0.7.

@@ -19,13 +19,16 @@ namespace UnityEngine
   }
   public struct AnimatorStateInfo
   {
+    internal AnimatorStateInfo(int tagHash, float normalizedTime) { this.tagHash = tagHash; this.normalizedTime = normalizedTime; }
     public int tagHash { get; }
     public float normalizedTime { get; }
   }
-  // No controller runs: parameters exist once set, every layer stays in its default state.
+  // No controller runs: parameters exist once set; layer 0 is in the state the game's stand-in plays (Play), otherwise in its untagged default state.
   public sealed class Animator : Behaviour
   {
     Dictionary<int, (AnimatorControllerParameter p, bool v)> values = new Dictionary<int, (AnimatorControllerParameter, bool)>();
+    AnimatorStateInfo state;
+    internal void Play(string tag, float normalizedTime) => state = new AnimatorStateInfo(StringToHash(tag), normalizedTime);
     internal override void Cloned() => values = new Dictionary<int, (AnimatorControllerParameter, bool)>(values);
     public float speed { get; set; } = 1f;
     public int layerCount => 1;
@@ -33,7 +36,7 @@ namespace UnityEngine
     public AnimatorControllerParameter[] parameters => values.Values.Select(v => v.p).ToArray();
     // Bones are the descendants named like the HumanBodyBones member ("Hips", "LeftUpperArm", ...).
     public Transform GetBoneTransform(HumanBodyBones humanBoneId) => Array.Find(GetComponentsInChildren<Transform>(true), t => t.name == humanBoneId.ToString());
-    public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => default;
+    public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => layerIndex == 0 ? state : default;
     public AnimatorStateInfo GetNextAnimatorStateInfo(int layerIndex) => default;
     public bool IsInTransition(int layerIndex) => false;
     void Set(string name, AnimatorControllerParameterType type, bool v) { int id = StringToHash(name); values[id] = (values.TryGetValue(id, out var o) ? o.p : new AnimatorControllerParameter { name = name, type = type }, v); }
