@@ -71,7 +71,7 @@ namespace BetterTweaks.Services
             Matrix4x4 matrix = SlotPanel.LayoutMatrix(root, owner);
             Vector2 min = matrix.MultiplyPoint3x4(root.rect.min), max = matrix.MultiplyPoint3x4(root.rect.max);
             Vector2 shift = new Vector2(
-                min.x < parent.rect.xMin ? parent.rect.xMin - min.x : max.x > parent.rect.xMax ? parent.rect.xMax - max.x : 0,
+                min.x < parent.rect.xMin ? parent.rect.xMin - min.x : max.x > parent.rect.xMax ? Mathf.Max(parent.rect.xMax - max.x, parent.rect.xMin - min.x) : 0,
                 min.y < parent.rect.yMin ? parent.rect.yMin - min.y : max.y > parent.rect.yMax ? parent.rect.yMax - max.y : 0);
             root.anchoredPosition += (Vector2)SlotPanel.LayoutMatrix(root.parent, owner).inverse.MultiplyVector(shift);
         }

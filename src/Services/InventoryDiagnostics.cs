@@ -76,7 +76,7 @@ namespace BetterTweaks.Services
                 // Success is judged by a net rise in stacks across inventory and recovery. For
                 // example, 10 before and 13 after reports a restore, and any count that stays
                 // equal reports none.
-                int before = player.GetInventory().NrOfItems() + InventorySlots.RecoveryFor(player).NrOfItems();
+                int before = player.GetInventory().NrOfItems() + (InventorySlots.RecoveryFor(player)?.NrOfItems() ?? 0);
                 string archive = null;
                 // With no argument, archive stays null when passed to RestoreBackup.
                 if (args.Args.Length > 1)
@@ -96,7 +96,7 @@ namespace BetterTweaks.Services
                     archive = File.ReadAllText(path);
                 }
                 InventorySlots.RestoreBackup(player, true, archive);
-                int after = player.GetInventory().NrOfItems() + InventorySlots.RecoveryFor(player).NrOfItems();
+                int after = player.GetInventory().NrOfItems() + (InventorySlots.RecoveryFor(player)?.NrOfItems() ?? 0);
                 args.Context.AddString(after > before
                     ? "Slot backup restored."
                     : "No backup restored: missing, invalid, disabled, consumed, occupied or overlapping records.");

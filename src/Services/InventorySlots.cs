@@ -977,8 +977,8 @@ namespace BetterTweaks.Services
             if (manual) eligible = backup.Fingerprint;
             player.m_customData.TryGetValue(BackupConsumed, out var consumed);
             var inventory = player.GetInventory();
-            var recovery = pending[player];
-            if (!backup.CanRestore(eligible, consumed, inventory.GetAllItems(), recovery.GetAllItems(),
+            var recovery = RecoveryFor(player);
+            if (recovery == null || !backup.CanRestore(eligible, consumed, inventory.GetAllItems(), recovery.GetAllItems(),
                 inventory.GetAllItems().Any(i => i.m_gridPos.y >= Rows))) return;
             // Clones are placed, so the decoded backup items never enter a live list. Each clone
             // is mapped to its named or original slot, and illegal slots give (-1,-1) so

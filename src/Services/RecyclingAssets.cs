@@ -32,7 +32,7 @@ internal static class RecyclingAssets
             throw new InvalidOperationException("Cannot decode Recycling asset: " + name);
         }
         // The sprite rectangle uses the given size, not the decoded image size.
-        return Sprite.Create(texture, new Rect(0, 0, width, height), new Vector2(width / 2f, height / 2f), 100f);
+        return Sprite.Create(texture, new Rect(0, 0, width, height), new Vector2(0.5f, 0.5f), 100f);
     }
 
     private static Stream Open(string name) =>

@@ -97,7 +97,7 @@ internal static class RecyclingPanel
             group.m_enableWhenActiveAndGamepad = highlight;
         }
         RecyclingAssets.LoadSounds();
-        audio = root.gameObject.AddComponent<AudioSource>();
+        audio = gui.gameObject.AddComponent<AudioSource>();
         audio.playOnAwake = false;
         audio.loop = false;
         audio.bypassReverbZones = true;
@@ -226,6 +226,7 @@ internal static class RecyclingPanel
     {
         Detach();
         if (root != null) UnityEngine.Object.Destroy(root.gameObject);
+        if (audio != null) UnityEngine.Object.Destroy(audio);
         RecyclingAssets.Close();
         owner = null;
         root = null;

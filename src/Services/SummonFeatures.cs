@@ -405,7 +405,7 @@ namespace BetterTweaks.Services
             }
             // Replies may already have finished the refund during the sends. The timeout is only
             // started if it is still pending.
-            if (pending == refund) player.StartCoroutine(RefundTimeout(refund));
+            if (pending == refund) ZNetScene.instance.StartCoroutine(RefundTimeout(refund));
         }
 
         private static void ReceiveUnsummon(long sender, ZPackage package)

@@ -226,10 +226,10 @@ namespace BetterTweaks.Combat.Archery.Animation
 
 			// At most one sound per frame: draw start, rate-limited to 0.4 s; one tension cue per
 			// draw at 35% of string length; release only after more than 0.08 of pull.
+			if (releaseSound) playedFullTensionSound = false;
 			if (releaseSound && Time.time >= nextDrawSound)
 			{
 				nextDrawSound = Time.time + 0.4f;
-				playedFullTensionSound = false;
 				ModSfx.Play("rope-pull", hand.position, 0.13f, 1.1f, 8f);
 			}
 			else if (drawing && !playedFullTensionSound && currentPull >= cut.Length * 0.35f)
