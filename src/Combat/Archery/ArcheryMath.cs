@@ -15,21 +15,21 @@ internal static class ArcheryMath
 		draw = Math.Max(0, Math.Min(1, draw));
 		float index = draw * 4;
 		// Capped at 3 so a full draw stays in the last quarter with fraction 1, giving weight 0.
-		int boundary = Math.Min(3, (int) index);
-		float segment =
-		    boundary == 0 ? 12 :
-		    boundary == 1 ? 8 :
-		    boundary == 2 ? 4 : 2;
-		float blend =
-		    boundary == 0 ? 8 :
-		    boundary == 1 ? 4 :
-		    boundary == 2 ? 2 : 0;
+		int quarter = Math.Min(3, (int) index);
+		float startWeight =
+		    quarter == 0 ? 12 :
+		    quarter == 1 ? 8 :
+		    quarter == 2 ? 4 : 2;
+		float endWeight =
+		    quarter == 0 ? 8 :
+		    quarter == 1 ? 4 :
+		    quarter == 2 ? 2 : 0;
 
-		float fraction = index - boundary;
+		float fraction = index - quarter;
 		fraction = fraction * fraction * (3 - 2 * fraction);
 		// Dividing by 20 turns weights into fractions of the range. If maximum ≤ minimum, span
 		// stays at minimum.
-		float span = minimum + (segment + (blend - segment) * fraction) * Math.Max(0, maximum - minimum) / 20;
+		float span = minimum + (startWeight + (endWeight - startWeight) * fraction) * Math.Max(0, maximum - minimum) / 20;
 		return Math.Min(maximum + (minimum - maximum) * (float) Math.Sqrt(draw), span);
 	}
 
@@ -74,21 +74,21 @@ internal static class ArcheryMath
 		// range.
 		for (int iteration = 0; iteration < 64; iteration++)
 		{
-			double second = (2 * lower + upper) / 3;
-			double third = (lower + 2 * upper) / 3;
-			if (Required(second) < Required(third)) upper = third;
-			else lower = second;
+			double lowerProbe = (2 * lower + upper) / 3;
+			double upperProbe = (lower + 2 * upper) / 3;
+			if (Required(lowerProbe) < Required(upperProbe)) upper = upperProbe;
+			else lower = lowerProbe;
 		}
 
 		double minimum = (lower + upper) / 2;
-		double requiredSpeed = speed * speed;
-		if (Required(minimum) > requiredSpeed + 0.000001) return false;
+		double speedSquared = speed * speed;
+		if (Required(minimum) > speedSquared + 0.000001) return false;
 
 		// Bisects toward the earliest reachable time, which is the flatter arc.
 		for (int iteration = 0; iteration < 50; iteration++)
 		{
 			double mid = (earliest + minimum) / 2;
-			if (Required(mid) > requiredSpeed) earliest = mid;
+			if (Required(mid) > speedSquared) earliest = mid;
 			else minimum = mid;
 		}
 		time = minimum;

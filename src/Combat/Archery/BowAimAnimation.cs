@@ -61,18 +61,18 @@ internal static class BowAimAnimation
 			Attack attack = weapon.m_shared.m_attack;
 			ItemDrop.ItemData ammo = owner.GetAmmoItem();
 			GameObject prefab = attack.m_attackProjectile;
-			float min = attack.m_projectileVelMin, scale = attack.m_projectileVel;
+			float min = attack.m_projectileVelMin, max = attack.m_projectileVel;
 			AnimationCurve curve = attack.m_drawVelocityCurve;
 			if (ammo?.m_shared.m_attack.m_attackProjectile)
 			{
 				Attack projectile = ammo.m_shared.m_attack;
 				prefab = projectile.m_attackProjectile;
-				min += projectile.m_projectileVelMin; scale += projectile.m_projectileVel;
+				min += projectile.m_projectileVelMin; max += projectile.m_projectileVel;
 				curve = projectile.m_drawVelocityCurve;
 			}
 			// Ammo with its own projectile adds to the bow's velocities and replaces its curve and
 			// prefab.
-			float speed = ArrowVelocity.Scale(Mathf.Lerp(min, scale, curve.Evaluate(owner.GetAttackDrawPercentage())));
+			float speed = ArrowVelocity.Scale(Mathf.Lerp(min, max, curve.Evaluate(owner.GetAttackDrawPercentage())));
 			Transform human = owner.transform;
 			Vector3 spawn = origin.position + human.up * attack.m_attackHeight
 			    + human.forward * attack.m_attackRange + human.right * attack.m_attackOffset;

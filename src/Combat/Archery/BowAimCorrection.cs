@@ -67,14 +67,14 @@ internal static class BowAimCorrection
 		float step = Time.fixedDeltaTime;
 		// At most 256 segments, never shorter than one physics step.
 		float interval = Mathf.Max(step, time / 256);
-		Vector3 deterministic = position;
+		Vector3 start = position;
 		// The bound lets the final segment end exactly at time through Mathf.Min.
 		for (float end = interval; end < time + interval; end += interval)
 		{
 			float elapsed = Mathf.Min(end, time);
 			// Each point is computed from the start rather than the previous point, so rounding
 			// does not accumulate.
-			Vector3 next = deterministic + velocity * elapsed
+			Vector3 next = start + velocity * elapsed
 			    + Vector3.down * (float) ArcheryMath.GravityDrop(elapsed, projectile.m_gravity, step);
 			Vector3 delta = next - position;
 			if (Cast(owner, position, delta.normalized, delta.magnitude, projectile.m_rayRadius, out _))

@@ -73,7 +73,7 @@ internal sealed class CombatInputBuffer : MonoBehaviour
     Attack comboAttack;
     bool chainWindow;
 
-    internal float MovementFactor(float target, bool attacking)
+    internal float MovementFactor(float target, bool snap)
     {
         var now = Time.fixedTime;
         // The first call has movementAt at 0, so delta is large and the factor snaps.
@@ -81,7 +81,7 @@ internal sealed class CombatInputBuffer : MonoBehaviour
         movementAt = now;
         // The factor moves at 1/MovementTransition per second. With 0.2 s, going from 0.5 to 1
         // takes 0.1 s.
-        movementFactor = attacking || !CombatConfig.SmoothMovement.Value ||
+        movementFactor = snap || !CombatConfig.SmoothMovement.Value ||
             CombatConfig.MovementTransition.Value <= 0f ? target :
             Mathf.MoveTowards(movementFactor, target, delta / CombatConfig.MovementTransition.Value);
         return movementFactor;
@@ -172,7 +172,7 @@ internal sealed class CombatInputBuffer : MonoBehaviour
     internal void Controls(Player player, ref bool attack, ref bool attackHold, ref bool secondary,
         ref bool secondaryHold, bool block, bool blockHold)
     {
-        var current = Tick(player);
+        var unblocked = Tick(player);
         // A block counts as started on a press or on the rising edge of a hold.
         var startedBlock = block || (blockHold && !lastBlock);
         // The hold history is updated before the Enabled check, so edge detection stays correct
@@ -180,7 +180,7 @@ internal sealed class CombatInputBuffer : MonoBehaviour
         lastBlock = blockHold;
         if (!Enabled(player)) return;
         if (startedBlock) Primary(player) = Secondary(player) = 0f;
-        if (!current || startedBlock || Dodge(player) > 0f) attack = attackHold = secondary = secondaryHold = false;
+        if (!unblocked || startedBlock || Dodge(player) > 0f) attack = attackHold = secondary = secondaryHold = false;
         else if (attack || secondary) Dodge(player) = 0f;
     }
 }

@@ -72,13 +72,13 @@ internal sealed class MeleeAimAnimation : MonoBehaviour
     private float AnimationTime()
     {
         Animator animator = MeleeAccess.Animator.Invoke(player); if (!animator) return 0;
-        int attack = Animator.StringToHash("attack");
+        int attackTag = Animator.StringToHash("attack");
         for (int layer = 0; layer < animator.layerCount; layer++)
         {
-            AnimatorStateInfo state = animator.GetCurrentAnimatorStateInfo(layer); if (state.tagHash == attack) return state.normalizedTime;
-            if (animator.IsInTransition(layer) is var transitioning && transitioning)
+            AnimatorStateInfo state = animator.GetCurrentAnimatorStateInfo(layer); if (state.tagHash == attackTag) return state.normalizedTime;
+            if (animator.IsInTransition(layer))
             {
-                AnimatorStateInfo next = animator.GetNextAnimatorStateInfo(layer); if (next.tagHash == attack) return next.normalizedTime;
+                AnimatorStateInfo next = animator.GetNextAnimatorStateInfo(layer); if (next.tagHash == attackTag) return next.normalizedTime;
             }
         }
         return 1;
@@ -86,7 +86,7 @@ internal sealed class MeleeAimAnimation : MonoBehaviour
     private void Update()
     {
         Restore(); if (!view || !view.IsValid()) return;
-        float target; WeaponGroup group; bool local;
+        float target; WeaponGroup group; bool aiming;
         if (view.IsOwner())
         {
             Attack current = MeleeAccess.Current.Invoke(player);
@@ -95,16 +95,16 @@ internal sealed class MeleeAimAnimation : MonoBehaviour
             // The pose counts only while this tracked attack is current. The !entered term covers
             // the windup before InAttack turns true; once the animation has run and stopped, it no
             // longer counts.
-            local = tracked != null && current == tracked && MeleeRules.IsMelee(current) &&
+            aiming = tracked != null && current == tracked && MeleeRules.IsMelee(current) &&
                 (animating || !entered) && !player.IsDead() && !player.IsStaggering() && !player.InDodge() && !player.IsBlocking();
-            group = local ? MeleeRules.Group(current.GetWeapon()) : WeaponGroup.None;
+            group = aiming ? MeleeRules.Group(current.GetWeapon()) : WeaponGroup.None;
             Vector3 look = player.GetLookDir();
             // The local player aims with the camera, so pitch follows the view rather than the
             // look direction.
             if (player == Player.m_localPlayer && GameCamera.instance && !player.IsDead()) look = GameCamera.instance.transform.forward;
-            target = local && CombatConfig.VerticalMeleeAiming.Value ? MeleeRules.ClampPitch(look.y, MeleeRules.PitchLimit(group, current.m_attackType == Attack.AttackType.Area)) : 0;
+            target = aiming && CombatConfig.VerticalMeleeAiming.Value ? MeleeRules.ClampPitch(look.y, MeleeRules.PitchLimit(group, current.m_attackType == Attack.AttackType.Area)) : 0;
             // Packed pose: x is pitch in degrees, y is the enabled flag, z is the weapon group.
-            Vector3 pose = new(target, local && CombatConfig.VerticalMeleeAiming.Value ? 1 : 0, (int)group);
+            Vector3 pose = new(target, aiming && CombatConfig.VerticalMeleeAiming.Value ? 1 : 0, (int)group);
             // Flag or group changes go out at once. Pitch goes out at most every 0.05 s, and only
             // after moving at least half a degree.
             if (pose.y != sent.y || pose.z != sent.z || Time.time >= nextSend && Mathf.Abs(pose.x - sent.x) >= .5f)
@@ -115,15 +115,15 @@ internal sealed class MeleeAimAnimation : MonoBehaviour
         else
         {
             Vector3 pose = view.GetZDO().GetVec3(NetworkKey, Vector3.zero);
-            local = pose.y > .5f && player.InAttack() && !player.IsDead() && !player.IsStaggering(); group = (WeaponGroup)pose.z;
+            aiming = pose.y > .5f && player.InAttack() && !player.IsDead() && !player.IsStaggering(); group = (WeaponGroup)pose.z;
             // 45 is the largest limit MeleeRules.PitchLimit returns, so remote values stay inside
             // any local limit.
-            target = local && CombatConfig.VerticalMeleeAiming.Value ? Mathf.Clamp(pose.x, -45f, 45f) : 0;
+            target = aiming && CombatConfig.VerticalMeleeAiming.Value ? Mathf.Clamp(pose.x, -45f, 45f) : 0;
         }
-        pitch = MeleeRules.Smooth(pitch, target, Time.deltaTime, local ? 22f : 30f);
+        pitch = MeleeRules.Smooth(pitch, target, Time.deltaTime, aiming ? 22f : 30f);
         // Snap tiny residues to zero once not aiming, so Apply's 0.01 threshold stops writing
         // bones.
-        if (!local && Mathf.Abs(pitch) < 0.05f) pitch = 0;
+        if (!aiming && Mathf.Abs(pitch) < 0.05f) pitch = 0;
         if (player.IsDead() || player.IsStaggering() || player.InDodge() || player.IsBlocking() || MeleeRules.Group(player.GetCurrentWeapon()) == WeaponGroup.None) pitch = 0;
     }
     private void Bind()

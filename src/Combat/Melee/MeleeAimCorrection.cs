@@ -13,7 +13,7 @@ internal static class MeleeAimCorrection
     /// </summary>
     [ThreadStatic] internal static Attack Casting;
     internal static bool Enabled(Attack attack) => CombatConfig.VerticalMeleeAiming.Value && MeleeRules.IsMelee(attack) && MeleeAccess.Owner.Invoke(attack) is Player;
-    internal static Quaternion Tilt(Attack attack) => !Enabled(attack) ? Quaternion.identity : Quaternion.AngleAxis(MeleeAccess.State((Player)(object)MeleeAccess.Owner.Invoke(attack))?.Pitch ?? 0, ((Component)MeleeAccess.Owner.Invoke(attack)).transform.right);
+    internal static Quaternion Tilt(Attack attack) => !Enabled(attack) ? Quaternion.identity : Quaternion.AngleAxis(MeleeAccess.State((Player)MeleeAccess.Owner.Invoke(attack))?.Pitch ?? 0, MeleeAccess.Owner.Invoke(attack).transform.right);
     /// <summary>
     /// With aiming on, attacks point straight forward locally and Tilt supplies the pitch.
     /// </summary>
@@ -23,7 +23,7 @@ internal static class MeleeAimCorrection
     {
         int count = Physics.SphereCastNonAlloc(origin, radius, direction, hits, distance, mask, triggers);
         Attack attack = Casting; if (!CombatConfig.ImprovedCloseRange.Value || attack == null || !MeleeRules.IsMelee(attack) || MeleeAccess.Owner.Invoke(attack) is not Player owner) return count;
-        Vector3 distanceAxis = Rotate(owner.transform.forward, attack);
+        Vector3 forward = Rotate(owner.transform.forward, attack);
         for (int i = 0; i < count; i++)
         {
             RaycastHit hit = hits[i];
@@ -31,11 +31,11 @@ internal static class MeleeAimCorrection
             // normal opposite the sweep. Only those hits are repaired.
             if (hit.point != Vector3.zero || hit.normal != -direction || !hit.collider) continue;
             // Skip colliders whose centre is behind the attacker along the tilted forward axis.
-            if (Vector3.Dot(hit.collider.bounds.center - origin, distanceAxis) <= 0) continue;
+            if (Vector3.Dot(hit.collider.bounds.center - origin, forward) <= 0) continue;
             Vector3 closest = hit.collider.ClosestPoint(origin + direction.normalized * radius);
             // Accept the nearest surface point only if it lies within the radius, plus a small
             // tolerance, and in front of the origin.
-            if ((closest - origin).sqrMagnitude > radius * radius + 0.00001f || Vector3.Dot(closest - origin, distanceAxis) <= 0) continue;
+            if ((closest - origin).sqrMagnitude > radius * radius + 0.00001f || Vector3.Dot(closest - origin, forward) <= 0) continue;
             hit.point = closest;
             hits[i] = hit;
         }
@@ -57,6 +57,6 @@ internal static class MeleeAimCorrection
         if (!Physics.Linecast(Origin(attack), hit.m_point, out RaycastHit blocker, SolidMask, QueryTriggerInteraction.Ignore)) return true;
         // Hitting the struck collider itself, or anything that resolves to the target, does not
         // count as a block.
-        return blocker.collider == hit.m_hitCollider || Projectile.FindHitObject(blocker.collider) == ((Component)target).gameObject;
+        return blocker.collider == hit.m_hitCollider || Projectile.FindHitObject(blocker.collider) == target.gameObject;
     }
 }

@@ -27,7 +27,7 @@ internal static class ParryBalance
         // Non-players, or calls outside a parry context, keep the vanilla perfect-block drain.
         if (defender is not Player || Current == null) return defender.m_perfectBlockStaminaDrain;
         Current.Parry = true; if (!first) return 0;
-        float power = Blocker(defender).GetBlockPower(((Character)defender).GetSkillFactor(Skills.SkillType.Blocking));
+        float power = Blocker(defender).GetBlockPower(defender.GetSkillFactor(Skills.SkillType.Blocking));
         var damage = Current.Hit.m_damage.Clone(); damage.ApplyArmor(power);
         float absorbed = Current.Hit.GetTotalBlockableDamage() - damage.GetTotalBlockableDamage();
         // Zero block power means no cost rather than a division by zero.

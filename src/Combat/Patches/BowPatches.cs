@@ -78,24 +78,24 @@ internal static class BowAttackPatches
         int spread = LocalAfter("m_projectileAccuracy");
         int prefab = LocalAfter("m_attackProjectile");
 
-        int method = code.FindIndex(c => c.Calls(
+        int callIndex = code.FindIndex(c => c.Calls(
             AccessTools.Method(typeof(Attack), "GetProjectileSpawnPoint")));
         // The two instructions before the call must push the spawn and direction arguments. The
         // method only checks that the first of them is a ldloca.
-        if (method < 3 || (code[method - 2].opcode != OpCodes.Ldloca_S &&
-            code[method - 2].opcode != OpCodes.Ldloca))
+        if (callIndex < 3 || (code[callIndex - 2].opcode != OpCodes.Ldloca_S &&
+            code[callIndex - 2].opcode != OpCodes.Ldloca))
         {
             throw new InvalidOperationException(
                 "BetterTweaks.Combat: unsupported projectile spawn method layout.");
         }
 
-        int spawn = Slot(code[method - 2]);
-        int direction = Slot(code[method - 1]);
+        int spawn = Slot(code[callIndex - 2]);
+        int direction = Slot(code[callIndex - 1]);
 
         // The call goes in after GetProjectileSpawnPoint, so spawn and direction already hold what
         // that call wrote. Velocity, spread and direction are passed by address, so the code that
         // follows reads the adjusted locals.
-        code.InsertRange(method + 1, new[]
+        code.InsertRange(callIndex + 1, new[]
         {
             new CodeInstruction(OpCodes.Ldarg_0),
             new CodeInstruction(OpCodes.Ldloca, velocity),

@@ -61,8 +61,8 @@ internal static class ParryPatches
                 // The first drain load gets true and the second gets false, so Cost can tell the
                 // two call sites apart. The instance the ldfld would have read stays on the stack
                 // ahead of the flag.
-                var zero = costs++ == 0;
-                yield return new CodeInstruction(zero ? OpCodes.Ldc_I4_1 : OpCodes.Ldc_I4_0).MoveLabelsFrom(instruction);
+                var first = costs++ == 0;
+                yield return new CodeInstruction(first ? OpCodes.Ldc_I4_1 : OpCodes.Ldc_I4_0).MoveLabelsFrom(instruction);
                 yield return CodeInstruction.Call(typeof(ParryBalance), nameof(Cost));
             }
             else if (instruction.Calls(AccessTools.Method(typeof(SEMan), "ModifyBlockStaminaUsage")))

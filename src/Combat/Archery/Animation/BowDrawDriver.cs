@@ -19,7 +19,7 @@ internal sealed class BowDrawDriver : MonoBehaviour
     /// <summary>
     /// Without a valid view, or on the owner, the driver reads local input.
     /// </summary>
-    private int lastPoseFrame = -1; private bool IsRemote { get { return (bool)netView && netView.IsValid() && !netView.IsOwner(); } }
+    private int lastPoseFrame = -1; private bool IsRemote { get { return netView && netView.IsValid() && !netView.IsOwner(); } }
     internal bool Drawing { get; private set; }
     /// <summary>
     /// The offset is in the hand's local frame, so the nock turns with the hand.
@@ -123,10 +123,10 @@ internal sealed class BowDrawDriver : MonoBehaviour
         // one apart start 0.618 of a cycle apart.
         breathPhase = Mathf.Repeat(human.GetInstanceID() * 0.618034f, 1f);
         // Resumes from the published draw counters; cycle never moves backwards.
-        if (netView && netView.IsValid() && BowNetworkState.TryDecode(netView.GetZDO().GetString(NetworkKey, ""), out BowNetworkState state0))
+        if (netView && netView.IsValid() && BowNetworkState.TryDecode(netView.GetZDO().GetString(NetworkKey, ""), out BowNetworkState published))
         {
-            cycle = Math.Max(cycle, state0.Cycle);
-            shotCycle = state0.ShotCycle;
+            cycle = Math.Max(cycle, published.Cycle);
+            shotCycle = published.ShotCycle;
         }
         // Names and humanNames must stay in the same order. Rendered bones found by name come
         // first; the humanoid map only fills gaps.
@@ -186,7 +186,7 @@ internal sealed class BowDrawDriver : MonoBehaviour
         Quaternion[,] pitch = new Quaternion[5, Names.Length];
         Quaternion[,] draw = new Quaternion[11, Names.Length];
         Quaternion[,] level = new Quaternion[11, Names.Length];
-        int pitchRows = 0, upRows = 0, levelRows = 0;
+        int pitchRows = 0, drawRows = 0, levelRows = 0;
         using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("BowDraw.drawposes.txt"))
         using (StreamReader reader = new StreamReader(stream))
         {
@@ -200,7 +200,7 @@ internal sealed class BowDrawDriver : MonoBehaviour
                 int index = int.Parse(values[1], CultureInfo.InvariantCulture), bone = Array.IndexOf(Names, values[2]);
                 Quaternion rotation = new Quaternion(F(values[3]), F(values[4]), F(values[5]), F(values[6])).normalized;
                 if (values[0] == "A") { pitch[index / 10, bone] = rotation; pitchRows++; }
-                else if (values[0] == "D") { draw[index / 3, bone] = rotation; upRows++; }
+                else if (values[0] == "D") { draw[index / 3, bone] = rotation; drawRows++; }
             }
         }
         using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("BowDraw.leveldrawposes.txt"))
@@ -218,7 +218,7 @@ internal sealed class BowDrawDriver : MonoBehaviour
         // The check counts rows, expecting one per slot per bone: 5 aim and 11 draw slots. The
         // statics are set only afterwards, so a failed load leaves them null and the next caller
         // loads again.
-        if (pitchRows != 5 * Names.Length || upRows != 11 * Names.Length || levelRows != 11 * Names.Length)
+        if (pitchRows != 5 * Names.Length || drawRows != 11 * Names.Length || levelRows != 11 * Names.Length)
             throw new InvalidDataException("Incomplete aim/draw layers");
         aimPoses = pitch; drawPoses = draw; levelDrawPoses = level;
     }
@@ -433,7 +433,7 @@ internal sealed class BowDrawDriver : MonoBehaviour
                 if (left) d = new Quaternion(-d.x, d.y, d.z, d.w).normalized;
                 // Only 30% of the clip's delta is used, prepended to the animator's local
                 // rotation.
-                d = Quaternion.Slerp(Quaternion.identity, d, .30f);
+                d = Quaternion.Slerp(Quaternion.identity, d, BowAimAnimation.TurnAnimationStrength);
                 turnBefore[i] = turnBones[i].localRotation;
                 turnApplied[i] = d * turnBefore[i];
                 turnBones[i].localRotation = turnApplied[i];
@@ -450,7 +450,7 @@ internal sealed class BowDrawDriver : MonoBehaviour
         // frame, otherwise breathing would advance twice and before[] would capture bones already
         // posed.
         if (lastPoseFrame == Time.frameCount) return; lastPoseFrame = Time.frameCount;
-        breathPhase = Mathf.Repeat(breathPhase + Time.deltaTime / 4f, 1f);
+        breathPhase = Mathf.Repeat(breathPhase + Time.deltaTime / BowAimAnimation.BreathingPeriod, 1f);
         if (owner && animator && hand && equipped && equipped.activeInHierarchy && !owner.IsDead() && (IsRemote || owner.GetCurrentWeapon()?.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Bow))
         {
             bool wasDrawing = Drawing;
@@ -475,7 +475,7 @@ internal sealed class BowDrawDriver : MonoBehaviour
             if (!Drawing && arrow)
                 arrow.SetActive(false);
             if (!Drawing) headFollowCaptured = false;
-            poseBlendProgress = BowPoseBlend.Advance(poseBlendProgress, Drawing, Time.deltaTime, 0.3f);
+            poseBlendProgress = BowPoseBlend.Advance(poseBlendProgress, Drawing, Time.deltaTime, BowAimAnimation.DrawPoseBlendTime);
             poseWeight = BowPoseBlend.Weight(poseBlendProgress);
             // Breathing fades in over 0.35 s and out over 0.12 s.
             breathWeight = Mathf.MoveTowards(breathWeight, Drawing ? 1f : 0f, Time.deltaTime / (Drawing ? 0.35f : 0.12f));
@@ -492,7 +492,7 @@ internal sealed class BowDrawDriver : MonoBehaviour
                 }
             float breathRadians = Mathf.Sin(breathPhase * Mathf.PI * 2f) * breathWeight;
             // Breathing depth drops to 65% at full charge.
-            float breathing = breathRadians * 1f * Mathf.Lerp(1, .65f, charge);
+            float breathing = breathRadians * BowAimAnimation.BreathingStrength * Mathf.Lerp(1, .65f, charge);
             beforeSpinePosition = bones[0].localPosition;
             Vector3 parentSpine = bones[0].position;
             Quaternion parentRotation = bones[0].rotation;
@@ -555,7 +555,7 @@ internal sealed class BowDrawDriver : MonoBehaviour
             // Bones 11 and 12 are Neck and Head. Their world rotations after sampling are kept so
             // that, when drawing while moving, the locomotion sway added to the spine below does
             // not carry them.
-            Quaternion wristLeft = bones[11].rotation, wristRight = bones[12].rotation;
+            Quaternion neckRotation = bones[11].rotation, headRotation = bones[12].rotation;
             // While drawing, AlignBow rebuilds these corrections every frame. Once Drawing drops
             // they keep the last values, which the blend-out below replays scaled by poseWeight so
             // chest and arms do not snap.
@@ -579,7 +579,7 @@ internal sealed class BowDrawDriver : MonoBehaviour
             float legBalance = 1f;
             bones[1].rotation = Quaternion.Slerp(Quaternion.identity, locomotionDelta, ((.45f + .30f * legBalance) * motionAlpha) * poseWeight) * bones[1].rotation; applied[1] = bones[1].localRotation;
             bones[2].rotation = Quaternion.Slerp(Quaternion.identity, locomotionDelta, .35f * legBalance * motionAlpha * poseWeight) * bones[2].rotation; applied[2] = bones[2].localRotation;
-            if (Drawing && movingWeight > .001f) { bones[11].rotation = wristLeft; bones[12].rotation = wristRight; applied[11] = bones[11].localRotation; applied[12] = bones[12].localRotation; }
+            if (Drawing && movingWeight > .001f) { bones[11].rotation = neckRotation; bones[12].rotation = headRotation; applied[11] = bones[11].localRotation; applied[12] = bones[12].localRotation; }
             // Arm positions are taken before AlignBow and the sway move them; Restore returns them
             // here.
             for (int i = 0; i < 2; i++) beforeArmPosition[i] = bones[i == 0 ? 4 : 8].localPosition;
@@ -594,7 +594,7 @@ internal sealed class BowDrawDriver : MonoBehaviour
             // Sway runs at 0.65 to 1.5 cycles per second, topping out at speed 4; its size scales
             // with movingWeight, so standing gives none.
             handSwayPhase = Mathf.Repeat(handSwayPhase + Time.deltaTime * Mathf.Lerp(.65f, 1.5f, Mathf.Clamp01(horizontalVelocity.magnitude / 4f)), 1f);
-            BowHandSway.Sample(handSwayPhase, movingWeight * poseWeight, 1f, moveLocal.x, moveLocal.z, out float sx, out float sy, out float sz);
+            BowHandSway.Sample(handSwayPhase, movingWeight * poseWeight, BowAimAnimation.HandSwayStrength, moveLocal.x, moveLocal.z, out float sx, out float sy, out float sz);
             sx *= 1f + .25f * lateral; sy *= 1f - .15f * lateral;
             Vector3 liveSway = aimYawRotation * Vector3.Scale(new Vector3(sx,sy,sz), owner.transform.lossyScale);
             for (int i=0;i<2;i++){ Transform arm=bones[i==0?4:8]; arm.position += liveSway; appliedArmPosition[i]=arm.localPosition; }

@@ -9,12 +9,12 @@ namespace BetterTweaks.Combat.Archery.Animation
 	{
 		internal int Bow;    // Item prefab hash; 0 means empty.
 		internal int Ammo;   // Ammo prefab hash; 0 means empty.
-		internal int Pitch; // Pitch hundredths, limited to +-900 on decode.
+		internal int Pitch; // Pitch in tenths of a degree, limited to +-900 on decode.
 		internal int Charge;// Draw amount, limited to 0..1000 on decode.
 		internal int Flags;  // bit 0: drawing.
 		internal int Cycle;    // Draw counter; never negative.
 		internal int ShotCycle;// Cycle whose release was shot. -1 means none.
-		internal int Yaw;      // Hundredths, signed.
+		internal int Yaw;      // Tenths of a degree, signed.
 		internal bool HasYaw;
 		/// <summary>
 		/// A cycle whose release was already shot is not drawing, even while the flag bit stays
@@ -41,11 +41,11 @@ namespace BetterTweaks.Combat.Archery.Animation
 			if (string.IsNullOrEmpty(value) || value.Length > 160) return false;
 
 			string[] bits = value.Split('|');
-			bool three = bits.Length == 9 && bits[0] == "2";
+			bool hasYaw = bits.Length == 9 && bits[0] == "2";
 			// Version 1 carries seven numbers without yaw; version 2 adds yaw as the eighth. Any
 			// other count or leading tag fails.
-			if (!three && !(bits.Length == 8 && bits[0] == "1")) return false;
-			int[] numbers = new int[three ? 8 : 7];
+			if (!hasYaw && !(bits.Length == 8 && bits[0] == "1")) return false;
+			int[] numbers = new int[hasYaw ? 8 : 7];
 			for (int i = 0; i < numbers.Length; i++)
 			{
 				if (!int.TryParse(bits[i + 1], NumberStyles.Integer, CultureInfo.InvariantCulture, out numbers[i])) return false;
@@ -54,11 +54,11 @@ namespace BetterTweaks.Combat.Archery.Animation
 			// Bow and Ammo hashes are not range-checked; Flags may only be 0 or 1.
 			if (numbers[2] < -900 || numbers[2] > 900 || numbers[3] < 0 || numbers[3] > 1000 ||
 				numbers[4] < 0 || numbers[4] > 1 || numbers[5] < 0 || numbers[6] < -1 ||
-				(three && (numbers[7] < -1800 || numbers[7] > 1800))) return false;
+				(hasYaw && (numbers[7] < -1800 || numbers[7] > 1800))) return false;
 
 			state = new BowNetworkState
 			{
-				Bow = numbers[0], Ammo = numbers[1], Pitch = numbers[2], Charge = numbers[3], Flags = numbers[4], Cycle = numbers[5], ShotCycle = numbers[6], Yaw = three ? numbers[7] : 0, HasYaw = three
+				Bow = numbers[0], Ammo = numbers[1], Pitch = numbers[2], Charge = numbers[3], Flags = numbers[4], Cycle = numbers[5], ShotCycle = numbers[6], Yaw = hasYaw ? numbers[7] : 0, HasYaw = hasYaw
 			};
 			return true;
 		}

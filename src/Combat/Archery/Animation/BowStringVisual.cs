@@ -85,10 +85,10 @@ namespace BetterTweaks.Combat.Archery.Animation
 				!string.IsNullOrEmpty(shared.m_attack.m_drawAnimationState) ? Animator.StringToHash(shared.m_attack.m_drawAnimationState) : 0;
 			if (parameter != 0)
 			{
-				bool ready = false;
+				bool hasBoolParameter = false;
 				foreach (AnimatorControllerParameter candidate in animator.parameters)
-					if (candidate.nameHash == parameter && candidate.type == AnimatorControllerParameterType.Bool) { ready = true; break; }
-				if (!ready) parameter = 0;
+					if (candidate.nameHash == parameter && candidate.type == AnimatorControllerParameterType.Bool) { hasBoolParameter = true; break; }
+				if (!hasBoolParameter) parameter = 0;
 			}
 
 			MeshFilter[] filters = instance.GetComponentsInChildren<MeshFilter>(true);
@@ -213,7 +213,7 @@ namespace BetterTweaks.Combat.Archery.Animation
 			bool drawing = driver ? driver.Drawing : animator && drawState != 0 && animator.GetBool(drawState);
 
 			Vector3 handLocal = transform.InverseTransformPoint(driver ? driver.NockWorld : hand.position);
-			bool releaseSound = drawing && !wasDrawing;
+			bool drawStarted = drawing && !wasDrawing;
 			bool arrowRelease = !drawing && wasDrawing;
 			// Read before EvaluateApex overwrites lastPull during a draw.
 			float pullBeforeUpdate = lastPull;
@@ -226,8 +226,8 @@ namespace BetterTweaks.Combat.Archery.Animation
 
 			// At most one sound per frame: draw start, rate-limited to 0.4 s; one tension cue per
 			// draw at 35% of string length; release only after more than 0.08 of pull.
-			if (releaseSound) playedFullTensionSound = false;
-			if (releaseSound && Time.time >= nextDrawSound)
+			if (drawStarted) playedFullTensionSound = false;
+			if (drawStarted && Time.time >= nextDrawSound)
 			{
 				nextDrawSound = Time.time + 0.4f;
 				ModSfx.Play("rope-pull", hand.position, 0.13f, 1.1f, 8f);
@@ -260,8 +260,7 @@ namespace BetterTweaks.Combat.Archery.Animation
 				vibrationTime = 999f; vibrationAmplitude = 0f;
 				Vector3 along = handLocal - cut.Middle;
 				float awayPull = Vector3.Dot(along, cut.Away);
-				float scale = 1f;
-				float pull = Mathf.Max(0f, awayPull) * scale;
+				float pull = Mathf.Max(0f, awayPull);
 				// Pull is capped at three quarters of the string: a string of length 1.0 allows
 				// 0.75.
 				pull = lastPull = currentPull = Mathf.Min(pull, cut.Length * 0.75f);
@@ -273,10 +272,10 @@ namespace BetterTweaks.Combat.Archery.Animation
 				// Side bends ramp in over the first 0.25 of pull, e.g. 0.1 gives 0.4 of full bend,
 				// so a barely drawn string stays straight.
 				float travel = Mathf.Clamp01(pull / 0.25f);
-				float aimed = Vector3.Dot(along, cut.Axis), wrist = Vector3.Dot(along, cut.Lateral);
-				float bend = Mathf.Clamp(aimed, -0.15f * cut.Length, 0.15f * cut.Length) * travel;
-				float rockPlane = Mathf.Clamp(wrist, -0.06f, 0.06f) * travel;
-				return cut.Middle + cut.Away * pull + cut.Axis * bend + cut.Lateral * rockPlane;
+				float alongAxis = Vector3.Dot(along, cut.Axis), alongLateral = Vector3.Dot(along, cut.Lateral);
+				float bend = Mathf.Clamp(alongAxis, -0.15f * cut.Length, 0.15f * cut.Length) * travel;
+				float sideBend = Mathf.Clamp(alongLateral, -0.06f, 0.06f) * travel;
+				return cut.Middle + cut.Away * pull + cut.Axis * bend + cut.Lateral * sideBend;
 			}
 
 			if (wasDrawing)
