@@ -108,24 +108,24 @@ namespace BetterTweaks.Configuration
                     entries.Add(spec.Id, entry);
                     // If the current key is already in the file, it wins. Legacy keys are still
                     // removed below but not applied.
-                    bool implicitWritten = serialized.ContainsKey(IniDocument.Id(
+                    bool valueApplied = serialized.ContainsKey(IniDocument.Id(
                         spec.configSection, spec.configKey));
-                    string legacyOperationKey = spec.legacyConfigKey ?? spec.configKey;
+                    string legacyKey = spec.legacyConfigKey ?? spec.configKey;
                     string legacySection = spec.legacyConfigSection ?? spec.configSection;
                     // These are the places an older file may hold this value. The current
                     // definition is excluded, and only the current or legacy section is kept,
                     // except Movement specs, which can also read from the Movement section.
                     // Distinct collapses the duplicates that appear when no legacy key or section
                     // is set.
-                    var legacyOperationLocations = new[] {
-                        new ConfigDefinition(spec.configSection, legacyOperationKey),
+                    var legacyLocations = new[] {
+                        new ConfigDefinition(spec.configSection, legacyKey),
                         new ConfigDefinition(legacySection, spec.configKey),
-                        new ConfigDefinition(legacySection, legacyOperationKey),
-                        new ConfigDefinition("Movement", legacyOperationKey) }
+                        new ConfigDefinition(legacySection, legacyKey),
+                        new ConfigDefinition("Movement", legacyKey) }
                         .Where(d => !d.Equals(spec.Definition) && (d.Section == spec.configSection ||
                             d.Section == legacySection || spec.section == "Movement"))
                         .Distinct();
-                    foreach (ConfigDefinition legacyDefinition in legacyOperationLocations)
+                    foreach (ConfigDefinition legacyDefinition in legacyLocations)
                     {
                         if (!serialized.TryGetValue(IniDocument.Id(
                             legacyDefinition.Section, legacyDefinition.Key), out string migratedValue))
@@ -137,7 +137,7 @@ namespace BetterTweaks.Configuration
                         config.Remove(obsoleteDefinition);
                         // Only the first legacy location that is found is applied. The others are
                         // still removed.
-                        if (!implicitWritten)
+                        if (!valueApplied)
                         {
                             try
                             {
@@ -164,7 +164,7 @@ namespace BetterTweaks.Configuration
                             }
                             // This is set even after a parse failure, so a later legacy location
                             // cannot overwrite the default.
-                            implicitWritten = true;
+                            valueApplied = true;
                         }
                     }
                     // Re-parses the raw file text and compares it with the bound value to catch
@@ -418,7 +418,7 @@ namespace BetterTweaks.Configuration
                 {
                     string value = editText.TryGetValue(id, out string draft) ? draft : current;
                     if (synchronized)
-                        RequestEdit(id, value, editBase.TryGetValue(id, out string frozen) ? frozen : current);
+                        RequestEdit(id, value, editBase.TryGetValue(id, out string draftBase) ? draftBase : current);
                     else
                         entry.BoxedValue = ValidateEdit(id, value);
                     editText.Remove(id);

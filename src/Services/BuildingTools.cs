@@ -112,7 +112,7 @@ namespace BetterTweaks.Services
             // Both the item prefabs and the local player's carried items are scanned. Prefabs
             // without an ItemDrop are skipped.
             IEnumerable<ItemDrop.ItemData> world = ObjectDB.instance == null ? Enumerable.Empty<ItemDrop.ItemData>() :
-                ((System.Collections.Generic.IEnumerable<UnityEngine.GameObject>)ObjectDB.instance.m_items).Select(g => g.GetComponent<ItemDrop>()).Where(i => i != null).Select(i => i.m_itemData);
+                ObjectDB.instance.m_items.Select(g => g.GetComponent<ItemDrop>()).Where(i => i != null).Select(i => i.m_itemData);
             IEnumerable<ItemDrop.ItemData> carried = Player.m_localPlayer == null ? Enumerable.Empty<ItemDrop.ItemData>() : Player.m_localPlayer.GetInventory().GetAllItems();
             foreach (ItemDrop.ItemData item in world.Concat(carried).Where(FreeDurability))
             {

@@ -27,13 +27,11 @@ namespace BetterTweaks.Services
         /// </summary>
         private static void Begin(Player __instance, out BaseScope __state)
         {
-            __state = new BaseScope();
-            BetterTweaks.Configuration.Settings settings = Plugin.Settings;
             __state = new BaseScope
             {
                 Changed = true,
                 Original = __instance.m_maxCarryWeight,
-                Written = settings.Get<float>("Player", "baseMaximumWeight")
+                Written = Plugin.Settings.Get<float>("Player", "baseMaximumWeight")
             };
             __instance.m_maxCarryWeight = __state.Written;
         }
@@ -56,9 +54,8 @@ namespace BetterTweaks.Services
         {
             if (__instance.m_addMaxCarryWeight <= 0)
                 return true;
-            BetterTweaks.Configuration.Settings settings = Plugin.Settings;
-            float descriptor = settings.Get<float>("Player", "baseMegingjordBuff") - 150;
-            limit = UnityEngine.Mathf.Max(0, limit + __instance.m_addMaxCarryWeight + descriptor);
+            float bonusChange = Plugin.Settings.Get<float>("Player", "baseMegingjordBuff") - 150;
+            limit = UnityEngine.Mathf.Max(0, limit + __instance.m_addMaxCarryWeight + bonusChange);
             return false;
         }
     }

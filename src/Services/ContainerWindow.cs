@@ -40,18 +40,18 @@ namespace BetterTweaks.Services
                 owner.m_container.anchoredPosition = initial;
                 return;
             }
-            Vector2 offset = Plugin.Settings.Get<Vector2>("Equipment.Container Window", "Container Position");
+            Vector2 configured = Plugin.Settings.Get<Vector2>("Equipment.Container Window", "Container Position");
             Matrix4x4 to = SlotPanel.LayoutMatrix(owner.m_container.parent, owner);
-            Matrix4x4 myBag = to.inverse * SlotPanel.LayoutMatrix(owner.m_player, owner);
+            Matrix4x4 playerGrid = to.inverse * SlotPanel.LayoutMatrix(owner.m_player, owner);
             Matrix4x4 chest = to.inverse * SlotPanel.LayoutMatrix(owner.m_container, owner);
-            float playerBottom = myBag.MultiplyPoint3x4(owner.m_player.rect.min).y;
+            float playerBottom = playerGrid.MultiplyPoint3x4(owner.m_player.rect.min).y;
             float chestTop = chest.MultiplyPoint3x4(new Vector2(owner.m_container.rect.xMin, owner.m_container.rect.yMax)).y;
             // Moves the chest so its top edge sits 12 units below the bottom of the player grid,
             // both measured in the parent's layout space. Example: bottom -300 and top -250 moves
             // it 62 down.
             Vector2 candidate = owner.m_container.anchoredPosition + Vector2.up * (playerBottom - 12 - chestTop);
             // A configured position of (0,0) means automatic placement.
-            SetPosition(offset == Vector2.zero ? candidate : offset);
+            SetPosition(configured == Vector2.zero ? candidate : configured);
         }
 
         internal static RectTransform Root { get => owner?.m_container; }

@@ -39,7 +39,7 @@ internal static class ControlOverrides
             || ZInput.instance is null)
             return;
 
-        bool override_controls =
+        bool overrideControls =
             Plugin.Settings.On(
                 "Controls",
                 "Override Controls");
@@ -100,7 +100,7 @@ internal static class ControlOverrides
         // Signature of the current state: the override flag, then the keys sorted by key code,
         // e.g. "True:G,Q". Sorting makes the same set always give the same string.
         string controls =
-            override_controls
+            overrideControls
             + ":"
             + string.Join(
                 ",",
@@ -118,7 +118,7 @@ internal static class ControlOverrides
         lastInput = ZInput.instance;
         lastControls = controls;
 
-        if (!override_controls)
+        if (!overrideControls)
             return;
 
         MethodInfo pathMethod =

@@ -30,7 +30,7 @@ internal static class CosmeticArmor
     /// </summary>
     internal static bool HelmetHidden(Player player) =>
         player != null
-        && ButtonEnabled
+        && HelmetButtonEnabled
         && InventorySlots.EquipmentFor(player)
         && player.m_customData.TryGetValue(
             HiddenHelmetKey,
@@ -71,7 +71,7 @@ internal static class CosmeticArmor
         Changed(player);
     }
 
-    internal static bool ButtonEnabled =>
+    internal static bool HelmetButtonEnabled =>
         Plugin.Settings.On(
             "Interface",
             "Hide Helmet Button");
@@ -83,7 +83,7 @@ internal static class CosmeticArmor
     internal static void Loaded(
         Player player)
     {
-        if (!ButtonEnabled)
+        if (!HelmetButtonEnabled)
             player.m_customData.Remove(
                 HiddenHelmetKey);
 
@@ -96,7 +96,7 @@ internal static class CosmeticArmor
         Player player)
     {
         if (player == null
-            || !ButtonEnabled
+            || !HelmetButtonEnabled
             || !InventorySlots.EquipmentFor(player))
             return;
 

@@ -81,8 +81,8 @@ namespace BetterTweaks.Services
         {
             __state = null;
             // Items in cosmetic armor slots are never equipped.
-            if (__instance is Player cosmetic && item != null && cosmetic.GetInventory().ContainsItem(item)
-                && CosmeticArmor.IsSlot(InventorySlots.SlotFor(cosmetic, item))) { __result = false; return false; }
+            if (__instance is Player owner && item != null && owner.GetInventory().ContainsItem(item)
+                && CosmeticArmor.IsSlot(InventorySlots.SlotFor(owner, item))) { __result = false; return false; }
             if (!(__instance is Player player) || item == null || !(InventorySlots.EquipmentFor(player)
                 || (InventorySlots.AmmoFor(player) && AmmoSlots.IsAmmo(item))) || !player.GetInventory().ContainsItem(item) || player.IsItemEquiped(item)) return true;
             int target;
@@ -273,7 +273,7 @@ namespace BetterTweaks.Services
             if (!active.TryGetValue(__instance, out var set) || Changing(__instance)) return;
             try
             {
-                var cosmetic = false;
+                var needsRefresh = false;
                 // Worn items that left the inventory are unequipped through a substitution scope.
                 // Items already unequipped only need removing and a visual refresh.
                 foreach (var item in set.Where(i => !i.m_equipped || !__instance.GetInventory().ContainsItem(i)).ToArray())
@@ -286,10 +286,10 @@ namespace BetterTweaks.Services
                         try { __instance.UnequipItem(item, triggerEquipEffects: false); }
                         finally { Restore(state); }
                     }
-                    else cosmetic = true;
+                    else needsRefresh = true;
                     set.Remove(item);
                 }
-                if (cosmetic) Fields.Call(__instance, "SetupEquipment", Type.EmptyTypes);
+                if (needsRefresh) Fields.Call(__instance, "SetupEquipment", Type.EmptyTypes);
             }
             catch (Exception e)
             {

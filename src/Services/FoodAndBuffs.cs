@@ -267,10 +267,10 @@ internal static class FoodFeatures {
 			duration.Value = fresh;
 			// Strength is the remaining fraction raised to 0.3. Example: half left gives 0.5^0.3 ≈
 			// 0.81 of full values. The 0.01 floor avoids dividing by zero.
-			var health = food.m_time <= 0 ? 0 : Plugin.Settings.Get<bool>("Food", "disableFoodDegradation") ? 1 : Mathf.Pow(Mathf.Clamp01(food.m_time / Mathf.Max(.01f, fresh)), .3f);
-			food.m_health = food.m_item.m_shared.m_food * health;
-			food.m_stamina = food.m_item.m_shared.m_foodStamina * health;
-			food.m_eitr = food.m_item.m_shared.m_foodEitr * health;
+			var strength = food.m_time <= 0 ? 0 : Plugin.Settings.Get<bool>("Food", "disableFoodDegradation") ? 1 : Mathf.Pow(Mathf.Clamp01(food.m_time / Mathf.Max(.01f, fresh)), .3f);
+			food.m_health = food.m_item.m_shared.m_food * strength;
+			food.m_stamina = food.m_item.m_shared.m_foodStamina * strength;
+			food.m_eitr = food.m_item.m_shared.m_foodEitr * strength;
 		}
 	}
 
@@ -369,12 +369,12 @@ internal static class FreePlacement {
 		var local = Localization.instance;
 		// Uses the unlocalised templates, so $KEY_AltPlace can still be found after the text has
 		// been localised.
-		var dynamic = Fields.Get<Dictionary<TMPro.TMP_Text, string>>(local, "textMeshStrings");
+		var templates = Fields.Get<Dictionary<TMPro.TMP_Text, string>>(local, "textMeshStrings");
 		var texts = __instance.m_buildHints.GetComponentsInChildren<TMPro.TextMeshProUGUI>(true);
 		for (var index = 0; index < texts.Length; index++) {
 			var text = texts[index];
-			string localized;
-			string value = dynamic.TryGetValue(text, out localized) ? localized : text.text;
+			string template;
+			string value = templates.TryGetValue(text, out template) ? template : text.text;
 			if (text == __instance.m_buildAlternativePlacingKey && ZInput.IsNonClassicFunctionality())
 				value = text.text.Replace(local.Localize("$KEY_AltKeys") + " + ", "").Replace(local.Localize("$KEY_AltPlace"), keyName);
 			else if (value.Contains("$KEY_AltPlace"))

@@ -244,11 +244,11 @@ namespace BetterTweaks.Services
                 var index = Array.IndexOf(Names, assigned);
                 // The ammo slot is reused from an assignment only for an equipped item. Quick
                 // assignments are dropped while auto-pickup protection applies.
-                if (index >= 0 && (index != 28 || item.m_equipped) && LegalIn(item, index, layout) && !duplicateUtility &&
-                    (index >= 8 || AllowQuickPickup)) yield return new Vector2i(index % 8, rows + index / 8);
+                if (index >= 0 && (index != AmmoSlot || item.m_equipped) && LegalIn(item, index, layout) && !duplicateUtility &&
+                    (index >= EquipStart || AllowQuickPickup)) yield return new Vector2i(index % 8, rows + index / 8);
             }
             if (!duplicateUtility)
-                for (var slot = 8; slot < 16; slot++) if (LegalIn(item, slot, layout))
+                for (var slot = EquipStart; slot < EquipStart + EquipCount; slot++) if (LegalIn(item, slot, layout))
                     yield return new Vector2i(slot % 8, rows + slot / 8);
             for (var y = 0; y < rows; y++) for (var x = 0; x < 8; x++) yield return new Vector2i(x, y);
             if (Active && AllowQuickPickup) for (var x = 0; x < layout.Quick; x++) yield return new Vector2i(x, rows);
@@ -260,7 +260,7 @@ namespace BetterTweaks.Services
             var layout = LayoutFor(player);
             // An existing stack may take more only in the ammo slot (when enabled), in the visible
             // grid, or in a visible quick cell when pickup allows it.
-            if (layout.Ammo && SlotFor(player, item) == 28 || VisibleIn(item, layout)) return true;
+            if (layout.Ammo && SlotFor(player, item) == AmmoSlot || VisibleIn(item, layout)) return true;
             return Active && AllowQuickPickup && item.m_gridPos.y == layout.Rows && item.m_gridPos.x >= 0 && item.m_gridPos.x < layout.Quick;
         }
 
@@ -463,12 +463,12 @@ namespace BetterTweaks.Services
             // the general drag path below would reject it. Route only a whole,
             // drop-valid equipment slot to the owner and cancel the drag here.
             if (ReferenceEquals(target, fromInventory) &&
-                players.TryGetValue(target, out var equipped) && item != null && item.m_equipped &&
-                ((SlotFor(equipped, item) >= EquipStart && SlotFor(equipped, item) < EquipStart + EquipCount) || SlotFor(equipped, item) == AmmoSlot) &&
+                players.TryGetValue(target, out var owner) && item != null && item.m_equipped &&
+                ((SlotFor(owner, item) >= EquipStart && SlotFor(owner, item) < EquipStart + EquipCount) || SlotFor(owner, item) == AmmoSlot) &&
                 amount == item.m_stack && source.Contains(item) &&
-                (VisibleCells(target).Contains(pos) || CosmeticArmor.Allows(equipped, item, pos)) && target.GetItemAt(pos.x, pos.y) == null)
+                (VisibleCells(target).Contains(pos) || CosmeticArmor.Allows(owner, item, pos)) && target.GetItemAt(pos.x, pos.y) == null)
             {
-                EquipmentSlots.QueueUnequip(equipped, item, pos);
+                EquipmentSlots.QueueUnequip(owner, item, pos);
                 __result = true;
                 return false;
             }
@@ -889,7 +889,7 @@ namespace BetterTweaks.Services
             // runs. Otherwise every slot item would look misplaced and go to recovery. Example:
             // saved 6, now 8, so y 6..9 becomes 8..11.
             foreach (var item in inventory.GetAllItems())
-                if (item.m_gridPos.y >= savedRows && item.m_gridPos.y < savedRows + 4) item.m_gridPos.y += Rows - savedRows;
+                if (item.m_gridPos.y >= savedRows && item.m_gridPos.y < savedRows + HiddenRows) item.m_gridPos.y += Rows - savedRows;
             foreach (var item in inventory.GetAllItems())
                 if (item.m_customData.TryGetValue(AssignmentSlot, out var name) && name.StartsWith("General", StringComparison.Ordinal))
                 {
@@ -993,7 +993,7 @@ namespace BetterTweaks.Services
                     if (item.m_customData.TryGetValue(AssignmentSlot, out var name) && name.StartsWith("General", StringComparison.Ordinal))
                         position = Array.IndexOf(Names, name);
                     return position < 0 || !Legal(item, position) ? new Vector2i(-1, -1) : PositionFor(player, position);
-                }, 4);
+                }, HiddenRows);
             var originalInventory = inventory.GetAllItems().ToArray();
             var originalRecovery = recovery.GetAllItems().ToArray();
             player.m_customData.TryGetValue(BackupEligible, out var originalEligible);

@@ -43,8 +43,8 @@ static class LanternUtility
     { if (itemHash != LanternHash || ObjectDB.instance?.GetItemPrefab(itemHash)?.GetComponent<ItemDrop>()?.m_itemData.m_shared.m_itemType != ItemDrop.ItemData.ItemType.Utility) return true;
         // Variant is clamped to at least 0. A null attach result gives an empty list rather than
         // null.
-        var prefab = (GameObject)Attach.Invoke(__instance, new object[] { itemHash, Math.Max(0, variant), __instance.m_backTool, false, true, quality });
-        __result = prefab != null ? new List<GameObject> { prefab } : new List<GameObject>(); return false; }
+        var attached = (GameObject)Attach.Invoke(__instance, new object[] { itemHash, Math.Max(0, variant), __instance.m_backTool, false, true, quality });
+        __result = attached != null ? new List<GameObject> { attached } : new List<GameObject>(); return false; }
     /// <summary>
     /// hipUtility is true only for a back attach while the lantern is a utility item. Other
     /// attachments get brightness but keep their size.

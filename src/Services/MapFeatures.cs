@@ -193,7 +193,7 @@ namespace BetterTweaks.Services
             apply.Add(block);
             if (!ZNet.instance.IsServer()) return;
             dirty = true;
-            foreach (PeerState buffer in peers.Values) buffer.Pending.Add(block);
+            foreach (PeerState peer in peers.Values) peer.Pending.Add(block);
         }
 
         private static void Send(ZRpc rpc, int block, byte[] data)

@@ -37,7 +37,7 @@ internal static class MapPins {
   private static readonly Dictionary<string, Minimap.PinData> overlays = new Dictionary<string, Minimap.PinData>();
   private static Minimap map;
   private static ZRpc server;
-  private static bool dirty, readOnly, ready, captured, enabled;
+  private static bool dirty, readOnly, ready, captured, wasEnabled;
   private static float next, nextSave, nextRequest;
   private static bool Enabled => Plugin.Settings.On("Movement", "Share Pins");
   private static bool IsServer => ZNet.instance != null && ZNet.instance.IsServer();
@@ -160,7 +160,7 @@ internal static class MapPins {
   private static SharedPin Read(ZPackage pkg) {
     int length = pkg.ReadInt();
     // The pin must fill exactly the rest of the package.
-    if (length < 0 || length > 1100 || pkg.Size() - pkg.GetPos() != length)
+    if (length < 0 || length > SharedPin.MaxBytes || pkg.Size() - pkg.GetPos() != length)
       throw new System.FormatException("Invalid shared pin length");
     // Rewinding over the 4-byte length lets ReadByteArray read its own prefix.
     pkg.SetPos(pkg.GetPos() - 4);
@@ -207,7 +207,7 @@ internal static class MapPins {
     // Disabling keeps records but drops overlays and queues. The server stays ready because its
     // records came from disk.
     if (!Enabled) {
-      if (enabled) {
+      if (wasEnabled) {
         Save();
         ClearOverlays();
         own.Clear();
@@ -217,10 +217,10 @@ internal static class MapPins {
         ready = IsServer;
         server = null;
       }
-      enabled = false;
+      wasEnabled = false;
       return;
     }
-    enabled = true;
+    wasEnabled = true;
     // Runs at most 4 times a second.
     if (Time.unscaledTime < next) return;
     next = Time.unscaledTime + 0.25f;
@@ -335,13 +335,13 @@ internal static class MapPins {
     var pins = Fields.Get<List<Minimap.PinData>>(map, "m_pins");
     var live = new HashSet<Minimap.PinData>(pins);
     // A shared record matching a local saved pin is not overlaid, which avoids a duplicate.
-    var own = new HashSet<string>(pins.Where(p => p.m_save &&
+    var localIds = new HashSet<string>(pins.Where(p => p.m_save &&
       SharedPin.Shareable((int)p.m_type)).Select(From).Select(p => p.Id));
     // An overlay is dropped when its record is gone or deleted, a local pin now has its id, the
     // map removed it, or the record changed. Changed records are re-added below.
     foreach (var entry in overlays.ToArray())
       if (!records.TryGetValue(entry.Key, out SharedPin pin) || pin.Deleted ||
-          own.Contains(entry.Key) || !live.Contains(entry.Value) ||
+          localIds.Contains(entry.Key) || !live.Contains(entry.Value) ||
           !From(entry.Value).Same(pin)) {
         map.RemovePin(entry.Value);
         overlays.Remove(entry.Key);
@@ -350,7 +350,7 @@ internal static class MapPins {
       SharedPin pin = entry.Value;
       // Overlays are added unsaved with owner 1, which Capture's filter excludes, so they are
       // never shared back.
-      if (!pin.Deleted && !own.Contains(entry.Key) && !overlays.ContainsKey(entry.Key))
+      if (!pin.Deleted && !localIds.Contains(entry.Key) && !overlays.ContainsKey(entry.Key))
         overlays.Add(entry.Key, map.AddPin(new Vector3(pin.X, pin.Y, pin.Z),
           (Minimap.PinType)pin.Type, pin.Name, false, pin.Checked, 1,
           default(Splatform.PlatformUserID)));
@@ -373,13 +373,13 @@ internal static class MapPins {
         if (stream.Length > 22080016L || reader.ReadInt32() != Magic ||
             reader.ReadInt64() != world)
           throw new System.FormatException("Invalid pin store header");
-        int length = reader.ReadInt32();
-        if (length < 0 || length > Limit)
+        int count = reader.ReadInt32();
+        if (count < 0 || count > Limit)
           throw new System.FormatException("Invalid pin count");
         loaded = new Dictionary<string, SharedPin>();
-        for (int i = 0; i < length; ++i) {
+        for (int i = 0; i < count; ++i) {
           int pinLength = reader.ReadInt32();
-          if (pinLength < 0 || pinLength > 1100 ||
+          if (pinLength < 0 || pinLength > SharedPin.MaxBytes ||
               pinLength > stream.Length - stream.Position)
             throw new System.FormatException("Invalid stored pin length");
           SharedPin pin = SharedPin.Decode(reader.ReadBytes(pinLength));
@@ -430,7 +430,7 @@ internal static class MapPins {
     server = null;
     // Setting world to 0 makes the next Initialize treat any world as new.
     world = 0;
-    captured = enabled = ready = readOnly = dirty = false;
+    captured = wasEnabled = ready = readOnly = dirty = false;
     nextRequest = nextSave = next = 0;
   }
 }

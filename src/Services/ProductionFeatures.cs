@@ -30,10 +30,10 @@ internal static class ProductionFeatures {
       CookingStation.ItemConversion conversion, int status) {
     float speed = Speed("Cooking Station Speed (%)");
     if (speed == 1 || status != 0) return cooked + elapsed;
-    float slowed = Math.Max(0, conversion.m_cookTime - cooked) / speed;
-    if (elapsed <= slowed)
+    float untilCooked = Math.Max(0, conversion.m_cookTime - cooked) / speed;
+    if (elapsed <= untilCooked)
       return cooked + elapsed * speed;
-    return conversion.m_cookTime + elapsed - slowed;
+    return conversion.m_cookTime + elapsed - untilCooked;
   }
 
   private static IEnumerable<CodeInstruction> CookingClock(

@@ -23,9 +23,9 @@ namespace BetterTweaks.Services
             Type s = typeof(QuickSlotController);
             // Resolved once at install. Without it keys cannot be mapped to Input System controls,
             // so install fails instead of filtering nothing.
-            MethodInfo path = typeof(ZInput).GetMethod("KeyCodeToPath", BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, new[] { typeof(KeyCode), typeof(bool) }, null);
-            if (path == null) throw new MissingMethodException(typeof(ZInput).FullName, "KeyCodeToPath(KeyCode, Boolean)");
-            keyPath = (Func<KeyCode, bool, string>)Delegate.CreateDelegate(typeof(Func<KeyCode, bool, string>), path);
+            MethodInfo keyCodeToPath = typeof(ZInput).GetMethod("KeyCodeToPath", BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, new[] { typeof(KeyCode), typeof(bool) }, null);
+            if (keyCodeToPath == null) throw new MissingMethodException(typeof(ZInput).FullName, "KeyCodeToPath(KeyCode, Boolean)");
+            keyPath = (Func<KeyCode, bool, string>)Delegate.CreateDelegate(typeof(Func<KeyCode, bool, string>), keyCodeToPath);
             p.Add(typeof(ZInput), "Update", new[] { typeof(float) }, s, null, "Sample");
             p.Add(typeof(ZInput), "GetButtonDown", new[] { typeof(string) }, s, "Filter");
             p.Add(typeof(ZInput), "GetButton", new[] { typeof(string) }, s, "Filter");

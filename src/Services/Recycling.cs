@@ -51,10 +51,10 @@ internal static class Recycling
         foreach (var resource in recipe.m_resources)
         {
             if (!resource.m_resItem) continue;
-            var shared = resource.m_resItem.m_itemData;
+            var resourceData = resource.m_resItem.m_itemData;
             bool upgrade = resource.m_upgraderResource
                 || resource.m_resItem.name.IndexOf("Upgrader", StringComparison.OrdinalIgnoreCase) >= 0
-                || shared.m_shared.m_name.IndexOf("Upgrader", StringComparison.OrdinalIgnoreCase) >= 0;
+                || resourceData.m_shared.m_name.IndexOf("Upgrader", StringComparison.OrdinalIgnoreCase) >= 0;
             var total = 0;
             // Levels 1–4 count ordinary resources and levels above 4 count only upgrade resources.
             // Each level is rounded before being multiplied by completions. With fraction 0.5,
@@ -63,13 +63,13 @@ internal static class Recycling
             for (var q = 1; q <= item.m_quality; q++)
                 if ((upgrade && q > 4) || (!upgrade && q <= 4))
                     total = checked(total + completions * Mathf.Max(0, Mathf.RoundToInt(resource.GetAmount(q) * fraction)));
-            if (shared.m_shared.m_maxStackSize < 1) throw new InvalidOperationException("Invalid refund stack size.");
+            if (resourceData.m_shared.m_maxStackSize < 1) throw new InvalidOperationException("Invalid refund stack size.");
             // Splits the total into max-size stacks: 130 with a max of 50 gives 50, 50, 30.
             while (total > 0)
             {
                 // Caps the entry count so a tiny stack size cannot run away.
                 if (refunds.Count >= 4096) throw new InvalidOperationException("Refund exceeds supported inventory size.");
-                var refund = shared.Clone();
+                var refund = resourceData.Clone();
                 refund.m_dropPrefab = resource.m_resItem.gameObject;
                 refund.m_equipped = false;
                 refund.m_worldLevel = item.m_worldLevel;

@@ -526,7 +526,7 @@ internal static class ResourceAccess
         Dictionary<string, int> needs = recipe.m_resources.Where(r => Uses(r, player))
             .GroupBy(r => r.m_resItem.m_itemData.m_shared.m_name).ToDictionary(g => g.Key,
                 g => g.Sum(r => r.GetAmount(quality) * multiplier));
-        int ownedQuality = -1;
+        int ingredientQuality = -1;
         if (recipe.m_requireOnlyOneIngredient)
         {
             // Cleared so the choice is based on a fresh scan, not a cached list.
@@ -544,10 +544,10 @@ internal static class ResourceAccess
             };
             // A one-ingredient recipe must be taken at the chosen quality. Otherwise -1 accepts
             // any quality.
-            ownedQuality = result.m_quality;
+            ingredientQuality = result.m_quality;
         }
         // Vanilla crafting runs only when every chest in the plan is already owned by this client.
-        if (!Prepare(player, needs, ownedQuality))
+        if (!Prepare(player, needs, ingredientQuality))
         {
             return false;
         }
@@ -792,7 +792,7 @@ internal static class ResourceAccess
             throw new InvalidOperationException("Cooking ingredient disappeared before consumption.");
         }
         ItemDrop.ItemData[] oldItems = source.GetAllItems().ToArray();
-        int amount = item.m_stack;
+        int oldStack = item.m_stack;
         InventoryTransfers.BeginCommit();
         try
         {
@@ -808,7 +808,7 @@ internal static class ResourceAccess
         {
             source.GetAllItems().Clear();
             source.GetAllItems().AddRange(oldItems);
-            item.m_stack = amount;
+            item.m_stack = oldStack;
             Plugin.LoadError =
                 "Cooking callback failed; local ingredient restored and saving blocked: " +
                 error.Message;
@@ -846,8 +846,8 @@ internal static class ResourceAccess
         }
         foreach (Container container in Nearby("AutoStack", null, true))
         {
-            Inventory sourceInventory = container.GetInventory();
-            if (sourceInventory == __instance)
+            Inventory destination = container.GetInventory();
+            if (destination == __instance)
             {
                 continue;
             }
@@ -856,7 +856,7 @@ internal static class ResourceAccess
             {
                 if (!SkipStack(item))
                 {
-                    InventoryTransfers.StackExisting(sourceInventory, __0, item);
+                    InventoryTransfers.StackExisting(destination, __0, item);
                 }
             }
         }

@@ -29,7 +29,7 @@ namespace BetterTweaks.Services
         static ZRpc server;
         static bool connected;
         static string lastSnapshot;
-        static float next;
+        static float nextPoll;
         static float nextEdit;
         sealed class Connection
         {
@@ -302,11 +302,11 @@ namespace BetterTweaks.Services
                     }
                 }
             }
-            if (!ZNet.instance.IsServer() || Time.unscaledTime < next) return;
+            if (!ZNet.instance.IsServer() || Time.unscaledTime < nextPoll) return;
             // The configuration is polled every 2 seconds. After Close, lastSnapshot is null, so
             // the first poll always counts as a change and pushes the configuration to every ready
             // peer.
-            next = Time.unscaledTime + 2f;
+            nextPoll = Time.unscaledTime + 2f;
             string snapshot = Snapshot();
             bool changed = snapshot != lastSnapshot;
             lastSnapshot = snapshot;
@@ -328,7 +328,7 @@ namespace BetterTweaks.Services
             server = null;
             connected = false;
             lastSnapshot = null;
-            next = nextEdit = 0f;
+            nextPoll = nextEdit = 0f;
             Plugin.Settings?.Disconnect();
             QuickSlotController.Close();
         }

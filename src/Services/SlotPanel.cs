@@ -174,7 +174,7 @@ static class SlotPanel
         var modifier = InventoryGrid.Modifier.Select;
         if (ZInput.GetKey(KeyCode.LeftShift, true) || ZInput.GetKey(KeyCode.RightShift, true)) modifier = InventoryGrid.Modifier.Split;
         else if (ZInput.GetKey(KeyCode.LeftControl, true) || ZInput.GetKey(KeyCode.RightControl, true)) modifier = InventoryGrid.Modifier.Move;
-        var wasDragging = Fields.Get<ItemDrop.ItemData>(owner, "m_dragItem");
+        var draggedItem = Fields.Get<ItemDrop.ItemData>(owner, "m_dragItem");
         // The gamepad modifier, when given, overrides the Shift and Ctrl keys.
         grid.m_onSelected?.Invoke(grid, item, InventorySlots.PositionFor(player, cell.Slot), controllerModifier ?? modifier);
         // Focus is taken after the native handler, so this panel's group stays active.
@@ -182,7 +182,7 @@ static class SlotPanel
         var result = InventorySlots.At(player, cell.Slot);
         // After a drop onto an equipment slot (8–15) or the ammo slot (28) changes its content,
         // the new item is equipped unless it already is.
-        if ((cell.Slot is >= 8 and < 16 or 28) && wasDragging != null && result != null && result != item && !result.m_equipped)
+        if ((cell.Slot is >= 8 and < 16 or AmmoSlots.Index) && draggedItem != null && result != null && result != item && !result.m_equipped)
             player.UseItem(player.GetInventory(), result, true);
     }
     static void Use(Cell cell, bool recovery)
@@ -228,11 +228,11 @@ static class SlotPanel
         quickPanel = CreatePanel("Quick slots panel");
         ammoPanel = CreatePanel("Ammo panel");
         ammoPanel.gameObject.AddComponent<AmmoSlotPanelDrag>();
-        var navigationReference = Hud.instance != null ? Hud.instance.GetComponentsInChildren<HotkeyBar>(true).FirstOrDefault() : null;
-        var navigationBinding = navigationReference != null ? navigationReference.GetComponentsInChildren<TMP_Text>(true).FirstOrDefault(t => t.name == "binding") : null;
-        if (navigationBinding == null && navigationReference != null) navigationBinding = navigationReference.m_elementPrefab?.transform.Find("binding")?.GetComponent<TMP_Text>();
-        if (navigationBinding == null) navigationBinding = gui.m_playerGrid.m_elementPrefab.transform.Find("binding")?.GetComponent<TMP_Text>();
-        textColor = navigationBinding != null ? navigationBinding.color : gui.m_playerName.color;
+        var hotkeyBar = Hud.instance != null ? Hud.instance.GetComponentsInChildren<HotkeyBar>(true).FirstOrDefault() : null;
+        var bindingLabel = hotkeyBar != null ? hotkeyBar.GetComponentsInChildren<TMP_Text>(true).FirstOrDefault(t => t.name == "binding") : null;
+        if (bindingLabel == null && hotkeyBar != null) bindingLabel = hotkeyBar.m_elementPrefab?.transform.Find("binding")?.GetComponent<TMP_Text>();
+        if (bindingLabel == null) bindingLabel = gui.m_playerGrid.m_elementPrefab.transform.Find("binding")?.GetComponent<TMP_Text>();
+        textColor = bindingLabel != null ? bindingLabel.color : gui.m_playerName.color;
         var viewport = (RectTransform)new GameObject("Slots viewport", typeof(RectTransform), typeof(RectMask2D), typeof(Image)).transform;
         viewport.SetParent(equipmentPanel, false);
         viewport.anchorMin = Vector2.zero;
@@ -258,7 +258,7 @@ static class SlotPanel
             cell.Label.transform.SetParent(quickPanel, false);
             cells.Add(cell);
         }
-        var ammo = Create(28, Vector2.zero, "Ammo");
+        var ammo = Create(AmmoSlots.Index, Vector2.zero, "Ammo");
         ammo.Element.transform.SetParent(ammoPanel, false);
         ammo.Label.transform.SetParent(ammoPanel, false);
         cells.Add(ammo);
@@ -437,7 +437,7 @@ static class SlotPanel
             recoveryTitle.rectTransform.sizeDelta = new(width - 24, 26);
             content.sizeDelta = new(width, maxBottom + Padding);
             LayoutPanels(width, equipmentHeight, hasEquipment || recoveryCount > 0, quickCount);
-            var showHelmetToggle = hasEquipment && CosmeticArmor.ButtonEnabled;
+            var showHelmetToggle = hasEquipment && CosmeticArmor.HelmetButtonEnabled;
             helmetToggle.gameObject.SetActive(showHelmetToggle);
             Place((RectTransform)helmetToggle.transform, new(width + 8, -12), new(132, 32));
             var showCapeToggle = hasEquipment && CosmeticArmor.CapeButtonEnabled;
@@ -454,7 +454,7 @@ static class SlotPanel
                 bool showCell = InventorySlots.SlotEnabled(player, cell.Slot);
                 if (showCell)
                 {
-                    if (cell.Slot == 28) MoveCell(cell, new(Padding, -28));
+                    if (cell.Slot == AmmoSlots.Index) MoveCell(cell, new(Padding, -28));
                     else if (cell.Slot < 8) MoveCell(cell, new(Padding + cell.Slot * Spacing, -28));
                     else
                     {
@@ -529,10 +529,10 @@ static class SlotPanel
         const int spacing = (int)Spacing;
         var tallPanel = height >= 360;
         // Four rows share the height with three equal gaps. Example: height 400 is tall, so y = 32
-        // and clearRow = (400 − 32 − 12 − 64) / 3 ≈ 97.3. Labels are then left above the cells;
+        // and rowStep = (400 − 32 − 12 − 64) / 3 ≈ 97.3. Labels are then left above the cells;
         // short panels pull each label just over its own cell.
-        float y = Padding + (tallPanel ? 20 : 0), clearRow = (height - y - Padding - 64) / 3;
-        var position = new Vector2(Padding + ordinal / 4 * spacing, -y - ordinal % 4 * clearRow);
+        float y = Padding + (tallPanel ? 20 : 0), rowStep = (height - y - Padding - 64) / 3;
+        var position = new Vector2(Padding + ordinal / 4 * spacing, -y - ordinal % 4 * rowStep);
         MoveCell(cell, position);
         if (!tallPanel) cell.Label.rectTransform.anchoredPosition = position + new Vector2(0, -2); 
     }

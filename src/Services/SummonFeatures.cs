@@ -465,7 +465,7 @@ namespace BetterTweaks.Services
         /// </summary>
         private static IEnumerator DismissSummons(long sender, long request, long owner, ZPackage package)
         {
-            var spawned = new List<ZDOID>();
+            var dismissed = new List<ZDOID>();
             var deathGuards = new List<UnityEngine.Animations.PositionConstraint>();
             SpawnAbility ability = StaffAbility();
             bool delayed = false;
@@ -484,7 +484,7 @@ namespace BetterTweaks.Services
                     // Dead skeletons are skipped. So are ids another request is already
                     // dismissing.
                     if (human && human.IsDead() || !dismissing.Add(zdo.m_uid)) continue;
-                    spawned.Add(zdo.m_uid);
+                    dismissed.Add(zdo.m_uid);
                     if (human && ability)
                     {
                         foreach (GameObject effect in ability.m_preSpawnEffects.Create(human.transform.position, human.transform.rotation))
@@ -510,7 +510,7 @@ namespace BetterTweaks.Services
                 }
                 // delayed is only set when ability is non-null.
                 if (delayed) yield return new WaitForSecondsRealtime(Mathf.Max(0f, ability.m_preSpawnDelay) + ExtraDeathDelay);
-                foreach (ZDOID id in spawned)
+                foreach (ZDOID id in dismissed)
                 {
                     ZDO zdo = ZDOMan.instance.GetZDO(id);
                     // Every condition is checked again, since a skeleton can die, move to another
@@ -519,7 +519,7 @@ namespace BetterTweaks.Services
                     GameObject instance = ZNetScene.instance.FindInstance(id);
                     Humanoid human = instance ? instance.GetComponent<Humanoid>() : null;
                     if (human && human.IsDead()) continue;
-                    float health = zdo.GetFloat(CostKey, 0f);
+                    float healthCost = zdo.GetFloat(CostKey, 0f);
                     // Clearing the owner and cost keys first lets the caster's SaveCost retire
                     // this entry.
                     zdo.Set(OwnerKey, 0L);
@@ -533,13 +533,13 @@ namespace BetterTweaks.Services
                     }
                     if (instance) ZNetScene.instance.Destroy(instance);
                     else ZDOMan.instance.DestroyZDO(zdo);
-                    refundHealth += RefundAmount(health, 0f, MagicSettings.HealthPercent);
+                    refundHealth += RefundAmount(healthCost, 0f, MagicSettings.HealthPercent);
                 }
             }
             finally
             {
                 foreach (var guard in deathGuards) { if (guard) { guard.constraintActive = false; UnityEngine.Object.Destroy(guard); } }
-                foreach (ZDOID id in spawned) dismissing.Remove(id);
+                foreach (ZDOID id in dismissed) dismissing.Remove(id);
             }
             // A reply is always sent, even with nothing dismissed, so the caster's Waiting set
             // still empties.

@@ -30,7 +30,7 @@ internal static class TerrainRadius
     private static Vector3 previewScale;
     private static Vector3 particleScale;
     private static bool consume;
-    private static bool zoom;
+    private static bool suppressZoom;
     private static bool Enabled => Plugin.Settings.Tweak("Adjustable Hoe & Cultivator Radius");
 
     internal static void Install(PatchRegistry p)
@@ -74,8 +74,8 @@ internal static class TerrainRadius
     private static TerrainOp.Settings Resize(TerrainOp.Settings source, float value)
     {
         var modified = Clone(source);
-        float original = BaseRadius(source);
-        float ratio = original > 0 ? value / original : 1;
+        float baseRadius = BaseRadius(source);
+        float ratio = baseRadius > 0 ? value / baseRadius : 1;
         if (modified.m_level)
             modified.m_levelRadius *= ratio;
         if (modified.m_smooth)
@@ -198,16 +198,16 @@ internal static class TerrainRadius
     /// <summary>
     /// While a supported piece is selected, the camera sees a zero wheel and does not zoom.
     /// </summary>
-    private static void Camera() => zoom = Selected() != null && InventorySlots.InputAllowed;
+    private static void Camera() => suppressZoom = Selected() != null && InventorySlots.InputAllowed;
     private static Exception EndCamera(Exception __exception)
     {
-        zoom = false;
+        suppressZoom = false;
         return __exception;
     }
 
     private static void Scroll(ref float __result)
     {
-        if (consume || zoom)
+        if (consume || suppressZoom)
             __result = 0;
     }
 
@@ -239,15 +239,15 @@ internal static class TerrainRadius
             return;
         }
         int version = __0.ReadInt();
-        int name = __0.ReadInt();
+        int nameHash = __0.ReadInt();
         float value = __0.ReadSingle();
         int end = __0.GetPos();
         // Reads the int stored just before the marker; it must equal the name hash.
         __0.SetPos(start - 4);
-        int size = __0.ReadInt();
+        int precedingHash = __0.ReadInt();
         __0.SetPos(end);
         // On any mismatch the position is rewound, so the bytes are left for the next reader.
-        if (version != 1 || size != name || !hashes.Contains(name) || float.IsNaN(value) || float.IsInfinity(value) || value < (name == Path.GetStableHashCode() ? 2 : 1) || value > 7 || !Supported(__result))
+        if (version != 1 || precedingHash != nameHash || !hashes.Contains(nameHash) || float.IsNaN(value) || float.IsInfinity(value) || value < (nameHash == Path.GetStableHashCode() ? 2 : 1) || value > 7 || !Supported(__result))
         {
             __0.SetPos(start);
             return;
@@ -287,6 +287,6 @@ internal static class TerrainRadius
         Restore();
         radii.Clear();
         sessionPlayer = null;
-        consume = zoom = false;
+        consume = suppressZoom = false;
     }
 }

@@ -47,13 +47,13 @@ internal static class UnlockAllFeatures
             Command,
             "Permanently learn all loaded vanilla and modded build pieces for this character, without unlock popups. " +
                 "Requires Building / Unlock Build Recipes Command.",
-            _ => RunCommand(_, false));
+            args => RunCommand(args, false));
         Commands.TryGetValue(RecipeCommand, out previousRecipes);
         ownedRecipes = new Terminal.ConsoleCommand(
             RecipeCommand,
             "Permanently learn all loaded crafting and cooking recipes for this character, without discovery popups. " +
                 "Requires Crafting / Unlock Crafting Recipes Command.",
-            _ => RunCommand(_, true));
+            args => RunCommand(args, true));
     }
 
     private static void RunCommand(Terminal.ConsoleEventArgs args, bool crafting)
