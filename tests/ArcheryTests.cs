@@ -7,7 +7,7 @@ using Xunit;
 namespace BetterTweaks.Tests;
 
 /// <summary>
-/// Archery (notes B, A1–A8): the local player draws a bow with the attack button and shoots.
+/// Archery: the local player draws a bow with the attack button and shoots.
 /// </summary>
 public sealed class ArcheryTests
 {

@@ -7,8 +7,8 @@ using static BetterTweaks.Tests.OptimizationTests;
 namespace BetterTweaks.Tests;
 
 /// <summary>
-/// Building tools, the build camera, terrain, the unlock commands, weather protection and wards
-/// (issue 17), each through the plug-in as example/ starts it, with a local player who builds.
+/// Building tools, the build camera, terrain, the unlock commands, weather protection and wards,
+/// each through the plug-in as example/ starts it, with a local player who builds.
 /// </summary>
 public sealed class BuildingTests
 {

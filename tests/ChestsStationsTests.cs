@@ -8,7 +8,7 @@ namespace BetterTweaks.Tests;
 
 /// <summary>
 /// Chests, recycling, crafting stations, production, creature loot, forge recipes, free placement
-/// and auto repair (notes E, J1–J8, J14–J16, J25), each through the plug-in as Plugin.Awake installs it.
+/// and auto repair, each through the plug-in as Plugin.Awake installs it.
 /// </summary>
 public sealed class ChestsStationsTests : IDisposable
 {

@@ -8,7 +8,7 @@ using Xunit;
 namespace BetterTweaks.Tests;
 
 /// <summary>
-/// Equipment slots, extra utility slots, their looks, the lantern and cosmetic armor (notes D, J1-J8).
+/// Equipment slots, extra utility slots, their looks, the lantern and cosmetic armor.
 /// </summary>
 public sealed class EquipmentTests
 {

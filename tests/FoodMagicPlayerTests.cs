@@ -8,7 +8,7 @@ using Xunit;
 namespace BetterTweaks.Tests;
 
 /// <summary>
-/// Food, buffs and guardian powers, magic, and the player's movement and pickup (notes E, J9–J13, J17–J24).
+/// Food, buffs and guardian powers, magic, and the player's movement and pickup.
 /// </summary>
 public sealed class FoodMagicPlayerTests
 {

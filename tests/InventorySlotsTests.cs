@@ -9,7 +9,7 @@ using Type = ItemDrop.ItemData.ItemType;
 namespace BetterTweaks.Tests;
 
 /// <summary>
-/// Inventory slots (notes C, J1-J9, J17-J19): the plug-in started as example/ starts it, a local
+/// Inventory slots: the plug-in started as example/ starts it, a local
 /// player, and the game's own calls.
 /// </summary>
 public sealed class InventorySlotsTests

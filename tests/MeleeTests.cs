@@ -9,7 +9,7 @@ using ItemType = ItemDrop.ItemData.ItemType;
 namespace BetterTweaks.Tests;
 
 /// <summary>
-/// Melee and movement (notes B, M1–M15, V1–V2): a local player fights in the stand-in world, with
+/// Melee and movement: a local player fights in the stand-in world, with
 /// keys and frames, and the result is read from the game's state.
 /// </summary>
 public sealed class MeleeTests

@@ -8,7 +8,7 @@ using Xunit;
 namespace BetterTweaks.Tests;
 
 /// <summary>
-/// Optimization, effect and fuel tweaks and the key bindings the plug-in takes over (issue 8), each
+/// Optimization, effect and fuel tweaks and the key bindings the plug-in takes over, each
 /// through the plug-in as example/ starts it, on a client with a graphics device where it renders.
 /// </summary>
 public sealed class OptimizationTests

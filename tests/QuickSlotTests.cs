@@ -11,7 +11,7 @@ namespace BetterTweaks.Tests;
 
 /// <summary>
 /// Quick slots, their HUD, the ammo counter and equipment actions while moving, reloading,
-/// attacking and swimming (notes D, J9-J17).
+/// attacking and swimming.
 /// </summary>
 public sealed class QuickSlotTests
 {

@@ -10,7 +10,7 @@ using Xunit;
 namespace BetterTweaks.Tests;
 
 /// <summary>
-/// Settings shared by host and client, the setting editor and the session freeze (notes A, J6–J8): a host and a client,
+/// Settings shared by host and client, the setting editor and the session freeze: a host and a client,
 /// each with the plug-in, joined in one process (Peers), or one side with the test speaking the other side's messages.
 /// </summary>
 public sealed class SettingsSyncTests

@@ -9,7 +9,7 @@ using Xunit;
 namespace BetterTweaks.Tests;
 
 /// <summary>
-/// Turrets, weather, mist and the shared map (notes F, J15–J21); the shared map with a host and a client (Peers).
+/// Turrets, weather, mist and the shared map; the shared map with a host and a client (Peers).
 /// </summary>
 public sealed class WorldMapTests
 {
