@@ -132,7 +132,7 @@ namespace BetterTweaks.Services
       foreach(var c in Physics.OverlapSphere(ghost.transform.position,plant.m_growRadius,mask))if(!c.transform.IsChildOf(ghost.transform)&&c.GetComponentInParent<Plant>()!=null){Fields.Set(__instance,"m_placementStatus",Player.PlacementStatus.MoreSpace);ghost.GetComponent<Piece>()?.SetInvalidPlacementHeightlight(true);return;}
     }
     static void FireAwake(Fireplace __instance)
-    { foreach(var dead in fires.Where(fire=>fire==null).ToArray()){fires.Remove(dead);overrides.Forget(dead);} fires.Add(__instance); Configure(__instance); }
+    { fires.RemoveWhere(fire=>{if(fire!=null)return false;overrides.Forget(fire);return true;}); fires.Add(__instance); Configure(__instance); }
     /// <summary>
     /// The prefab name picks the torch or fire setting. The overrides set keeps the original value
     /// so Restore can put it back.
